@@ -1,0 +1,4 @@
+using LiveCaptionsTranslator.contracts;
+using LiveCaptionsTranslator.utils;
+
+namespace LiveCaptionsTranslator.Services;

@@ -1,0 +1,1 @@
+namespace LiveCaptionsTranslator.audio;

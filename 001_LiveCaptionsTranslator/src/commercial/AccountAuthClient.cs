@@ -1,0 +1,52 @@
+using System;
+using System.Net.Http;
+using System.Text.Json;
+using System.Windows;
+
+namespace LiveCaptionsTranslator.commercial;
+
+/// <summary>
+/// Login challenge reply; RetryAfterSeconds defaults to 0 when the service sends no throttle value,
+/// so callers can treat 0 as no wait.
+/// </summary>
+public sealed record AccountChallengeReply(
+    bool Success,
+    string? ChallengeId,
+    int ExpiresInSeconds,
+    string? Error,
+    int RetryAfterSeconds = 0
+);
+
+public sealed record AccountSessionReply(
+    bool Success,
+    long? AccountId,
+    string? Email,
+    string? AccessToken,
+    string? RefreshToken,
+    long RemainingSeconds,
+    string? Error
+);
+
+public sealed record AccountOperationReply(
+    bool Success,
+    long RemainingSeconds,
+    string? Error
+);
+
+public sealed record ManualPurchaseSettingsReply(
+    string? Instructions,
+    string? ContactUrl,
+    bool Enabled,
+    DateTimeOffset? UpdatedAt
+);
+
+/// <summary>
+/// Prices are whole cents held in long to avoid floating-point rounding.
+/// </summary>
+public sealed record PaymentProductReply(
+    long Id,
+    string Name,
+    long DurationSeconds,
+    long ListPriceCents,
+    long AvailableQrCount
+);
