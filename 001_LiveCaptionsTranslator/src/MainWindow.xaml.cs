@@ -12,7 +12,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using LiveCaptionsTranslator.commercial;
-using LiveCaptionsTranslator.commercial.capture;
 using LiveCaptionsTranslator.models;
 using LiveCaptionsTranslator.presentation;
 using LiveCaptionsTranslator.utils;

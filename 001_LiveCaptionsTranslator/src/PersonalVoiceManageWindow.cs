@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using LiveCaptionsTranslator.commercial;
 using LiveCaptionsTranslator.models;
 using Microsoft.Win32;
-using static LiveCaptionsTranslator.utils.CommercialOperation;
 using MessageBox = Wpf.Ui.Controls.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxResult = System.Windows.MessageBoxResult;

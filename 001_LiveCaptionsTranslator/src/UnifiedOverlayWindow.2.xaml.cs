@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
-using Wpf.Ui.Input;
 
 namespace LiveCaptionsTranslator
 {

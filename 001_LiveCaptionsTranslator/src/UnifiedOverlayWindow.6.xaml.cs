@@ -7,8 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using LiveCaptionsTranslator.models;
 using LiveCaptionsTranslator.presentation;
-using UiTheme = LiveCaptionsTranslator.utils.Theme;
-using UiMotionProfile = LiveCaptionsTranslator.utils.MotionProfile;
 
 namespace LiveCaptionsTranslator
 {

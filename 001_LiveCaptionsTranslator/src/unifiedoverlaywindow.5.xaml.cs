@@ -17,7 +17,6 @@ using CsvHelper;
 using LiveCaptionsTranslator.models;
 using LiveCaptionsTranslator.presentation;
 using LiveCaptionsTranslator.utils;
-using LiveCaptionsTranslator.services;
 
 namespace LiveCaptionsTranslator
 {

@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using static LiveCaptionsTranslator.WindowsChatOcr;
+using static LiveCaptionsTranslator.ocr.WindowsChatOcr;
 
 namespace LiveCaptionsTranslator.ocr
 {

@@ -6,7 +6,6 @@ using LiveCaptionsTranslator.models;
 
 namespace LiveCaptionsTranslator.tts;
 
-public enum TtsWireEventKind { Audio, Completed, Failed, Closed }
 /// <summary>
 /// Audio is set only for Audio events and Error for failures; TokenUsage defaults when the server
 /// reports none.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using LiveCaptionsTranslator.commercial;
-using LiveCaptionsTranslator.interfaces;
 using LiveCaptionsTranslator.models;
 using LiveCaptionsTranslator.recognition;
 
