@@ -270,7 +270,7 @@ namespace LiveCaptionsTranslator
                 // The MIME type is taken only from the extension: .mp3 maps to MPEG and anything
                 // else is treated as WAV.
                 var audio = new TtsAudioResult(await CaptionAudioStore.ReadAudioAsync(path, source.Token),
-                    Path.GetExtension(path).Equals(".mp3", StringComparison.OrdinalIgnoreCase) ? "audio/mpeg" : "audio/wav", "本地记录", "local-history");
+                    Path.GetExtension(path).Equals(".mp3", StringComparison.OrdinalIgnoreCase) ? "audio/mpeg" : "audio/wav", "本地记录", "local-history", "", "", "", TimeSpan.Zero);
                 await using var player = new WasapiTtsPlaybackBackend();
                 await player.PlayAsync(audio, Translator.Setting.TtsOutputDeviceId ?? "", 1, source.Token);
             }

@@ -45,8 +45,8 @@ internal sealed class PersonalVoiceManageWindow : PersonalVoiceDialog
             default:
                 Heading.Text = "管理我的音色";
                 Body.Children.Add(Text(voice.Name, 16, true));
-                Body.Children.Add(Button("修改名称", () => { ShowMode("rename"); return Task.CompletedTask; }, automationId: "RenamePersonalVoice"));
-                Body.Children.Add(Button("删除这个音色", () => { ShowMode("delete"); return Task.CompletedTask; }, automationId: "DeletePersonalVoice"));
+                Body.Children.Add(Button("修改名称", () => { ShowMode("rename"); return Task.CompletedTask; }, name: "RenamePersonalVoice"));
+                Body.Children.Add(Button("删除这个音色", () => { ShowMode("delete"); return Task.CompletedTask; }, name: "DeletePersonalVoice"));
                 break;
         }
     }
@@ -230,7 +230,7 @@ internal sealed class PersonalVoiceManageWindow : PersonalVoiceDialog
                 source.Dispose();
             }
         }
-        Pair(Button("试听原音色", () => Preview(false), automationId: "PreviewOriginalVoice"), Button("试听新版本", () => Preview(true), automationId: "PreviewCandidateVoice"));
+        Pair(Button("试听原音色", () => Preview(false), name: "PreviewOriginalVoice"), Button("试听新版本", () => Preview(true), name: "PreviewCandidateVoice"));
         Body.Children.Add(Button("停止试听", () => { Playback?.Cancel(); return Task.CompletedTask; }));
         Body.Children.Add(Text("若原版本已不可用，可先使用官方音色。", 12, false, true));
         Footer(Button("稍后确认", () => { Close(); return Task.CompletedTask; }), Button("使用新版本", async () =>

@@ -568,11 +568,11 @@ namespace LiveCaptionsTranslator
                 // Completed chat records carry the exact kana pronunciation text.
                 // Never approximate it by translating the Chinese output again.
                 PronunciationText: record.ProcessingTrace.PronunciationText,
-                CorrelationId: "", ProviderRequestId: "", InputCharacters: 0,
+                ProviderRequestId: "", InputCharacters: 0,
                 OutputCharacters: 0, InputTokens: 0, OutputTokens: 0, CachedInputTokens: 0,
                 UsageObserved: false, RequestSnapshot: null,
-                AudioSource: LiveCaptionsTranslator.models.AudioSourceKind.Unknown,
-                CostUsageRecorded: true);
+                AudioSource: LiveCaptionsTranslator.models.AudioSourceKind.Unknown)
+            { CostUsageRecorded = true };
         }
 
         private static void OnTranslationUpdated(LiveCaptionsTranslator.models.TranslationUpdate update)
@@ -759,12 +759,12 @@ namespace LiveCaptionsTranslator
             await using var engine = LiveCaptionsTranslator.recognition.RecognitionEngineFactory.Create(
                 engineId,
                 modelRoot,
-                profile: "standard",
+                vadSensitivity: "standard",
                 language: RecognitionLanguage.Japanese,
-                throughput: 400,
-                endpoint: null,
-                idleResetMilliseconds: 8000,
-                streamingEndpoint: null);
+                sentenceSilenceMs: 400,
+                hotwords: null,
+                maxSentenceDurationMs: 8000,
+                alibabaOptions: null);
 
             if (!engine.IsAvailable)
                 throw new InvalidOperationException(

@@ -34,8 +34,25 @@ namespace LiveCaptionsTranslator
 
         private bool synchronizingSecurityPassword;
 
+        private readonly bool restoringActivation;
+
         public ActivationWindow() : this(AccountDialogMode.Overview)
         {
+        }
+
+        /// <summary>
+        /// Restoring shows the account overview with a sign-in-again action: the device's
+        /// activation is bound again by a fresh sign-in, and the dialog completes with true once a
+        /// session exists.
+        /// </summary>
+        public ActivationWindow(bool restoringActivation) : this(AccountDialogMode.Overview)
+        {
+            this.restoringActivation = restoringActivation;
+            if (!restoringActivation) return;
+            AccountDialogTitle.Text = Title = "恢复本机激活";
+            AccountDialogDescription.Text = "本机的激活状态需要重新确认。重新登录账号后即可继续使用识别功能。";
+            ConfirmAccountButton.Content = "重新登录";
+            ConfirmAccountButton.Visibility = Visibility.Visible;
         }
 
         public ActivationWindow(
@@ -398,6 +415,68 @@ namespace LiveCaptionsTranslator
                 CompleteEmailChange_Click(sender, e);
             else if (mode == AccountDialogMode.Password)
                 CompletePasswordReset_Click(sender, e);
+            else if (restoringActivation)
+                RestoreActivation_Click(sender, e);
+        }
+
+        private async void RestoreActivation_Click(object sender, RoutedEventArgs e)
+        {
+            await RunAsync(async token =>
+            {
+                // The old session is left first, so the new sign-in binds this device afresh.
+                await client.SignOutAccountAsync(token);
+                RefreshAccountState();
+                if (closing) return;
+                bool restored = new AuthWindow(this).ShowDialog() == true && client.HasAccountSession;
+                RefreshAccountState();
+                if (!restored)
+                {
+                    StatusText.Text = "尚未重新登录，本机激活没有恢复。";
+                    return;
+                }
+                closing = true;
+                NonBlockingWindow.Complete(this, true);
+            });
+        }
+
+        /// <summary>
+        /// Runs one account request at a time: a newer request cancels the older one, the confirm
+        /// button stays disabled while it runs, and failures become a status line rather than
+        /// escaping the async void handlers. Nothing is written once the window is closing.
+        /// </summary>
+        private async Task RunAsync(Func<CancellationToken, Task> request)
+        {
+            if (closing) return;
+            requestCancellation?.Cancel();
+            var current = new CancellationTokenSource();
+            requestCancellation = current;
+            ConfirmAccountButton.IsEnabled = false;
+            StatusText.Text = "正在处理…";
+            try
+            {
+                await request(current.Token);
+            }
+            catch (OperationCanceledException) when (closing || current.IsCancellationRequested)
+            {
+            }
+            catch (Exception ex) when (
+                ex is System.Net.Http.HttpRequestException ||
+                ex is TaskCanceledException ||
+                ex is System.IO.InvalidDataException ||
+                ex is InvalidOperationException)
+            {
+                if (!closing)
+                    StatusText.Text = AccountUiSupport.AccountError("service_unavailable");
+            }
+            finally
+            {
+                if (ReferenceEquals(requestCancellation, current))
+                {
+                    requestCancellation = null;
+                    if (!closing) ConfirmAccountButton.IsEnabled = true;
+                }
+                current.Dispose();
+            }
         }
 
         private void ApplySecurityPrototype()

@@ -431,7 +431,7 @@ public partial class AudioSetupGuideWindow : Window
         // instead of the healthy summary.
         explicitlyChangingDevices = true;
         await BindPhysicalDevicesAsync();
-        Render(AudioSetupGuideStateMachine.ResolveHealthyEntry(explicitlyChanging: true));
+        Render(AudioSetupGuideStateMachine.ResolveHealthyEntry(explicitlyChangingDevices: true));
     }
 
     private async void OpenVoiceMeeterButton_Click(object sender, RoutedEventArgs e)

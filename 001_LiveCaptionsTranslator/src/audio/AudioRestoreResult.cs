@@ -30,3 +30,12 @@ public sealed record AudioRestoreResult(
         };
     }
 }
+
+/// <summary>
+/// The restore outcome of one default-device role in one direction.
+/// </summary>
+public sealed record AudioRestoreRoleResult(
+    AudioEndpointRole Role,
+    AudioEndpointDirection Direction,
+    bool Success,
+    string Message);

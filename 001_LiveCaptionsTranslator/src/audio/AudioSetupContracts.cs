@@ -55,3 +55,49 @@ public enum AudioSetupGuideResumeAction
     ShowDeviceSelection = 3,
     ConfigureSavedDevices = 4,
 }
+
+/// <summary>
+/// One screen of the setup guide. StepNumber is out of TotalSteps; Badge is the short step label
+/// shown as the badge's tooltip.
+/// </summary>
+public sealed record AudioSetupGuideView(
+    AudioSetupGuideScreen Screen,
+    int StepNumber,
+    int TotalSteps,
+    string Status,
+    string Detail)
+{
+    public string Badge => $"第 {StepNumber}/{TotalSteps} 步";
+}
+
+/// <summary>
+/// One flag per guide panel, in the order of AudioSetupGuideScreen.
+/// </summary>
+public sealed record AudioSetupGuidePanelVisibility(
+    bool Detecting,
+    bool Install,
+    bool Restart,
+    bool Devices,
+    bool Working,
+    bool Complete,
+    bool Information,
+    bool ManualA1Recovery,
+    bool GameDisplayInstructions,
+    bool GameVoiceInstructions);
+
+/// <summary>
+/// How a failed configuration is shown. The manual A1 recovery page is its own screen rather than
+/// an information notice.
+/// </summary>
+public sealed record AudioSetupFailurePresentation(AudioSetupGuideView View, bool AllowClosing)
+{
+    public bool RequiresManualA1Recovery => View.Screen == AudioSetupGuideScreen.ManualA1Recovery;
+}
+
+/// <summary>
+/// VirtualEndpointCount counts the active VoiceMeeter endpoints seen during detection.
+/// </summary>
+public sealed record VoiceMeeterInstallationDetection(
+    VoiceMeeterInstallationStatus Status,
+    string Message,
+    int VirtualEndpointCount);

@@ -24,6 +24,9 @@ public enum VoiceMeeterEnvironmentPhase
     Healthy,
     NeedsRepair,
     Failed,
+    OpenConfiguration,
+    SelectGameDevice,
+    SelectTeammateDevice,
 }
 
 public enum VoiceMeeterInstallationStatus

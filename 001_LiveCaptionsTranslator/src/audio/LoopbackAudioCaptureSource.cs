@@ -70,7 +70,7 @@ public sealed class LoopbackAudioCaptureSource : IAudioCaptureSource
 		// With a fixed purpose the device must resolve or capture fails with a setup message;
 		// otherwise an explicit id is used as given, and without one the teammate device is
 		// resolved, falling back to the default render endpoint when that returns nothing.
-		string? resolvedId; if (fixedPurpose is { } purpose) { resolvedId = AudioDeviceSelectionService.Classify(GetActiveDevices(), verifiedMap).Resolve(purpose, requestedDeviceId)?.Id ?? throw new InvalidOperationException(purpose switch { AudioDevicePurpose.TeammateRecognition=>"未检测到 VoiceMeeter Input，请完成音频配置。", AudioDevicePurpose.TtsSend=>"未检测到 VoiceMeeter AUX Input，请完成音频配置。", _=>"尚未选择耳机或已保存的耳机不可用，请完成音频配置。" }); } else resolvedId = strictRequestedDevice ? requestedDeviceId : AudioDeviceSelectionService.ResolveTeammateDeviceId(GetAllActiveDevices());
+		string? resolvedId; if (fixedPurpose is { } purpose) { resolvedId = AudioDeviceSelectionService.Classify(GetActiveDevices(), verifiedMap).Resolve(purpose, requestedDeviceId)?.Id ?? throw new InvalidOperationException(purpose switch { AudioDevicePurpose.TeammateRecognition=>"未检测到 VoiceMeeter Input，请完成音频配置。", AudioDevicePurpose.TtsSend=>"未检测到 VoiceMeeter AUX Input，请完成音频配置。", _=>"尚未选择耳机或已保存的耳机不可用，请完成音频配置。" }); } else resolvedId = strictRequestedDevice ? requestedDeviceId : AudioDeviceSelectionService.ResolveTeammateDeviceId(GetAllActiveDevices(), requestedDeviceId);
 		using var enumerator = new MMDeviceEnumerator();
 		using var device = string.IsNullOrWhiteSpace(resolvedId)
 			? enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)

@@ -34,6 +34,18 @@ public sealed class MicrophoneUtteranceSession : IUtteranceRecognitionSession, I
     public int Channels => 1;
     public event Action<int>? AudioLevelChanged;
 
+    // The tail keeps the microphone open after key-up; a factory replaces the WASAPI microphone.
+    public MicrophoneUtteranceSession(string? deviceId, TimeSpan tail, Func<IAudioCaptureSource>? captureFactory = null)
+    {
+        this.deviceId = deviceId?.Trim() ?? "";
+        this.tail = tail > TimeSpan.Zero ? tail : TimeSpan.Zero;
+        captureGate = new PushToTalkCaptureGate();
+        recognitionGain = new RecognitionAudioGain();
+        this.captureFactory = captureFactory ?? CreateRealCapture;
+        Id = "utterance-" + Guid.NewGuid().ToString("N");
+        Name = "默认通信麦克风";
+    }
+
     // Opens the push-to-talk microphone stream before the recognizer needs it. Frames stay with
     // the capture gate until the utterance starts.
     public Task PrepareAsync(CancellationToken cancellationToken = default)

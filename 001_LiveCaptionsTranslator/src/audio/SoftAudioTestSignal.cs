@@ -16,6 +16,10 @@ internal sealed class SoftAudioTestSignal : ISampleProvider
     public const double AttackSeconds = 0.14;
     public const double ReleaseSeconds = 0.20;
     public const float MinimumDetectedAmplitude = 0.00015f;
+    /// <summary>Recordings handed to Match are 16 kHz mono.</summary>
+    public const int MatchSampleRate = 16000;
+    /// <summary>Noise alone stays far below this normalized correlation with the chirp.</summary>
+    public const double MinimumMatchConfidence = 0.3;
     public static readonly TimeSpan Duration = TimeSpan.FromMilliseconds(650);
     private readonly int sampleRate;
     private readonly double startFrequency;
@@ -53,6 +57,57 @@ internal sealed class SoftAudioTestSignal : ISampleProvider
             position++;
         }
         return available;
+    }
+
+    /// <summary>
+    /// Looks for this signal's chirp in a 16 kHz mono recording, the format the test captures
+    /// convert to. The chirp is slid over every offset; Confidence is the best normalized
+    /// correlation and Amplitude the chirp's peak as heard at that offset.
+    /// </summary>
+    public AudioTestSignalMatch Match(float[] samples, CancellationToken cancellationToken = default)
+    {
+        var reference = new float[(int)(MatchSampleRate * Duration.TotalSeconds)];
+        double referenceEnergy = 0;
+        for (var i = 0; i < reference.Length; i++)
+        {
+            var time = i / (double)MatchSampleRate;
+            reference[i] = (float)(PeakGain * Envelope(time) * Math.Sin(Phase(time)));
+            referenceEnergy += reference[i] * (double)reference[i];
+        }
+        if (samples.Length < reference.Length)
+            return new AudioTestSignalMatch(false, 0f, 0);
+
+        // The window's energy is kept as a running sum, so each offset costs one dot product.
+        double windowEnergy = 0;
+        for (var i = 0; i < reference.Length; i++)
+            windowEnergy += samples[i] * (double)samples[i];
+        double bestConfidence = 0, bestScale = 0;
+        for (var offset = 0; offset + reference.Length <= samples.Length; offset++)
+        {
+            if (offset % 1024 == 0) cancellationToken.ThrowIfCancellationRequested();
+            if (offset > 0)
+            {
+                double leaving = samples[offset - 1], entering = samples[offset + reference.Length - 1];
+                windowEnergy = Math.Max(0, windowEnergy - leaving * leaving + entering * entering);
+            }
+            double dot = 0;
+            for (var i = 0; i < reference.Length; i++)
+                dot += samples[offset + i] * reference[i];
+            if (windowEnergy <= 0) continue;
+            // A phase-inverted path still carries the chirp, so the sign is ignored.
+            var confidence = Math.Abs(dot) / Math.Sqrt(windowEnergy * referenceEnergy);
+            if (confidence > bestConfidence)
+            {
+                bestConfidence = confidence;
+                bestScale = Math.Abs(dot) / referenceEnergy;
+            }
+        }
+
+        var amplitude = (float)(bestScale * PeakGain);
+        return new AudioTestSignalMatch(
+            bestConfidence >= MinimumMatchConfidence && amplitude >= MinimumDetectedAmplitude,
+            amplitude,
+            bestConfidence);
     }
 
     private double Phase(double time) =>

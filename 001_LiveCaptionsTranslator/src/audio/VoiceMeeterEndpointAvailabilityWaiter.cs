@@ -67,8 +67,8 @@ public static class VoiceMeeterEndpointAvailabilityWaiter
             if (lastRoles.IsReady)
             {
                 return new VoiceMeeterEndpointRoleWaitResult(
-                    IsReady: true,
-                    AttemptsUsed: attempt,
+                    Ready: true,
+                    Attempts: attempt,
                     LastEndpointCount: lastEndpoints.Count,
                     MissingRoles: Array.Empty<string>(),
                     Elapsed: stopwatch.Elapsed);
@@ -82,8 +82,8 @@ public static class VoiceMeeterEndpointAvailabilityWaiter
 
         // The missing roles come from the last read only, not from a union of all the attempts.
         return new VoiceMeeterEndpointRoleWaitResult(
-            IsReady: false,
-            AttemptsUsed: maxAttempts,
+            Ready: false,
+            Attempts: maxAttempts,
             LastEndpointCount: lastEndpoints.Count,
             MissingRoles: lastRoles.MissingRoles,
             Elapsed: stopwatch.Elapsed);

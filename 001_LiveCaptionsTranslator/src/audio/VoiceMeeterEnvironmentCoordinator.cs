@@ -383,8 +383,8 @@ public sealed class VoiceMeeterEnvironmentCoordinator
             // driver endpoints can appear with a delay after install or restart.
             VoiceMeeterEndpointRoleWaitResult readiness = await VoiceMeeterEndpointAvailabilityWaiter.WaitForRequiredRolesAsync(
                 ct => endpoints.FindVoiceMeeterEndpointsAsync(ct),
-                attempts: 12,
-                delay: TimeSpan.FromSeconds(1),
+                maxAttempts: 12,
+                pollInterval: TimeSpan.FromSeconds(1),
                 cancellationToken: cancellationToken).ConfigureAwait(false);
             if (!readiness.Ready)
                 return UpdateDriverEndpointFailure(

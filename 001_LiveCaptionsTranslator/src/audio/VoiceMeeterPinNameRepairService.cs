@@ -443,7 +443,7 @@ public sealed class VoiceMeeterPinNameRepairService
     /// Any name that also contains "AUX" or "VAIO3" is rejected, so a main-input label on another
     /// device does not satisfy the main-input requirement.
     /// </summary>
-    private static bool IsMainInput(string name) =>
+    internal static bool IsMainInput(string name) =>
         name.Contains("Voicemeeter Input", StringComparison.OrdinalIgnoreCase) &&
         !name.Contains("AUX", StringComparison.OrdinalIgnoreCase) &&
         !name.Contains("VAIO3", StringComparison.OrdinalIgnoreCase);

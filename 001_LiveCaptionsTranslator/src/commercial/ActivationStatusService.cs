@@ -17,6 +17,7 @@ public enum ActivationStatusFailureAction
 /// </summary>
 public enum UpdateDownloadStage
 {
+    Connecting,
     Downloading,
     Verifying,
     Paused,

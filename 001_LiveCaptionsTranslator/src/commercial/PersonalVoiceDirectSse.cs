@@ -62,6 +62,7 @@ internal static class PersonalVoiceDirectSse
       endpoint, apiKey, modelId, resourceId, language, text, profile);
     string requestId = "";
     ModelTokenUsage usage = new(0, 0, false);
+    bool finished = false;
     HttpRequestMessage request = new(HttpMethod.Post, speechEndpoint)
     {
       Version = HttpVersion.Version20,
@@ -147,10 +148,31 @@ internal static class PersonalVoiceDirectSse
           Math.Max(usage.OutputTokens, output ?? 0),
           usage.Observed || (input.HasValue && output.HasValue));
       }
+      // Audio arrives base64 in output.audio.data and is handed on in whole 16-bit samples; the
+      // frame whose finish_reason is "stop" completes the stream.
+      if (frame.TryGetProperty("output", out JsonElement output) &&
+        output.ValueKind == JsonValueKind.Object)
+      {
+        if (output.TryGetProperty("audio", out JsonElement audio) &&
+          audio.ValueKind == JsonValueKind.Object &&
+          audio.TryGetProperty("data", out JsonElement encoded) &&
+          encoded.ValueKind == JsonValueKind.String &&
+          encoded.GetString() is { Length: > 0 } base64)
+        {
+          byte[] chunk;
+          try { chunk = Convert.FromBase64String(base64); }
+          catch (FormatException) { throw InvalidStream(); }
+          await WriteSamplesAsync(chunk, onChunk, token);
+        }
+        finished |= output.TryGetProperty("finish_reason", out JsonElement reason) &&
+          reason.ValueKind == JsonValueKind.String && reason.GetString() == "stop";
+      }
       // Reported after every frame, so the caller sees the running usage and request id even if
       // the stream fails later.
-      observe(usage, requestId, false);
+      observe(usage, requestId, finished);
     }
+    if (!finished)
+      throw InvalidStream();
   }
 
   internal static Uri ValidateRequest(

@@ -17,13 +17,14 @@ public sealed record UpdateDownloadProgress(
     TimeSpan? RetryAfter = null);
 
 internal sealed record UpdateDownloadOptions(
-    int MaximumRetries = 3,
+    int MaximumAttempts = 3,
+    int MaximumRedirects = 5,
     TimeSpan? RetryDelay = null,
     TimeSpan? StallTimeout = null,
     int MaximumConnections = 1,
     long MinimumParallelSize = 16L * 1024 * 1024,
     int SegmentSize = 4 * 1024 * 1024,
-    Action<string>? Diagnostics = null)
+    Action<string>? DiagnosticWriter = null)
 {
     /// <summary>
     /// Per-read stall limit is the configured stall timeout capped at 10 seconds; with the default
@@ -34,8 +35,37 @@ internal sealed record UpdateDownloadOptions(
 
     internal void Trace(string message)
     {
-        try { Diagnostics?.Invoke(message); }
+        try { DiagnosticWriter?.Invoke(message); }
         catch { }
+    }
+
+    /// <summary>
+    /// Sends a download request and follows up to MaximumRedirects redirects that the handler left
+    /// to the caller; each hop keeps the Range and If-Range headers of the first request.
+    /// </summary>
+    internal async Task<HttpResponseMessage> SendAsync(
+        HttpClient client,
+        HttpRequestMessage request,
+        CancellationToken cancellationToken)
+    {
+        for (int hop = 0; ; hop++)
+        {
+            HttpResponseMessage response = await client.SendAsync(
+                request,
+                HttpCompletionOption.ResponseHeadersRead,
+                cancellationToken);
+            if ((int)response.StatusCode is not (301 or 302 or 303 or 307 or 308)
+                || response.Headers.Location is not { } location)
+                return response;
+            response.Dispose();
+            if (hop >= MaximumRedirects)
+                throw new HttpRequestException("更新下载的重定向次数过多。", null, response.StatusCode);
+            HttpRequestMessage next = new(HttpMethod.Get, new Uri(request.RequestUri!, location));
+            foreach (var header in request.Headers)
+                next.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            request = next;
+            Trace($"redirect {hop + 1} to {next.RequestUri!.Host}");
+        }
     }
 }
 
@@ -56,6 +86,7 @@ internal sealed class UpdatePackageDownloader(
     {
         string @partial = Path.Combine(cacheDirectory, "download.partial");
         string validator = Path.Combine(cacheDirectory, "validator");
+        Directory.CreateDirectory(cacheDirectory);
 
         // The completion marker alone is not trusted: the cached file is accepted only when its
         // hash still matches, otherwise the download restarts or resumes.
@@ -114,9 +145,9 @@ internal sealed class UpdatePackageDownloader(
                 }
 
                 settings.Trace($"download attempt {attempt}, offset {offset}, uri {uri.Host}");
-                using HttpResponseMessage response = await client.SendAsync(
+                using HttpResponseMessage response = await settings.SendAsync(
+                    client,
                     request,
-                    HttpCompletionOption.ResponseHeadersRead,
                     cancellationToken);
                 retryAfter = response.Headers.RetryAfter?.Delta;
 
@@ -225,8 +256,12 @@ internal sealed class UpdatePackageDownloader(
                             throw new EndOfStreamException("Transfer stalled");
                         }
 
+                        // A pause has torn down this transfer's connection: wait for the user's
+                        // resume, then reconnect from the bytes on disk with a ranged request.
+                        progress?.Report(new(UpdateDownloadStage.Paused, current, total));
+                        await (activeControl ?? attemptControl).WaitWhilePausedAsync(cancellationToken);
                         (activeControl ?? attemptControl).Resume();
-                        continue;
+                        throw new ResumedTransfer();
                     }
                     pausedTime += clock.Elapsed - waitStarted;
                     if (read == 0)
@@ -267,7 +302,12 @@ internal sealed class UpdatePackageDownloader(
                 // is left on disk.
                 throw new InvalidDataException("SHA256 mismatch");
             }
-            catch (Exception error) when (IsTransient(error) && attempt < settings.MaximumRetries && !cancellationToken.IsCancellationRequested)
+            catch (ResumedTransfer) when (!cancellationToken.IsCancellationRequested)
+            {
+                // A resumed pause is no failed attempt: the same attempt reconnects at once.
+                attempt--;
+            }
+            catch (Exception error) when (IsTransient(error) && attempt + 1 < settings.MaximumAttempts && !cancellationToken.IsCancellationRequested)
             {
                 // Range and validator failures carry a 200 or 206 status; the partial data no
                 // longer matches the server file, so it is deleted before the next attempt starts
@@ -323,10 +363,13 @@ internal sealed class UpdatePackageDownloader(
     }
         or OperationCanceledException or IOException;
 
+    /// <summary>Ends a transfer that was paused and has been resumed.</summary>
+    private sealed class ResumedTransfer : Exception;
+
     /// <summary>
     /// The expected checksum is compared as hex, ignoring case.
     /// </summary>
-    private static async Task<bool> MatchesAsync(string file, string expected, CancellationToken cancellationToken)
+    internal static async Task<bool> MatchesAsync(string file, string expected, CancellationToken cancellationToken)
     {
         await using FileStream stream = File.OpenRead(file);
         byte[] value = await SHA256.HashDataAsync(stream, cancellationToken);

@@ -351,7 +351,7 @@ public sealed class PersonalVoiceClient
                     $"{SampleEnvironment}|{ownerId}|{voice.Id}|{loaded.MigrationModel}"))
                     .AsSpan(0, 16)).ToString();
                 await SubmitAsync(sample.Wave, voice.Name, sample.Language, key,
-                    voice.Id, token, account: sample.AccountId);
+                    voice.Id, token, expectedAccountId: sample.AccountId);
             }
             finally { CryptographicOperations.ZeroMemory(sample.Wave); }
         }

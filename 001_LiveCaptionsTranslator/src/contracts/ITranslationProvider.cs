@@ -39,6 +39,6 @@ public interface ITranslationProvider
             result.Latency,
             result.Error,
             result.ErrorMessage,
-            requestSnapshot: result.RequestSnapshot);
+            RequestSnapshot: result.RequestSnapshot);
     }
 }

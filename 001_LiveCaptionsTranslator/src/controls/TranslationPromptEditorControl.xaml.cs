@@ -312,7 +312,7 @@ public partial class TranslationPromptEditorControl : UserControl
             new GameGlossaryStore(),
             source,
             [],
-            self ? TranslationDirection.SelfToRoomLanguage : TranslationDirection.AliasRedaction,
+            self ? TranslationDirection.SelfToRoomLanguage : TranslationDirection.TeammateToChinese,
             cancellationToken);
     }
 

@@ -52,6 +52,28 @@ public sealed partial class CaptionAudioStore
             .FirstOrDefault();
     }
 
+    /// <summary>
+    /// A clip is playable when it is a .wav or .mp3 file that starts with the local protection
+    /// marker or, for files written before protection, with a WAV or MP3 signature.
+    /// </summary>
+    public static bool IsPlayableTtsFile(string path)
+    {
+        if (!(Path.GetExtension(path).ToLowerInvariant() is ".wav" or ".mp3") || !File.Exists(path))
+            return false;
+        try
+        {
+            using var stream = File.OpenRead(path);
+            var head = new byte[32];
+            var read = stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false);
+            var span = head.AsSpan(0, read);
+            return LocalDataProtection.IsProtected(span)
+                   || TtsAudioFormatParser.HasWaveSignature(span)
+                   || TtsAudioFormatParser.HasMp3Signature(span);
+        }
+        catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
+    }
+
     public async Task<string?> SaveAsync(string sessionId, string segmentId,
         IReadOnlyList<AudioFrame> frames, CancellationToken cancellationToken = default)
     {

@@ -47,7 +47,7 @@ public sealed class CaptionFeedbackService
         // submission is sent.
         var source = includeSourceAudio
             ? await ReadLocalAudioAsync(
-                audioStore.Find(draft.SessionId, draft.SegmentId, preferSegment: false),
+                audioStore.Find(draft.SessionId, draft.SegmentId, allowLegacySessionFallback: false),
                 cancellationToken)
             : default;
         var tts = includeTtsAudio

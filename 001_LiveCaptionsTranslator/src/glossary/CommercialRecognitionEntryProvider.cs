@@ -90,7 +90,7 @@ public sealed class CommercialRecognitionEntryProvider : IRecognitionEntryProvid
                         form.Text,
                         form.Kind.Equals("alias", StringComparison.OrdinalIgnoreCase)
                             ? GlossaryFormKind.Alias
-                            : GlossaryFormKind.Canonical,
+                            : GlossaryFormKind.Official,
                         !schemaThree && form.IsPreferredDisplay,
                         form.IsHotwordCandidate,
                         form.RecognitionWeight,

@@ -9,7 +9,7 @@ namespace LiveCaptionsTranslator.history
 {
     public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposable
     {
-        public async Task<bool> TryAppendAsync(ChatRecord record, CancellationToken cancellationToken = default)
+        public async Task<bool> InsertRecognizedAsync(ChatRecord record, CancellationToken cancellationToken = default)
         {
             ArgumentNullException.ThrowIfNull(record);
             // Non-final segments are never stored and report false without touching the database.

@@ -474,7 +474,7 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
         int pageSize,
         string searchText = "",
         CancellationToken cancellationToken = default)
-        => await SearchCoreAsync(page, pageSize, searchText, null, cancellationToken);
+        => await GetPageAsync(page, pageSize, null, searchText, cancellationToken);
 
     public async Task<ChatHistoryPage> SearchBySpeakerAsync(
         int page,
@@ -482,8 +482,8 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
         string searchText,
         ChatSpeaker speaker,
         CancellationToken cancellationToken = default)
-        => await SearchCoreAsync(
-            page, pageSize, searchText, speaker, cancellationToken);
+        => await GetPageAsync(
+            page, pageSize, speaker, searchText, cancellationToken);
 
     public async Task<ChatRecord?> GetLastAsync(
         CancellationToken cancellationToken = default)

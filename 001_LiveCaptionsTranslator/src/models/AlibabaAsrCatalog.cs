@@ -22,9 +22,9 @@ public sealed record AlibabaAsrModelDescriptor(
     bool SupportsWordTimestamps = false,
     bool SupportsSpeakerDiarization = false,
     bool SupportsEmotion = false,
-    string Description = "")
+    string Notes = "")
 {
-    public bool IsRealtime => Transport is AlibabaAsrTransport.FunWebSocket or AlibabaAsrTransport.QwenWebSocket or AlibabaAsrTransport.OmniRealtime;
+    public bool IsRealtime => Transport is AlibabaAsrTransport.DashScopeTaskWebSocket or AlibabaAsrTransport.RealtimeWebSocket or AlibabaAsrTransport.OmniRealtime;
     /// <summary>
     /// A model whose id contains "8k" offers only 8000 Hz.
     /// </summary>

@@ -21,7 +21,8 @@ public enum GlossaryCorrectionScope
     /// </summary>
     Exact,
     WordBoundary,
-    ShortUtterance
+    ShortUtterance,
+    WholeSegment
 }
 
 /// <summary>专有名词词条要求的翻译约束。</summary>
@@ -32,5 +33,6 @@ public enum GlossaryTranslationConstraint
     /// </summary>
     Exact,
     Preferred,
-    Semantic
+    Semantic,
+    None
 }

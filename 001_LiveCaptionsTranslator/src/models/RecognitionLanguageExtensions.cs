@@ -25,7 +25,7 @@ public static class RecognitionLanguageExtensions
     /// Case and surrounding spaces are ignored. Null, empty or unknown codes fall back to Japanese,
     /// e.g. " ZH-CN " gives Chinese.
     /// </summary>
-    public static RecognitionLanguage ParseCode(string? value) => value?.Trim().ToLowerInvariant() switch
+    public static RecognitionLanguage ParseCode(this string? value) => value?.Trim().ToLowerInvariant() switch
     {
         "en" => RecognitionLanguage.English,
         "zh" or "zh-cn" => RecognitionLanguage.Chinese,

@@ -36,7 +36,11 @@ public enum RecognitionRunState
     Listening,
     VoiceDetected,
     Recognizing,
-    Error
+    Error,
+    Idle,
+    Paused,
+    Starting,
+    Waiting
 }
 
 /// <summary>

@@ -22,7 +22,9 @@ public enum TtsRunState
     Previewing,
     Ready,
     Sending,
+    Playing,
     Completed,
+    Cancelled,
     Error
 }
 

@@ -18,7 +18,9 @@ public enum VoiceMeeterEnvironmentStage
     Healthy,
     NeedsRepair,
     Failed,
-    RepairingEndpointNames
+    RepairingEndpointNames,
+    Installing,
+    NotInstalled
 }
 
 /// <summary>

@@ -355,7 +355,7 @@ public sealed class ChatOcrCoordinator : IAsyncDisposable
                         // so load and first-run costs are paid before real frames arrive.
                         var prepared = await activeEngine.ReadAsync(new
                         {
-                            language,
+                            Language = language,
                             warmup = true,
                             width = settings.ChatOcrRegion?.Width ?? 900,
                             height = settings.ChatOcrRegion?.Height ?? 200
@@ -471,7 +471,7 @@ public sealed class ChatOcrCoordinator : IAsyncDisposable
                         image = Convert.ToBase64String(frame.Pixels),
                         width = frame.Width,
                         height = frame.Height,
-                        language
+                        Language = language
                     }, recognition).ConfigureAwait(false);
                     watch.Stop();
                     // The read is awaited without holding any lock, so every input it depended on

@@ -96,7 +96,7 @@ internal sealed class OcrAssetDownloader(HttpClient http, OcrDownloadOptions? op
                 var report=new Action(()=>progress?.Report(new(RuntimeDiagnostics.IsSilent?"文件校验":"补齐缺失分片",saved,asset.Bytes,!RuntimeDiagnostics.IsSilent && saved>=asset.Bytes,!RuntimeDiagnostics.IsSilent && speedWatch.Elapsed.TotalSeconds>=5?(saved-speedSaved)/speedWatch.Elapsed.TotalSeconds/1048576d:-1)));
                 await using var destination=new FileStream(partial,saved>0?FileMode.Append:FileMode.Create,FileAccess.Write,FileShare.None);
                 await using var input=await response.Content.ReadAsStreamAsync(body.Token);byte[] bytes=new byte[1_048_576];
-                await RangeBodyCompleter.CompleteAsync(async() =>
+                await RangeBodyCompleter.CompleteAsync(bytes,async() =>
                     await input.ReadAsync(bytes,body.Token),
                     async(buffer,count) =>
                     await destination.WriteAsync(buffer,0,count,body.Token),

@@ -21,9 +21,15 @@ public sealed record ScreenChatMessage(string Player, string Channel, string Tex
 public sealed record OcrChatLine(string Text, double X, double Y, double Width, double Height, double? Confidence = null)
 {
     /// <summary>
-    /// Null means clipping was not determined, distinct from false.
+    /// For rows built with an object initializer, such as merged visual rows.
     /// </summary>
-    public bool? IsClipped { get; init; }
+    public OcrChatLine() : this("", 0, 0, 0, 0) { }
+
+    /// <summary>
+    /// Null means clipping was not determined, distinct from false. Settable, because the
+    /// boundary check marks its own copy after the OCR result is read.
+    /// </summary>
+    public bool? IsClipped { get; set; }
 }
 public sealed record ChatTrackingDecision(string Outcome, string Reason,
     ScreenChatMessage? Message, int Observations);

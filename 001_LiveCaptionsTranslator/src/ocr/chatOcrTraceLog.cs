@@ -278,5 +278,31 @@ public sealed class ChatOcrTranslationTrace {
         }
     }
 
+    public void FirstText(string session, string segment, string translatedText) {
+        lock (gate) {
+            // Only the first non-blank text after a submit is logged; the text itself stays out of
+            // the trace, which records timings only.
+            if (string.IsNullOrWhiteSpace(translatedText) || !pending.TryGetValue((session, segment), out var item) || item.First) return;
+            var now = clock();
+            pending[(session, segment)] = item with { First = true };
+            log.TryWrite("translation_first_text", item.Frame, new {
+                segment, captureMilliseconds = Math.Max(0, now - item.Capture),
+                requestMilliseconds = item.Request is { } request ? Math.Max(0, now - request) : (long?)null
+            });
+        }
+    }
+
+    public void Completed(string session, string segment, string status, string translatedText, string errorCode) {
+        lock (gate) {
+            // Completion ends tracking, so a later completion of the same segment is ignored.
+            if (!pending.Remove((session, segment), out var item)) return;
+            var now = clock();
+            log.TryWrite("translation_completed", item.Frame, new {
+                segment, status, errorCode, translatedCharacters = translatedText?.Length ?? 0,
+                captureMilliseconds = Math.Max(0, now - item.Capture), firstText = item.First
+            });
+        }
+    }
+
     private sealed record Pending(string Frame, long Capture, long Queued, long? Request = null, bool First = false);
 }

@@ -86,7 +86,8 @@ public sealed class GameVoiceCaptionService : IAsyncDisposable
                     sessionId,
                     segmentId,
                     revision,
-                    speechToFirstTranslationMs)
+                    speechToFirstTranslationMs,
+                    null)
                 .ConfigureAwait(false);
             if (updated is not null) NotifyRecordChanged(updated);
         }
@@ -601,8 +602,8 @@ public sealed class GameVoiceCaptionService : IAsyncDisposable
                     (long)update.Latency.TotalMilliseconds,
                     ChatTranslationStatus.Completed,
                     cancellationToken: cancellation.Token,
-                    ttsText: update.PronunciationText ?? "",
-                    finalOriginalText: update.SourceText,
+                    pronunciationText: update.PronunciationText ?? "",
+                    finalOriginal: update.SourceText,
                     processingTrace: BuildTranslationProcessingTrace(
                         pending.Record,
                         pending.Segment,

@@ -87,6 +87,29 @@ internal static class NonBlockingWindow
         return completed.Task;
     }
 
+    /// <summary>
+    /// ShowAsync for a dialog: its owner is disabled until the window closes, so it acts modally
+    /// without the nested message loop of ShowDialog. A repeat request only shares the result.
+    /// </summary>
+    internal static async Task<bool?> ShowDialogAsync(string key, Func<Window> factory)
+    {
+        Window? owner = null;
+        try
+        {
+            return await ShowAsync(key, () =>
+            {
+                Window window = factory();
+                owner = window.Owner;
+                if (owner is not null) owner.IsEnabled = false;
+                return window;
+            });
+        }
+        finally
+        {
+            if (owner is not null) owner.IsEnabled = true;
+        }
+    }
+
     internal static void Complete(Window window, bool? result)
     {
         // Managed windows carry their result in an attached property, because DialogResult only

@@ -28,7 +28,7 @@ public sealed class AlibabaQwen37FlashTranslationProvider(
     /// deadline through a linked cancellation token. A caller-supplied client is not disposed here;
     /// see ownsClient.
     /// </summary>
-    private readonly HttpClient client = client ?? ClientNetwork.CreateHttpClient(Timeout.InfiniteTimeSpan, trustProfileOverrides: true);
+    private readonly HttpClient client = client ?? ClientNetwork.CreateHttpClient(Timeout.InfiniteTimeSpan);
     private readonly Uri endpoint = endpoint;
     private readonly string apiKey = apiKey;
     private readonly bool ownsClient = client is null;
@@ -103,15 +103,15 @@ public sealed class AlibabaQwen37FlashTranslationProvider(
         using var requestDocument = JsonDocument.Parse(requestJson);
         httpRequest.Content = JsonContent.Create(requestDocument.RootElement);
         await using var usage = await UsageAttempt.BeginAsync(
-            purpose: "translation",
-            modelId: string.IsNullOrWhiteSpace(request.ModelId) ? ModelId : request.ModelId,
+            operation: "translation",
+            model: string.IsNullOrWhiteSpace(request.ModelId) ? ModelId : request.ModelId,
             endpoint,
             context: new UsageContext(request.Segment.Id, request.Segment.SessionId,
                 request.Segment.AudioSource == AudioSourceKind.ScreenChat
                     ? "ocr"
                     : request.Direction == TranslationDirection.SelfToRoomLanguage ? "self" : "teammate"),
-            inputCharacters: request.Segment.Text.Length, outputCharactersEstimate: 0,
-            usageRecorder: usageRecorder, usageRecorderCaptured: usageRecorderCaptured);
+            characters: request.Segment.Text.Length,
+            recorder: usageRecorder, recorderCaptured: usageRecorderCaptured);
 
         request.ObserveProviderPhase?.Invoke(TranslationProviderPhase.HttpDispatch);
         // ResponseHeadersRead lets streamed deltas be read as soon as they arrive, instead of
@@ -430,14 +430,14 @@ public sealed class AlibabaQwen37FlashTranslationProvider(
             request.Segment.IsFinal,
             request.Direction,
             latency,
-            inputCharacters: TextElementCount(request.SourceText),
-            outputCharacters: TextElementCount(translatedText),
-            modelId: string.IsNullOrWhiteSpace(request.ModelId) ? ModelId : request.ModelId,
-            providerRequestId: providerRequestId,
-            inputTokens: usage.InputTokens,
-            outputTokens: usage.OutputTokens,
-            cachedInputTokens: usage.CachedInputTokens,
-            tokenUsageObserved: usage.Observed);
+            InputCharacters: TextElementCount(request.SourceText),
+            OutputCharacters: TextElementCount(translatedText),
+            Model: string.IsNullOrWhiteSpace(request.ModelId) ? ModelId : request.ModelId,
+            ProviderRequestId: providerRequestId,
+            InputTokens: usage.InputTokens,
+            OutputTokens: usage.OutputTokens,
+            CachedInputTokens: usage.CachedInputTokens,
+            UsageObserved: usage.Observed);
     }
 
     /// <summary>

@@ -139,7 +139,7 @@ public sealed class OllamaTranslationProvider : TranslationProviderBase, IDispos
         request.Direction,
         latency,
         TranslationError.None,
-        requestSnapshot: requestSnapshot);
+        RequestSnapshot: requestSnapshot);
 
     protected override async Task<string> TranslateCoreAsync(TranslationRequest request, CancellationToken cancellationToken)
     {

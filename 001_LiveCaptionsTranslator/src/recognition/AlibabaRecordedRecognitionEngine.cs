@@ -61,7 +61,7 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
         AlibabaRecognitionOptions options,
         Func<string, string, CancellationToken, Task<AlibabaRecognitionCredentials?>>? resolveCredential,
         HttpClient client)
-        : this(options, null, client)
+        : this(options, (CloudRecognitionCredentialStore?)null, client)
     {
         this.resolveCredential = resolveCredential;
     }
@@ -316,11 +316,9 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
         var vadSensitivity = options.VadSensitivity;
         var buffer = new DemandDrivenUtteranceBuffer(
                 vadSensitivity,
-                tailPadding: null,
-                silenceSealGrace: null,
-                normalSilenceSeal: TimeSpan.FromMilliseconds(Math.Clamp(options.SentenceSilenceMs, 200, 2000)),
-                maxUtteranceDuration: TimeSpan.FromMilliseconds(Math.Clamp(options.MaxSentenceDurationMs, 3000, 30000)),
-                requireTransitionForLongUtterance: true);
+                endSilence: TimeSpan.FromMilliseconds(Math.Clamp(options.SentenceSilenceMs, 200, 2000)),
+                maximumUtteranceDuration: TimeSpan.FromMilliseconds(Math.Clamp(options.MaxSentenceDurationMs, 3000, 30000)),
+                enableMaximumBoundary: true);
             try
             {
                 await foreach (var frame in source.CaptureFramesAsync(
@@ -411,12 +409,12 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
 
     internal static void ObservePipelineDiagnostic(
         string kind, DateTimeOffset audioStart = default, DateTimeOffset audioEnd = default, long sequence = 0,
-        string segmentId = "", string providerRequestId = "", int subscriberCount = 0, int expectedSubscriberCount = 0)
+        string eventId = "", string requestId = "", int subscriberCount = 0, int expectedConsumers = 0)
     {
         if (DiagnosticObserver.Value is null) return;
         Observe(new RecordedRecognitionObservation(
             kind, "", sequence, audioStart, audioEnd, DateTimeOffset.UtcNow, "",
-            segmentId, providerRequestId, 0, false, null, "", subscriberCount, expectedSubscriberCount));
+            eventId, requestId, 0, false, null, "", subscriberCount, expectedConsumers));
     }
 
     private async Task<CaptionSegment?> TranscribeUtteranceAsync(

@@ -13,7 +13,7 @@ internal static class AlibabaStreamingProtocolAdapters
         // whatever its Transport value; moving it below would make it throw.
         if (model.Id.Equals("qwen-audio-3.0-asr-flash-streaming", StringComparison.OrdinalIgnoreCase))
             return QwenAudio3StreamingAdapter.Instance;
-        if (model.Transport != AlibabaStreamingTransport.DashScopeSpeech)
+        if (model.Transport != AlibabaAsrTransport.DashScopeTaskWebSocket)
             throw new NotSupportedException($"模型 {model.Id} 不使用 DashScope task WebSocket 协议。");
 
         // Families other than Fun-ASR and Paraformer fall back to the generic DashScope parameter

@@ -48,7 +48,7 @@ public abstract class CloudStreamingRecognitionEngine : IRecognitionEngine
         RecognitionEngineLocation.Cloud,
         RecognitionProcessingMode.Streaming,
         new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "ja", "en", "zh" },
-        SupportsPunctuation: true,
+        SupportsHotwords: true,
         IsAvailable);
 
     public event Action<RecognitionTelemetry>? TelemetryChanged;

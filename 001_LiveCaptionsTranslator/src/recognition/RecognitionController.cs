@@ -319,7 +319,7 @@ public sealed class RecognitionController : IAsyncDisposable
         using var stopTrace = RecognitionStopTrace.Ensure("recognition_controller", "unscoped_stop");
         RecognitionStopTrace.Record(
             "recognition_requested",
-            detail: $"running={IsRunning},teammate={TeammateTelemetry.State},self={SelfTelemetry.State},drain={drainAcceptedUtterances}");
+            state: $"running={IsRunning},teammate={TeammateTelemetry.State},self={SelfTelemetry.State},drain={drainAcceptedUtterances}");
         await gate.WaitAsync().ConfigureAwait(false);
         Task teammate;
         Task self;
@@ -755,7 +755,7 @@ public sealed class RecognitionController : IAsyncDisposable
         var press = selfPushToTalkHoldPolicy.Press();
         // Both Ignore and any result other than WaitForHold return without effect; only
         // WaitForHold schedules an activation.
-        if (press == SelfPushToTalkPress.Ignore)
+        if (press == SelfPushToTalkPress.Ignored)
             return Task.CompletedTask;
         if (press != SelfPushToTalkPress.WaitForHold)
             return Task.CompletedTask;
@@ -1588,7 +1588,7 @@ public sealed class RecognitionController : IAsyncDisposable
                                         SpeakerRole.Self,
                                         0,
                                         0,
-                                        eligibleForDirectPlayback: false)
+                                        hasProviderEnd: false)
                                     : recentAudio.Snapshot(
                                         controllerCaption.StartedAt,
                                         controllerCaption.EndedAt + AudioCaptureCoordinator.DefaultTailPadding)

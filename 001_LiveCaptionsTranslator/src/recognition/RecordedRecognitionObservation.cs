@@ -6,7 +6,7 @@ namespace LiveCaptionsTranslator.recognition;
 /// Immutable record with value equality, except Wav compares by array reference; optional fields
 /// default to empty strings, zero, false and null.
 /// </summary>
-internal sealed record RecordedRecognitionObservation(
+internal readonly record struct RecordedRecognitionObservation(
     string Kind,
     string RequestId,
     long LastSequence,

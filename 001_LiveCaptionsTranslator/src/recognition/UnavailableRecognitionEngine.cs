@@ -29,7 +29,7 @@ namespace LiveCaptionsTranslator.recognition
         /// Built fresh on every read; location comes from the factory's cloud check on the id, and
         /// any id containing "streaming" in any case is reported as low-latency streaming.
         /// </summary>
-        public RecognitionEngineDescriptor Descriptor => new RecognitionEngineDescriptor(id, displayName, RecognitionEngineFactory.IsCloud(id) ? RecognitionEngineLocation.LocalCloud : RecognitionEngineLocation.PureLocal, id.Contains("streaming", StringComparison.OrdinalIgnoreCase) ? RecognitionProcessingMode.LowLatencyStreaming : RecognitionProcessingMode.AudioBuffer, new HashSet<string>([
+        public RecognitionEngineDescriptor Descriptor => new RecognitionEngineDescriptor(id, displayName, RecognitionEngineFactory.IsCloud(id) ? RecognitionEngineLocation.Cloud : RecognitionEngineLocation.Local, id.Contains("streaming", StringComparison.OrdinalIgnoreCase) ? RecognitionProcessingMode.Streaming : RecognitionProcessingMode.Utterance, new HashSet<string>([
 "ja",
 "en",
 "zh"], StringComparer.OrdinalIgnoreCase), false, false);

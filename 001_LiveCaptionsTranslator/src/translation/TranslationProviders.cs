@@ -135,6 +135,6 @@ public static class TranslationProviderFactory
         var service = new LlamaCppService(new LocalLlmOptions(server,model,port));
         return hyMt2
             ? new HyMt2TranslationProvider(service)
-            : new Qwen3LocalTranslationProvider(service,thinking:true);
+            : new Qwen3LocalTranslationProvider(service);
     }
 }

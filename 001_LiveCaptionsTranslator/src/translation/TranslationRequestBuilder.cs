@@ -50,23 +50,23 @@ public static class TranslationRequestBuilder
             selectedContext,
             targetLanguage,
             matchedTerms.Count > 0 ? ToGlossaryMap(matchedTerms) : BuildRelevantGlossary(entries, direction, targetLanguage, segment.Text),
-            TranslationPromptRuntime: null,
+            Metadata: null,
             Direction: direction,
-            GameContext: translation.IncludeGameContext ? settings.ActiveGame : "",
-            BackgroundPrompt: translation.BackgroundPrompt,
+            GameId: translation.IncludeGameContext ? settings.ActiveGame : "",
+            UserInstructions: translation.BackgroundPrompt,
             ModelId: translation.ModelId,
-            StreamFinalResponse: isPreview || translation.StreamFinalResponse,
+            StreamResponse: isPreview || translation.StreamFinalResponse,
             EnableThinking: translation.EnableThinking,
             Temperature: translation.Temperature,
-            TerminologyPrompt: translation.TerminologyPrompt,
+            TerminologyInstructions: translation.TerminologyPrompt,
             IncludeSourceContext: translation.IncludeSourceContext,
             IncludeTranslationContext: translation.IncludeTranslationContext,
             IncludeGameContext: translation.IncludeGameContext,
             TimeoutSeconds: translation.TimeoutSeconds,
-            SourceLanguage: translationSourceLanguage,
+            SourceLanguageOverride: translationSourceLanguage,
             MatchedTerms: matchedTerms,
-            ProtectedSourceText: protection.ProtectedSourceText,
-            ProtectedTermPlaceholders: protection.Placeholders);
+            PromptSourceTextOverride: protection.ProtectedSourceText,
+            ExactTermPlaceholders: protection.Placeholders);
         var profile = self ? settings.SelfPromptProfile : settings.TeammatePromptProfile;
         // The request is composed after it is built, so the composer sees the final placeholders
         // and context.
@@ -146,21 +146,21 @@ public static class TranslationRequestBuilder
                 ["pronunciation"] = runtime.Prompts.Pronunciation
             },
             Direction: direction,
-            GameContext: gameId,
-            BackgroundPrompt: "",
+            GameId: gameId,
+            UserInstructions: "",
             ModelId: runtime.ModelId,
-            StreamFinalResponse: isPreview || runtime.StreamFinalResponse,
+            StreamResponse: isPreview || runtime.StreamFinalResponse,
             EnableThinking: runtime.EnableThinking,
             Temperature: runtime.Temperature,
-            TerminologyPrompt: "",
+            TerminologyInstructions: "",
             IncludeSourceContext: runtime.IncludeSourceContext,
             IncludeTranslationContext: runtime.IncludeTranslationContext,
             IncludeGameContext: runtime.IncludeGameContext,
             TimeoutSeconds: runtime.TimeoutSeconds,
-            SourceLanguage: runtime.SourceLanguage,
+            SourceLanguageOverride: runtime.SourceLanguage,
             MatchedTerms: matchedTerms,
-            ProtectedSourceText: protection.ProtectedSourceText,
-            ProtectedTermPlaceholders: protection.Placeholders);
+            PromptSourceTextOverride: protection.ProtectedSourceText,
+            ExactTermPlaceholders: protection.Placeholders);
         return request with { ComposedPrompt = TranslationPromptComposer.Compose(request, composerRuntime) };
     }
 

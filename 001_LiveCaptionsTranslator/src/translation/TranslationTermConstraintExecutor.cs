@@ -409,7 +409,7 @@ public static class TranslationTermConstraintExecutor
         // Prefer the closest target-language match. Never strip adjacent text blindly: the enclosing
         // phrase may deliberately describe the term rather than merely localize a country name.
         foreach (var candidate in (request.MatchedTerms ?? Array.Empty<MatchedTranslationTerm>())
-            .Where(term => term.Constraint != TermConstraintKind.Optional && !string.IsNullOrWhiteSpace(term.TargetText))
+            .Where(term => term.Constraint != GlossaryTranslationConstraint.None && !string.IsNullOrWhiteSpace(term.TargetText))
             .GroupBy(term => term.CandidateGroupId, StringComparer.OrdinalIgnoreCase)
             .Select(group => group.OrderByDescending(term => term.Priority).ThenBy(term => term.ConceptId, StringComparer.Ordinal).First())
             .Where(term => text.IndexOf(term.TargetText, StringComparison.OrdinalIgnoreCase) >= 0)

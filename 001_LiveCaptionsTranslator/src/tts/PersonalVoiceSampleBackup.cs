@@ -47,6 +47,58 @@ public static class PersonalVoiceSampleBackup
         }
     }
 
+    /// <summary>
+    /// The reverse of Export. A wrong password and a changed file both fail the tag check and give
+    /// the same message; the sample must then belong to the given environment, account and voice
+    /// and match the hash the account records.
+    /// </summary>
+    public static PersonalVoiceSample Import(byte[] backup, string password, string environment,
+        long accountId, string voiceId, string expectedSha256)
+    {
+        const int header = 8 + 16 + 12 + 16;
+        if (password.Length is < 10 or > 256) throw new InvalidDataException("备份密码需要 10–256 个字符。");
+        if (backup.Length <= header || backup.Length > 2_000_000 || !backup.AsSpan(0, 8).SequenceEqual(Magic))
+            throw new InvalidDataException("备份文件过大或格式无效。");
+        byte[] key = Rfc2898DeriveBytes.Pbkdf2(password, backup.AsSpan(8, 16), Iterations,
+            HashAlgorithmName.SHA256, 32);
+        byte[] payload = new byte[backup.Length - header];
+        try
+        {
+            using var aes = new AesGcm(key, 16);
+            try
+            {
+                aes.Decrypt(backup.AsSpan(24, 12), backup.AsSpan(header), backup.AsSpan(36, 16), payload, Magic);
+            }
+            catch (CryptographicException)
+            {
+                throw new InvalidDataException("备份密码错误或文件已损坏。");
+            }
+            PersonalVoiceSample sample;
+            try
+            {
+                sample = JsonSerializer.Deserialize<PersonalVoiceSample>(payload)
+                    ?? throw new InvalidDataException("备份文件过大或格式无效。");
+            }
+            catch (JsonException)
+            {
+                throw new InvalidDataException("备份文件过大或格式无效。");
+            }
+            Validate(sample);
+            if (sample.Environment != environment || sample.AccountId != accountId || sample.VoiceId != voiceId
+                || !sample.Sha256.Equals(expectedSha256, StringComparison.OrdinalIgnoreCase))
+            {
+                CryptographicOperations.ZeroMemory(sample.Wave);
+                throw new InvalidDataException("备份不属于这个账号或音色。");
+            }
+            return sample;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(key);
+            CryptographicOperations.ZeroMemory(payload);
+        }
+    }
+
     public static void Validate(PersonalVoiceSample sample)
     {
         PersonalVoiceWave.Validate(sample.Wave);

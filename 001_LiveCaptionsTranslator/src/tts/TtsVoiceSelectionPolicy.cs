@@ -15,14 +15,14 @@ internal static class TtsVoiceSelectionPolicy
     /// and language; otherwise settings stay unchanged.
     /// </summary>
     internal static bool TrySelect(Setting settings, string expectedModel, string voiceId,
-        string language, bool userSelected = true)
+        string language, bool userInitiated = true)
     {
         if (!settings.TtsModelId.Equals(expectedModel, System.StringComparison.OrdinalIgnoreCase) ||
             !AvailableVoices(settings, language).Any(voice => voice.Id.Equals(voiceId,
                 System.StringComparison.OrdinalIgnoreCase)))
             return false;
         settings.TtsVoiceId = voiceId;
-        if (userSelected)
+        if (userInitiated)
         {
             // Personal voices are stored without their "personal:" prefix, together with the
             // current account id, or 0 when there is none.
@@ -31,7 +31,7 @@ internal static class TtsVoiceSelectionPolicy
             settings.PersonalVoiceSelectionAccountId =
                 PersonalVoiceClient.Instance.AccountId ?? 0;
         }
-        settings.TtsVoiceUserSelected = userSelected;
+        settings.TtsVoiceUserSelected = userInitiated;
         return true;
     }
 }

@@ -212,7 +212,7 @@ public sealed class VoiceMeeterTtsPlaybackBackend : ITtsPlaybackBackend, IAsyncD
         {
             deviceId = ResolveAndRememberDevice(outputDeviceId, token);
         }
-        var player = new WasapiTtsChunkPlayer(deviceId, volume, sampleRate, reusable: true);
+        var player = new WasapiTtsChunkPlayer(deviceId, volume, sampleRate, keepOpenAfterDrain: true);
         try
         {
             // Blocks on preparation because this runs under sessionOutputLock, where awaiting is

@@ -185,13 +185,16 @@ internal static class ClientNetwork
         };
     }
 
-    internal static HttpClient CreateHttpClient(TimeSpan? timeout = null, bool useCookies = true)
+    internal static HttpClient CreateHttpClient(TimeSpan? timeout = null, bool useCookies = true,
+        bool decodeGzip = false)
     {
         // Each call builds its own handler, which the client owns and disposes, so these clients
-        // share no pool with recognition.
+        // share no pool with recognition. Gzip decoding applies to the direct handler, which then
+        // also asks for gzip; the proxy-first handler requests plain bodies.
         HttpMessageHandler handler = Mode == ClientNetworkMode.ProxyFirst
             ? new ProxyFallbackHttpMessageHandler(useCookies)
-            : new SocketsHttpHandler { UseProxy = false, UseCookies = useCookies };
+            : new SocketsHttpHandler { UseProxy = false, UseCookies = useCookies,
+                AutomaticDecompression = decodeGzip ? System.Net.DecompressionMethods.GZip : System.Net.DecompressionMethods.None };
         var client = new HttpClient(handler);
         if (timeout is not null) client.Timeout = timeout.Value;
         return client;

@@ -17,7 +17,7 @@ internal static class SelfTranslationOutputContract
     public static bool ContainsReadingLabel(string text) =>
         ReadingLabels.Any(label => text.Contains(label, StringComparison.OrdinalIgnoreCase));
 
-    public static (string OutputMode, string OutputInstruction) Create(
+    public static (string Contract, string Instructions) Create(
         bool pronunciation, bool correction, bool allowText, bool sourceReading = false)
     {
         var reading = pronunciation ? sourceReading

@@ -1,0 +1,8 @@
+namespace LiveCaptionsTranslator.commercial;
+
+/// <summary>
+/// The licence service could not be reached or gave no usable answer. Callers show a network
+/// failure and do not start listening; the licence itself is not judged by this exception.
+/// </summary>
+public sealed class CommercialException(string message, Exception? innerException = null)
+    : Exception(message, innerException);

@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Input;
+
+namespace LiveCaptionsTranslator.utils;
+
+/// <summary>
+/// Publishes the configured shortcuts globally. The low-level keyboard hook reports keys while any
+/// window has focus; while recognition runs, configured gestures are also polled, which covers
+/// mouse side buttons and games that swallow hooked keys. Both sources are merged so each physical
+/// press gives one press and one release.
+/// </summary>
+public sealed class GlobalInputHookService
+{
+    private static readonly TimeSpan PollingInterval = TimeSpan.FromMilliseconds(15);
+
+    private readonly object sync = new();
+    private readonly GlobalInputEventDeduplicator deduplicator = new();
+    private readonly HashSet<int> heldKeys = new();
+    private readonly GlobalKeyboardHook? keyboardHook;
+    private PollingLease? polling;
+    private int suppressions;
+
+    public GlobalInputHookService()
+    {
+        try
+        {
+            keyboardHook = new GlobalKeyboardHook();
+            keyboardHook.KeyStateChanged += OnHookKey;
+        }
+        catch (Exception exception)
+        {
+            // Without the hook only polling remains, which runs while recognition is on.
+            DiagnosticLog.Warning("global-input", "全局键盘钩子不可用，仅在识别运行时轮询快捷键：" + exception.Message);
+        }
+    }
+
+    /// <summary>
+    /// The enabled action shortcuts that hooked keys are resolved against.
+    /// </summary>
+    public Func<IReadOnlyList<HotkeyGesture>> ActionGestureProvider { get; set; } = () => [];
+
+    /// <summary>
+    /// Raised with the configured gesture on its press and release. Presses are published even
+    /// while actions are suppressed; each handler decides, so a held key can still be released.
+    /// </summary>
+    public event Action<HotkeyGesture, bool>? GestureStateChanged;
+
+    /// <summary>
+    /// Raised on the hook's thread for every hooked key, bound or not, with the modifiers held.
+    /// </summary>
+    public event Action<HotkeyGesture, bool>? PhysicalGestureObserved;
+
+    public bool ActionsSuppressed => Volatile.Read(ref suppressions) > 0;
+
+    /// <summary>
+    /// Suppresses shortcut actions, e.g. while a hotkey is being recorded, until the result is
+    /// disposed. Suppressions nest.
+    /// </summary>
+    public IDisposable SuppressActions(string reason)
+    {
+        Interlocked.Increment(ref suppressions);
+        DiagnosticLog.Info("global-input", "快捷键动作已暂停；原因=" + reason);
+        return new Suppression(this);
+    }
+
+    public void ReportUtteranceStage(string? utteranceId, string stage, string? detail = null)
+    {
+        DiagnosticLog.Info(
+            "global-input",
+            $"utterance={utteranceId ?? "none"};stage={stage}" +
+            (string.IsNullOrWhiteSpace(detail) ? "" : ";detail=" + detail));
+    }
+
+    /// <summary>
+    /// Polls the given shortcuts until the result is disposed; a new call replaces the previous
+    /// polling. Gestures still held when polling stops are released.
+    /// </summary>
+    public IDisposable StartConfiguredGesturePolling(IEnumerable<string?> configured)
+    {
+        var lease = new PollingLease(this, new GlobalInputPollingState(ParseConfiguredGestures(configured)));
+        PollingLease? previous;
+        lock (sync)
+        {
+            previous = polling;
+            polling = lease;
+        }
+        previous?.Dispose();
+        lease.Start();
+        return lease;
+    }
+
+    /// <summary>
+    /// Blank and unparsable entries are skipped, and repeated bindings appear once.
+    /// </summary>
+    public static IReadOnlyList<HotkeyGesture> ParseConfiguredGestures(IEnumerable<string?> configured) =>
+        configured
+            .Select(value => HotkeyGesture.TryParse(value, out var gesture) ? gesture : null)
+            .OfType<HotkeyGesture>()
+            .Distinct()
+            .ToArray();
+
+    private void OnHookKey(int virtualKey, bool down)
+    {
+        HotkeyGesture incoming;
+        lock (heldKeys)
+        {
+            if (down)
+                heldKeys.Add(virtualKey);
+            else
+                heldKeys.Remove(virtualKey);
+            incoming = Describe(virtualKey);
+        }
+        try
+        {
+            PhysicalGestureObserved?.Invoke(incoming, down);
+            if (!down)
+            {
+                // A release is matched by key alone; its modifiers may already be up.
+                Observe(GlobalInputSource.Hook, incoming, false);
+                return;
+            }
+            if (HotkeyActionResolver.Resolve(incoming, ActionGestureProvider()) is { } configured)
+                Observe(GlobalInputSource.Hook, configured, true);
+        }
+        catch (Exception exception)
+        {
+            // An exception must never return into the native hook chain.
+            DiagnosticLog.Error("global-input", "处理全局按键失败。", exception);
+        }
+    }
+
+    /// <summary>
+    /// Modifier sides come from the keys the hook has seen held: 0xA0/0xA1 Shift, 0xA2/0xA3 Ctrl,
+    /// 0xA4/0xA5 Alt, 0x5B/0x5C Windows.
+    /// </summary>
+    private HotkeyGesture Describe(int virtualKey)
+    {
+        bool leftShift = heldKeys.Contains(0xA0), rightShift = heldKeys.Contains(0xA1);
+        bool leftControl = heldKeys.Contains(0xA2), rightControl = heldKeys.Contains(0xA3);
+        bool leftAlt = heldKeys.Contains(0xA4), rightAlt = heldKeys.Contains(0xA5);
+        var modifiers = ModifierKeys.None;
+        if (leftControl || rightControl) modifiers |= ModifierKeys.Control;
+        if (leftAlt || rightAlt) modifiers |= ModifierKeys.Alt;
+        if (leftShift || rightShift) modifiers |= ModifierKeys.Shift;
+        if (heldKeys.Contains(0x5B) || heldKeys.Contains(0x5C)) modifiers |= ModifierKeys.Windows;
+        return new HotkeyGesture(virtualKey, false, modifiers,
+            leftControl, rightControl, leftAlt, rightAlt, leftShift, rightShift);
+    }
+
+    private void Observe(GlobalInputSource source, HotkeyGesture gesture, bool down)
+    {
+        if (deduplicator.TryObserve(source, gesture, down, out var published))
+            GestureStateChanged?.Invoke(published, down);
+    }
+
+    private sealed class Suppression(GlobalInputHookService owner) : IDisposable
+    {
+        private int disposed;
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref disposed, 1) == 0)
+                Interlocked.Decrement(ref owner.suppressions);
+        }
+    }
+
+    private sealed class PollingLease(GlobalInputHookService owner, GlobalInputPollingState state) : IDisposable
+    {
+        private readonly CancellationTokenSource cancellation = new();
+        private int disposed;
+
+        public void Start() => _ = Task.Run(RunAsync);
+
+        private async Task RunAsync()
+        {
+            try
+            {
+                while (!cancellation.IsCancellationRequested)
+                {
+                    foreach (var transition in state.Observe(gesture => gesture.IsPressed()))
+                        owner.Observe(GlobalInputSource.Polling, transition.Gesture, transition.Pressed);
+                    await Task.Delay(PollingInterval, cancellation.Token).ConfigureAwait(false);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception exception)
+            {
+                DiagnosticLog.Error("global-input", "快捷键轮询失败。", exception);
+            }
+            finally
+            {
+                // The state is released on the polling task itself, so it is never touched by two
+                // threads.
+                foreach (var release in state.ReleasePressed())
+                    owner.Observe(GlobalInputSource.Polling, release.Gesture, false);
+            }
+        }
+
+        public void Dispose()
+        {
+            if (Interlocked.Exchange(ref disposed, 1) != 0)
+                return;
+            lock (owner.sync)
+            {
+                if (ReferenceEquals(owner.polling, this))
+                    owner.polling = null;
+            }
+            cancellation.Cancel();
+        }
+    }
+}
