@@ -630,7 +630,7 @@ namespace LiveCaptionsTranslator {
 
             if (Application.Current.MainWindow is MainWindow mainWindow)
             {
-                mainWindow.SetUnifiedOverlayVisibility(ShowOverlayCheckBox.IsChecked == true, persist: true);
+                mainWindow.SetUnifiedOverlayVisibility(ShowOverlayCheckBox.IsChecked == true, persistPreference: true);
             }
         }
 

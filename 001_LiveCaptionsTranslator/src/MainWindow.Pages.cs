@@ -336,10 +336,9 @@ namespace LiveCaptionsTranslator
                     if (license.AudioConfigFile is not null)
                     {
                         progress?.Invoke(RecognitionStartupStage.LoadingAudio);
-                        // Installer progress is mapped into 25 + value * 0.45, so a reported 100
-                        // shows as 70.
+                        // Each installer progress report repeats the LoadingAudio stage.
                         await ResourceBundleInstaller.EnsureAsync(license.AudioConfigFile, "音频识别组件", new Progress<double>(value =>
-                            progress?.Invoke(RecognitionStartupStage.LoadingAudio with { Percent = 25 + value * 0.45 })));
+                            progress?.Invoke(RecognitionStartupStage.LoadingAudio)));
                         progress?.Invoke(RecognitionStartupStage.ReadingAudio);
                     }
                     var status = await CommercialClient.Instance.CheckAudioStatusAsync();
@@ -375,7 +374,7 @@ namespace LiveCaptionsTranslator
             catch (CommercialException ex)
             {
                 // A network failure always returns false, whatever the user chooses in the dialog.
-                progress?.Invoke(RecognitionStartupStage.FailedCheckingAccount with { Percent = 0, Message = ex.Message });
+                progress?.Invoke(RecognitionStartupStage.FailedCheckingAccount);
                 var network_window = new ActivationStatusWindow(
                     "无法连接授权服务。请检查网络后重试；当前没有开始收听。",
                     isNetworkFailure: true);

@@ -203,8 +203,8 @@ namespace LiveCaptionsTranslator
                 }
                 var value = Convert.ToDouble(target.GetType().GetProperty(name)!.GetValue(target));
                 var limits = SubtitleTypography.StepLimits(name, double.Parse(parts[1], CultureInfo.InvariantCulture), double.Parse(parts[2], CultureInfo.InvariantCulture), Translator.Setting.OverlayWindow);
-                var minimum = limits.minimum;
-                var maximum = limits.maximum;
+                var minimum = limits.Minimum;
+                var maximum = limits.Maximum;
                 // The sign of the step decides direction: a minus button is enabled while the
                 // value is above the minimum, a plus button while it is below the maximum.
                 button.IsEnabled = double.Parse(parts[3], CultureInfo.InvariantCulture) < 0 ? value > minimum : value < maximum;

@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -30,7 +29,7 @@ public sealed class SupportServerExitGuideWindow : Window
             // Support opens beside the main window, so it stays after this guide and its owner
             // have closed.
             Window owner = Application.Current?.MainWindow is { IsVisible: true } main ? main : this;
-            _ = NonBlockingWindow.ShowAsync("support", () => new SupportWindow(null, null) { Owner = owner });
+            _ = NonBlockingWindow.ShowAsync("support", () => new SupportWindow("", "") { Owner = owner });
             Close();
         };
         Button done = DialogChrome.Button(this, "知道了", primary: true);

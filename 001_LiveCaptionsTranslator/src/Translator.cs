@@ -469,9 +469,9 @@ namespace LiveCaptionsTranslator
                 Math.Max(0, billableMs), Math.Max(0, providerTaskMs), 0, Math.Max(0, segment.RecognitionLatencyMs),
                 null, LiveCaptionsTranslator.commercial.CommercialClient.Instance.ActiveRuntimeId, segment.Id, segment.SessionId, laneName,
                 InputTokens: segment.TokenUsage.InputTokens, OutputTokens: segment.TokenUsage.OutputTokens,
-                UsageObservationComplete: segment.TokenUsage.Observed
+                UsageObserved: segment.TokenUsage.Observed
                     || (runtime.ModelId != "qwen-audio-3.1-asr-flash" && providerTaskMs > 0),
-                CostUsageEventId: segment.CostUsageEventId);
+                UsageEventId: segment.CostUsageEventId);
             await LiveCaptionsTranslator.commercial.CommercialClient.Instance.ReportUsageAsync(report);
         }
 
@@ -500,7 +500,7 @@ namespace LiveCaptionsTranslator
                 TranslationLogged?.Invoke();
                 return;
             }
-            if (change.Kind == LiveCaptionsTranslator.models.ChatRecordChangeKind.RecognitionStarted)
+            if (change.Kind == LiveCaptionsTranslator.models.ChatRecordChangeKind.Recognized)
                 OnChatRecordRecognized(change.Record);
             else if (change.Kind == LiveCaptionsTranslator.models.ChatRecordChangeKind.TranslationCompleted)
                 OnChatRecordCompleted(change.Record);
@@ -631,7 +631,7 @@ namespace LiveCaptionsTranslator
                 LiveCaptionsTranslator.commercial.CommercialClient.Instance.ActiveRuntimeId, update.SegmentId, update.SessionId, laneName,
                 InputCharacters: Math.Max(0, update.InputCharacters), OutputCharacters: Math.Max(0, update.OutputCharacters),
                 InputTokens: Math.Max(0, update.InputTokens), OutputTokens: Math.Max(0, update.OutputTokens),
-                CachedInputTokens: Math.Max(0, update.CachedInputTokens), UsageObservationComplete: update.UsageObserved);
+                CachedInputTokens: Math.Max(0, update.CachedInputTokens), UsageObserved: update.UsageObserved);
             await LiveCaptionsTranslator.commercial.CommercialClient.Instance.ReportUsageAsync(report);
         }
 

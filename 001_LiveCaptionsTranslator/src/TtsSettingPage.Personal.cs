@@ -284,6 +284,109 @@ namespace LiveCaptionsTranslator
         }
 
         /// <summary>
+        /// Rebuilds the personal panel from the client's last catalog: a sign-in hint, a creation
+        /// that still awaits its result, then one card per voice with the actions its state
+        /// allows, and the create button while a slot is free.
+        /// </summary>
+        void RenderPersonalVoices()
+        {
+            // Called from shared refresh paths that can run before the panel exists.
+            if (PersonalItemsHost is null)
+                return;
+            PersonalItemsHost.Children.Clear();
+            PersonalStatusText.Text = personalError;
+            PersonalStatusText.Visibility = string.IsNullOrEmpty(personalError) ? Visibility.Collapsed : Visibility.Visible;
+            if (!personalCommercial.HasAccountSession)
+            {
+                PersonalCountLabel.Text = "";
+                PersonalItemsHost.Children.Add(PersonalText("登录账号后，可以用自己的声音创建只属于你的音色。"));
+                return;
+            }
+            if (!personalLoaded)
+            {
+                PersonalCountLabel.Text = "";
+                PersonalItemsHost.Children.Add(PersonalText(personalLoading ? "正在读取我的音色…" : "尚未读取我的音色，请点击刷新。"));
+                return;
+            }
+            var catalog = personalVoices.Catalog;
+            var voices = catalog.Items.Where(v => !v.Deleted).ToArray();
+            PersonalCountLabel.Text = $"{voices.Length} / {catalog.MaximumVoices} 个";
+            if (!catalog.ServiceAvailable)
+                PersonalItemsHost.Children.Add(PersonalText("个人音色暂不可用，请稍后再试。"));
+            var draftPending = HasPendingCreation();
+            if (draftPending)
+            {
+                PersonalItemsHost.Children.Add(PersonalText("有一次创建尚未确认结果，不会重复提交。"));
+                PersonalItemsHost.Children.Add(PersonalActions(
+                    PersonalButton("继续查询", ResumePersonalCreation, true, "ResumePersonalCreation"),
+                    PersonalButton("取消这次创建", CancelPersonalCreation, false, "CancelPersonalCreation")));
+            }
+            var model = Translator.Setting.TtsModelId;
+            var usable = personalVoices.Available(model, TargetLanguage).Select(v => v.Id).ToHashSet();
+            foreach (var voice in voices)
+            {
+                PersonalItemsHost.Children.Add(PersonalText(voice.Name, true));
+                PersonalItemsHost.Children.Add(PersonalText(StateLabel(voice)));
+                var actions = new List<Button>();
+                if (usable.Contains($"personal:{voice.Id}"))
+                {
+                    var selected = IsCurrentPersonalSelection(voice);
+                    var use = PersonalButton(selected ? "使用中" : "使用", () => UsePersonalVoiceAsync(voice.Id), !selected, "UsePersonalVoice");
+                    use.IsEnabled = !selected;
+                    actions.Add(use);
+                    var auditioning = auditionCancellation is not null && auditionKey == VoiceKey(model, $"personal:{voice.Id}");
+                    actions.Add(PersonalButton(auditioning ? "停止试听" : "试听", () => PreviewPersonalAsync(voice), false, "PreviewPersonalVoice"));
+                    actions.Add(PersonalButton("导出备份", () => OpenPersonalManageAsync(voice, "export"), false, "ExportPersonalVoice"));
+                }
+                if (voice.CandidateModel is not null)
+                    actions.Add(PersonalButton("试听新版本", () => OpenPersonalManageAsync(voice, "candidate"), true, "ReviewPersonalCandidate"));
+                else if (!string.IsNullOrEmpty(catalog.MigrationModel) && voice.ActiveModel != catalog.MigrationModel
+                    && voice.State is not ("migrating" or "confirming_result") && !draftPending)
+                {
+                    // Without the short sample on this computer the new model can only be reached
+                    // through a backup or a new recording.
+                    actions.Add(PersonalButton("导入备份", () => OpenPersonalManageAsync(voice, "import"), false, "ImportPersonalVoice"));
+                    actions.Add(PersonalButton("重新录制", () => OpenPersonalCreationAsync(voice.Id), false, "ReRecordPersonalVoice"));
+                }
+                actions.Add(PersonalButton("管理", () => OpenPersonalManageAsync(voice), false, "ManagePersonalVoice"));
+                PersonalItemsHost.Children.Add(PersonalActions(actions.ToArray()));
+            }
+            if (voices.Length == 0 && !draftPending)
+                PersonalItemsHost.Children.Add(PersonalText("录制或上传一段 5–20 秒的清晰语音，即可创建只属于你的音色。"));
+            if (catalog.ServiceAvailable && !draftPending && voices.Length < catalog.MaximumVoices)
+                PersonalItemsHost.Children.Add(PersonalButton("创建我的音色", () => OpenPersonalCreationAsync(), true, "CreatePersonalVoice"));
+        }
+
+        static WrapPanel PersonalActions(params Button[] buttons)
+        {
+            var row = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+            foreach (var button in buttons)
+                row.Children.Add(button);
+            return row;
+        }
+
+        /// <summary>
+        /// A stored draft means a submission whose result is not yet known; its sample is wiped as
+        /// soon as its presence is seen. An unreadable draft counts as none here.
+        /// </summary>
+        bool HasPendingCreation()
+        {
+            try
+            {
+                var draft = personalVoices.DraftStore().Load();
+                if (draft is null)
+                    return false;
+                System.Security.Cryptography.CryptographicOperations.ZeroMemory(draft.Sample.Wave);
+                return true;
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or System.IO.InvalidDataException or System.IO.IOException
+                or System.Security.Cryptography.CryptographicException or UnauthorizedAccessException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// hydrating is set while RefreshVoices rebinds controls, so CheckBox events raised by data
         /// binding do not call the coordinator.
         /// </summary>

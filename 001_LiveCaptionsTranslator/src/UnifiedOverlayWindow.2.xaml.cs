@@ -752,7 +752,7 @@ namespace LiveCaptionsTranslator
             if (ReferenceEquals(items, SelfEphemeralItems)) return;
             // Insertion keeps the list in ascending order. Entries are then trimmed from the
             // front, dropping the oldest ones, until the count is within the limit.
-            var index = OverlayHistoryOrdering.GetInsertIndex(items, item, descending: false);
+            var index = OverlayHistoryOrdering.GetInsertIndex(items, item, newestFirst: false);
             items.Insert(index, item);
             if (ReferenceEquals(items, TeammateEphemeralItems))
             {

@@ -31,7 +31,7 @@ public partial class UnifiedOverlayWindow : Window, System.ComponentModel.INotif
                 return;
             SelfCurrentTranslatedText.Text = update.TranslatedText;
             SelfCurrentPronunciationText.Text = update.PronunciationText;
-            SelfCurrentStateText.Text = update.Error == TranslationError.OK ? "翻译预览中" : "翻译预览失败";
+            SelfCurrentStateText.Text = update.Error == TranslationError.None ? "翻译预览中" : "翻译预览失败";
             RefreshCurrentLaneVisibility();
             return;
         }
@@ -42,7 +42,7 @@ public partial class UnifiedOverlayWindow : Window, System.ComponentModel.INotif
             return;
         TeammateCurrentTranslatedText.Text = update.TranslatedText;
         TeammateCurrentPronunciationText.Text = update.PronunciationText;
-        TeammateCurrentStateText.Text = update.Error == TranslationError.OK ? "边识别边翻译" : "翻译预览失败";
+        TeammateCurrentStateText.Text = update.Error == TranslationError.None ? "边识别边翻译" : "翻译预览失败";
     }
 
     private OverlayChatItem FindOrCreateItem(ChatRecord record) =>
@@ -184,7 +184,7 @@ public partial class UnifiedOverlayWindow : Window, System.ComponentModel.INotif
             ? Translator.RecognitionController.SelfTelemetry : Translator.RecognitionController.TeammateTelemetry;
         var volumeState = RecognitionOverlayStatusText.Resolve(telemetry, Translator.RecognitionController.IsRunning);
         // While running, an idle channel reads as actively recognizing rather than silent.
-        if (Translator.RecognitionController.IsRunning && telemetry.State == RecognitionState.Idle)
+        if (Translator.RecognitionController.IsRunning && telemetry.State == RecognitionRunState.Idle)
             return "正在识别";
         // The "未开启" state is shown as "未启动" so an idle channel never reads as switched off.
         return !string.Equals(volumeState, "未开启", StringComparison.Ordinal)
@@ -216,7 +216,7 @@ public partial class UnifiedOverlayWindow : Window, System.ComponentModel.INotif
         // text are rejected.
         if (OverlayLanguagePolicy.ShouldHide(item, Translator.Setting.SelfRecognitionLanguage) ||
             ReferenceEquals(target, SelfHistoryItems) || item.Speaker == ChatSpeaker.Self ||
-            item.TranslationStatus == ChatTranslationStatus.NotTranslated ||
+            item.TranslationStatus == ChatTranslationStatus.Waiting ||
             (item.TranslationStatus == ChatTranslationStatus.Translating &&
                 string.IsNullOrWhiteSpace(item.TranslatedText)))
             return;
@@ -418,9 +418,9 @@ public partial class UnifiedOverlayWindow : Window, System.ComponentModel.INotif
         var teammateItems = previewActive ? previewTeammateItems :
             expanded ? TeammateHistoryItems : TeammateEphemeralItems;
         var selfItems = expanded ? SelfHistoryItems : SelfEphemeralItems;
-        var teammateIndex = OverlayHistoryViewport.LatestIndex(teammateItems.Count, sourceLayout: false);
+        var teammateIndex = OverlayHistoryViewport.LatestIndex(teammateItems.Count, self: false);
         if (teammateIndex >= 0) TeammateHistoryList.ScrollIntoView(teammateItems[teammateIndex]);
-        var selfIndex = OverlayHistoryViewport.LatestIndex(selfItems.Count, sourceLayout: true);
+        var selfIndex = OverlayHistoryViewport.LatestIndex(selfItems.Count, self: true);
         if (selfIndex >= 0) SelfHistoryList.ScrollIntoView(selfItems[selfIndex]);
         // UpdateLayout forces measurement so the offsets read below are current, not from before
         // the insert.
@@ -428,10 +428,10 @@ public partial class UnifiedOverlayWindow : Window, System.ComponentModel.INotif
         SelfHistoryList.UpdateLayout();
         var teammateScroll = FindScrollViewer(TeammateHistoryList);
         teammateScroll?.ScrollToVerticalOffset(
-            OverlayHistoryViewport.LatestOffset(teammateScroll.ScrollableHeight, sourceLayout: false));
+            OverlayHistoryViewport.LatestOffset(teammateScroll.ScrollableHeight, self: false));
         var selfScroll = FindScrollViewer(SelfHistoryList);
         selfScroll?.ScrollToVerticalOffset(
-            OverlayHistoryViewport.LatestOffset(selfScroll.ScrollableHeight, sourceLayout: true));
+            OverlayHistoryViewport.LatestOffset(selfScroll.ScrollableHeight, self: true));
     }
 
     private static ChatSpeaker ToChatSpeaker(SpeakerRole speaker) => speaker switch
@@ -556,7 +556,7 @@ public partial class UnifiedOverlayWindow : Window, System.ComponentModel.INotif
         // anchor.
         if (expanded && double.IsFinite(expandedAnchorScreenY))
         {
-            PositionAnchorAt(expandedAnchorScreenY, updateStoredAnchor: false);
+            PositionAnchorAt(expandedAnchorScreenY);
             return;
         }
         ApplyStableAnchor();

@@ -41,8 +41,8 @@ namespace LiveCaptionsTranslator
                 var extentHeight = viewer?.ExtentHeight ?? 0;
                 var verticalOffset = viewer?.VerticalOffset ?? 0;
                 var page = await ReadOverlayHistoryPageAsync(
-                        cursor.before ?? oldest?.Timestamp.ToUniversalTime(),
-                        cursor.beforeId ?? oldest?.RecordId,
+                        cursor.CreatedAt ?? oldest?.Timestamp.ToUniversalTime(),
+                        cursor.Id ?? oldest?.RecordId,
                         self);
                 RememberHistoryCursor(page.Records, self);
                 // Records are added newest first, with ties on timestamp ordered by Id.

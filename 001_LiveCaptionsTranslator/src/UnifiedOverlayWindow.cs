@@ -109,8 +109,8 @@ namespace LiveCaptionsTranslator
             || IsBusy(Translator.OverlayState.LaneState(RecognitionChannel.Teammate));
 
         private static bool IsBusy(RecognitionLaneUiState state) =>
-            state.Phase is RecognitionLanePhase.Starting or RecognitionLanePhase.Capturing
-                or RecognitionLanePhase.Transcribing;
+            state.Phase is RecognitionLanePhase.Reconnecting or RecognitionLanePhase.Speaking
+                or RecognitionLanePhase.Recognizing;
 
         public int OriginalFontSize => Translator.Setting.OverlayWindow.OriginalFontSize;
 

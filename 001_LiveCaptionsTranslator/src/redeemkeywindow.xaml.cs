@@ -72,7 +72,7 @@ namespace LiveCaptionsTranslator
 
             try
             {
-                var reply = await client.RedeemKeyAsync(key, lifetime.Token);
+                var reply = await client.RedeemAccountKeyAsync(key, lifetime.Token);
                 // The await may finish after the window began closing; touching controls or
                 // DialogResult then would act on a closing window.
                 if (closing) return;
@@ -120,7 +120,7 @@ namespace LiveCaptionsTranslator
                         RedeemButton.IsEnabled = true;
                         break;
                     default:
-                        StatusText.Text = LanguageManager.GetText("Commercial.Redeem.Failed", reply.Code);
+                        StatusText.Text = LanguageManager.GetText("Commercial.Redeem.Failed", reply.Error);
                         RedeemButton.IsEnabled = true;
                         break;
                 }

@@ -283,7 +283,7 @@ namespace LiveCaptionsTranslator
                 // depends on whether this is the self list or the teammate list.
                 if (OverlayHistoryViewport.ReachedOlderEdge(
                     targetViewer.VerticalOffset, targetViewer.ScrollableHeight, overTop))
-                    await LoadOlderHistoryAsync(overTop);
+                    await LoadPreviousHistoryPageIfNeededAsync(overTop);
             }
             e.Handled = true;
         }

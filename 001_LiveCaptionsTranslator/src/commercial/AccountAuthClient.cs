@@ -31,7 +31,22 @@ public sealed record AccountOperationReply(
     bool Success,
     long RemainingSeconds,
     string? Error
-);
+)
+{
+    /// <summary>
+    /// The server's error code sorted into the cases the redeem dialog tells apart; a refusal
+    /// that carries no code leaves the outcome unknown.
+    /// </summary>
+    public CommercialOutcome Outcome => Error switch
+    {
+        "invalid_key" or "already_redeemed" => CommercialOutcome.InvalidKey,
+        "quota_exceeded" => CommercialOutcome.QuotaExceeded,
+        "not_configured" => CommercialOutcome.NotConfigured,
+        "service_unavailable" => CommercialOutcome.ServerUnavailable,
+        null or "" => CommercialOutcome.UnknownState,
+        _ => CommercialOutcome.Failed,
+    };
+}
 
 public sealed record ManualPurchaseSettingsReply(
     string? Instructions,

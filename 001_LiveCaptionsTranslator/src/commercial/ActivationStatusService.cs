@@ -10,6 +10,8 @@ public enum ActivationStatusFailureAction
     ShowCardDialog,
 
     ReportDevelopmentRuntimeUnavailable,
+
+    Recover,
 }
 
 /// <summary>

@@ -30,4 +30,16 @@ public sealed record ClientUsageReport(
     string? UsageEventId = null,
     DateTimeOffset? OccurredAt = null,
     string Region = "",
-    bool UsageComplete = true);
+    bool UsageComplete = true)
+{
+    // UsageAttempt fills these in place with the final figures when its metered call ends.
+    public string ErrorCode { get; set; } = ErrorCode;
+    public string ProviderRequestId { get; set; } = ProviderRequestId;
+    public long InputTokens { get; set; } = InputTokens;
+    public long OutputTokens { get; set; } = OutputTokens;
+    public long CachedInputTokens { get; set; } = CachedInputTokens;
+    public bool UsageObserved { get; set; } = UsageObserved;
+    public long OutputCharacters { get; set; } = OutputCharacters;
+    public long LatencyMilliseconds { get; set; } = LatencyMilliseconds;
+    public bool UsageComplete { get; set; } = UsageComplete;
+}

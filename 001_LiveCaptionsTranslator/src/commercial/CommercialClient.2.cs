@@ -37,7 +37,7 @@ public sealed partial class CommercialClient
     /// <summary>
     /// Asks the licence service for the current licence. Failures are returned, not thrown: an
     /// unreachable service, a server error or throttling is ServerUnavailable, any other refusal
-    /// UnknownState, and a device without a token NotConfigured.
+    /// Failed, and a device without a token NotConfigured.
     /// </summary>
     public async Task<CommercialLicense> GetLicenseAsync(CancellationToken cancellationToken = default)
     {
@@ -60,9 +60,9 @@ public sealed partial class CommercialClient
                     return new CommercialLicense(CommercialOutcome.ServerUnavailable,
                         $"http_{(int)response.StatusCode}", null);
                 if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
-                    return new CommercialLicense(CommercialOutcome.UnknownState, SessionRejectedCode, null);
+                    return new CommercialLicense(CommercialOutcome.Failed, SessionRejectedCode, null);
                 if (!response.IsSuccessStatusCode)
-                    return new CommercialLicense(CommercialOutcome.UnknownState,
+                    return new CommercialLicense(CommercialOutcome.Failed,
                         $"http_{(int)response.StatusCode}", null);
                 LicenseReply reply = await response.Content.ReadFromJsonAsync<LicenseReply>(cancellationToken)
                     ?? throw new JsonException("Empty licence response.");
@@ -79,7 +79,7 @@ public sealed partial class CommercialClient
         }
         catch (Exception exception) when (exception is JsonException or NotSupportedException)
         {
-            return new CommercialLicense(CommercialOutcome.UnknownState, "invalid_reply", null);
+            return new CommercialLicense(CommercialOutcome.Failed, "invalid_reply", null);
         }
     }
 
@@ -91,7 +91,7 @@ public sealed partial class CommercialClient
     /// does not stop the start: the runtime brings its own resources.
     /// </summary>
     public async Task<CommercialLicense> EnsureLicenseAsync(
-        CancellationToken cancellationToken = default, string? gameId = null)
+        string? gameId = null, CancellationToken cancellationToken = default)
     {
         CommercialLicense license = await GetLicenseAsync(cancellationToken);
         if (license.Outcome == CommercialOutcome.ServerUnavailable)
@@ -249,15 +249,8 @@ public sealed partial class CommercialClient
         using HttpResponseMessage response = await SendAuthorizedAsync(
             HttpMethod.Post, "api/v1/runtime/prepare", body,
             HttpCompletionOption.ResponseContentRead, cancellationToken);
-        RuntimePrepareReply? reply;
-        try
-        {
-            reply = await response.Content.ReadFromJsonAsync<RuntimePrepareReply>(cancellationToken);
-        }
-        catch (Exception exception) when (exception is JsonException or NotSupportedException)
-        {
-            reply = null;
-        }
+        RuntimePrepareReply? reply = await ReadJsonOrNullAsync<RuntimePrepareReply>(
+            response, cancellationToken);
         // A refusal carries its reason in the body; an error without one is a failed request. A
         // body claiming success on an error status is not trusted.
         if (reply is null)
@@ -436,26 +429,25 @@ public sealed partial class CommercialClient
         string runtimeId, CancellationToken cancellationToken)
     {
         MeterReply? result = null;
-        bool answered = false;
+        bool answered;
         bool confirmed = false;
         try
         {
             using HttpResponseMessage response = await SendAuthorizedAsync(
                 HttpMethod.Post, $"api/v1/runtime/{Uri.EscapeDataString(runtimeId)}/heartbeat",
                 null, HttpCompletionOption.ResponseContentRead, cancellationToken);
-            // Server errors and throttling are outages; every other status is the server's answer.
+            // Server errors and throttling are outages; every other status is the server's answer,
+            // with or without a readable reply.
             answered = (int)response.StatusCode < 500
                 && response.StatusCode is not (HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests);
             if (answered)
-                result = await response.Content.ReadFromJsonAsync<MeterReply>(cancellationToken);
+                result = await ReadJsonOrNullAsync<MeterReply>(response, cancellationToken);
             confirmed = response.IsSuccessStatusCode && result?.Active == true
                 && string.Equals(result.SessionId, runtimeId, StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception exception) when (exception is HttpRequestException
-            or JsonException or NotSupportedException
             || exception is TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
-            // An unreadable answer counts as an outage, like no answer at all.
             answered = false;
         }
         catch (InvalidOperationException)
@@ -483,5 +475,21 @@ public sealed partial class CommercialClient
             ? result?.Reason is { Length: > 0 } reason ? reason : "heartbeat_rejected"
             : "heartbeat_unavailable";
         return false;
+    }
+
+    /// <summary>
+    /// Null for a body that is empty or not the expected JSON, such as an error page.
+    /// </summary>
+    private static async Task<T?> ReadJsonOrNullAsync<T>(
+        HttpResponseMessage response, CancellationToken cancellationToken) where T : class
+    {
+        try
+        {
+            return await response.Content.ReadFromJsonAsync<T>(cancellationToken);
+        }
+        catch (Exception exception) when (exception is JsonException or NotSupportedException)
+        {
+            return null;
+        }
     }
 }

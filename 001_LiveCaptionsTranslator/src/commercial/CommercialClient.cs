@@ -45,7 +45,8 @@ public sealed partial class CommercialClient : IDisposable
             return temporaryTtsCredentials.TryGetValue(modelId, out CommercialTemporaryCredentialManager? value)
                 ? value
                 : temporaryTtsCredentials[modelId] = new CommercialTemporaryCredentialManager(
-                    cancellationToken => FetchStandaloneTtsCredentialsAsync(modelId, cancellationToken));
+                    cancellationToken => FetchStandaloneTtsCredentialsAsync(modelId, cancellationToken),
+                    timeProvider);
     }
     private readonly CommercialTemporaryCredentialManager temporaryCredentials;
     private readonly ContinuousFailureWindow billingAvailability = new(TimeSpan.FromSeconds(60));
@@ -325,7 +326,7 @@ public sealed partial class CommercialClient : IDisposable
             authorizedSender: (method, path, completion, cancellationToken) =>
                 SendAuthorizedAsync(method, path, null, completion, cancellationToken));
         temporaryCredentials = new CommercialTemporaryCredentialManager(
-            RefreshTemporaryCredentialsAsync);
+            RefreshTemporaryCredentialsAsync, this.timeProvider);
     }
     private string CacheRoot(string name)
     {
@@ -683,11 +684,7 @@ public sealed partial class CommercialClient : IDisposable
         finally
         {
             // Local sign-out always happens, even when the server logout fails or is cancelled.
-            transientAccountCredential = null;
-            credentials.Delete(AccountCredentialName);
-            RemainingSeconds = 0;
-            ClearProtectedAccountState();
-            RemainingChanged?.Invoke(0);
+            ClearAccountSession();
         }
     }
     private async Task<AccountSessionReply?> CompleteAccountSessionAsync(
@@ -1319,13 +1316,7 @@ public sealed partial class CommercialClient : IDisposable
                     StringComparison.OrdinalIgnoreCase))
             {
                 string? reason = result?.Reason;
-                string message = reason switch
-                {
-                    "no_balance" => "识别时长已经用完。",
-                    "runtime_expired" => "识别会话已过期，请重新开始识别。",
-                    "concurrent_device" => "此账号正在另一台电脑上识别。",
-                    _ => "无法启动识别计时，请检查授权和网络。"
-                };
+                string message = RecognitionRefusalMessage(reason);
                 throw new RecognitionStartFailureException(reason, message);
             }
             SetRemaining(result.RemainingSeconds, result.Balance);

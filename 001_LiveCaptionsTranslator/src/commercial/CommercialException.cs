@@ -1,8 +1,7 @@
 namespace LiveCaptionsTranslator.commercial;
 
 /// <summary>
-/// The licence service could not be reached or gave no usable answer. Callers show a network
+/// The licence service could not be reached, or answered only with a server error. Callers show a network
 /// failure and do not start listening; the licence itself is not judged by this exception.
 /// </summary>
-public sealed class CommercialException(string message, Exception? innerException = null)
-    : Exception(message, innerException);
+public sealed class CommercialException(string message) : Exception(message);

@@ -10,8 +10,6 @@ internal sealed class ContinuousFailureWindow(TimeSpan window)
     private readonly object gate = new();
     private DateTimeOffset? lastConfirmed;
 
-    public TimeSpan Window => window;
-
     public void Start(DateTimeOffset confirmedAt)
     {
         lock (gate)

@@ -73,6 +73,10 @@ public static class RecognitionStartupPresentation
         RecognitionStartupStage.PreparingRuntime => "正在准备两路识别资源…",
         RecognitionStartupStage.WaitingForPreviousSession => "正在等待另一台电脑结束识别…",
         RecognitionStartupStage.StartingRecognition => "正在启动识别…",
+        RecognitionStartupStage.Authorizing => "正在校验账号授权…",
+        RecognitionStartupStage.ReadingAudio => "正在读取音频识别组件…",
+        RecognitionStartupStage.LoadingAudio => "正在下载音频识别组件…",
+        RecognitionStartupStage.FailedCheckingAccount => "账号授权校验失败。",
         _ => "正在准备识别…"
     };
 }

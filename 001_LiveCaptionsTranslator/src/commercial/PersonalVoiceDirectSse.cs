@@ -150,10 +150,10 @@ internal static class PersonalVoiceDirectSse
       }
       // Audio arrives base64 in output.audio.data and is handed on in whole 16-bit samples; the
       // frame whose finish_reason is "stop" completes the stream.
-      if (frame.TryGetProperty("output", out JsonElement output) &&
-        output.ValueKind == JsonValueKind.Object)
+      if (frame.TryGetProperty("output", out JsonElement result) &&
+        result.ValueKind == JsonValueKind.Object)
       {
-        if (output.TryGetProperty("audio", out JsonElement audio) &&
+        if (result.TryGetProperty("audio", out JsonElement audio) &&
           audio.ValueKind == JsonValueKind.Object &&
           audio.TryGetProperty("data", out JsonElement encoded) &&
           encoded.ValueKind == JsonValueKind.String &&
@@ -164,7 +164,7 @@ internal static class PersonalVoiceDirectSse
           catch (FormatException) { throw InvalidStream(); }
           await WriteSamplesAsync(chunk, onChunk, token);
         }
-        finished |= output.TryGetProperty("finish_reason", out JsonElement reason) &&
+        finished |= result.TryGetProperty("finish_reason", out JsonElement reason) &&
           reason.ValueKind == JsonValueKind.String && reason.GetString() == "stop";
       }
       // Reported after every frame, so the caller sees the running usage and request id even if

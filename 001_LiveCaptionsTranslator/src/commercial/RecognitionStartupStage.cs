@@ -11,4 +11,8 @@ public enum RecognitionStartupStage
     PreparingRuntime,
     WaitingForPreviousSession,
     StartingRecognition,
+    Authorizing,
+    ReadingAudio,
+    LoadingAudio,
+    FailedCheckingAccount,
 }

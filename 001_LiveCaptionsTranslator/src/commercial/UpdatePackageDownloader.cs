@@ -90,7 +90,7 @@ internal sealed class UpdatePackageDownloader(
 
         // The completion marker alone is not trusted: the cached file is accepted only when its
         // hash still matches, otherwise the download restarts or resumes.
-        if (File.Exists(Path.Combine(cacheDirectory, "download.complete"))
+        if (File.Exists(Path.Combine(cacheDirectory, "download.complete")) && File.Exists(@partial)
             && await MatchesAsync(@partial, sha256, cancellationToken))
         {
             Report(UpdateDownloadStage.Verifying,
@@ -105,6 +105,8 @@ internal sealed class UpdatePackageDownloader(
             {
                 Report(UpdateDownloadStage.Connecting, ResumeOffset(), null);
                 UpdateDownloadControl? activeControl = control;
+                // A pause taken between attempts holds the next connection until it is resumed.
+                await (activeControl?.WaitWhilePausedAsync(cancellationToken) ?? Task.CompletedTask);
                 activeControl?.Resume();
                 UpdateDownloadControl attemptControl = activeControl ?? new UpdateDownloadControl();
                 UpdateParallelDownload? parallel = null;
@@ -288,6 +290,8 @@ internal sealed class UpdatePackageDownloader(
                     progress?.Report(new(UpdateDownloadStage.Downloading, current, total, speed, eta, attempt));
                 }
 
+                // The file is still open, so its buffered tail is written out before it is hashed.
+                await file.FlushAsync(cancellationToken);
                 Report(UpdateDownloadStage.Verifying, current, total);
                 if (await MatchesAsync(@partial, sha256, cancellationToken))
                 {

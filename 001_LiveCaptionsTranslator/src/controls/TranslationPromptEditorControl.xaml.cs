@@ -76,7 +76,7 @@ public partial class TranslationPromptEditorControl : UserControl
                 // The pronunciation rule is shown only for Japanese targets ("ja", "ja-JP", ...)
                 // with a mode other than Off.
                 var showPronunciation = targetLanguage.StartsWith("ja", StringComparison.OrdinalIgnoreCase)
-                    && profile.Pronunciation != PronunciationMode.Off;
+                    && profile.Pronunciation != PronunciationMode.None;
                 PronunciationPromptPanel.Visibility = showPronunciation ? Visibility.Visible : Visibility.Collapsed;
                 PronunciationPromptBox.Text = profile.PronunciationPrompts.GetValueOrDefault(profile.Pronunciation, "");
             }
@@ -119,7 +119,7 @@ public partial class TranslationPromptEditorControl : UserControl
             TranslationPromptProfileEditor.SetTonePrompt(profile, targetLanguage, profile.Tone, TonePromptBox.Text);
             // With Off there is no prompt slot to edit, and the hidden box may still hold the last
             // mode's text.
-            if (profile.Pronunciation != PronunciationMode.Off)
+            if (profile.Pronunciation != PronunciationMode.None)
                 profile.PronunciationPrompts[profile.Pronunciation] = PronunciationPromptBox.Text;
         }
         Save();

@@ -26,6 +26,8 @@ public sealed class GameGlossaryStore : IGameGlossaryStore
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
     {
         WriteIndented = true,
+        // Glossary files are meant to be read and edited, so CJK text is written as is.
+        Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         Converters = { new JsonStringEnumConverter() }
     };
 
@@ -60,7 +62,7 @@ public sealed class GameGlossaryStore : IGameGlossaryStore
         => WriteProfileAsync(PathFor(CommonId), profile with { Id = CommonId }, cancellationToken);
 
     public Task SaveGameAsync(GameGlossaryProfile profile, CancellationToken cancellationToken = default)
-        => WriteProfileAsync(PathFor(ProfileId(profile.Id)), profile, cancellationToken);
+        => WriteProfileAsync(PathFor(ProfileId(profile.Id)), profile with { Id = ProfileId(profile.Id) }, cancellationToken);
 
     /// <summary>
     /// Common entries plus the game's own; a game entry replaces a common entry with the same id.

@@ -220,7 +220,20 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
             // which the field migration would otherwise encrypt a second time.
             await MigratePrivateFieldsAsync(CancellationToken.None);
             await MigrateLegacyDatabaseAsync(CancellationToken.None);
-            await associatedAudio.MigrateLegacyAudioAsync(CancellationToken.None);
+            // New clips are always written protected, so the records' older plain audio is
+            // rewritten once, recorded by its own Metadata flag.
+            await using (var connection = await OpenAsync(CancellationToken.None))
+            await using (var marker = connection.CreateCommand())
+            {
+                marker.CommandText = "SELECT Value FROM Metadata WHERE Key = 'private_audio_v1';";
+                if (await marker.ExecuteScalarAsync() is null)
+                {
+                    await associatedAudio.MigrateLegacyAudioAsync(CancellationToken.None);
+                    marker.CommandText =
+                        "INSERT OR REPLACE INTO Metadata (Key, Value) VALUES ('private_audio_v1', '1');";
+                    await marker.ExecuteNonQueryAsync();
+                }
+            }
         }
         finally
         {

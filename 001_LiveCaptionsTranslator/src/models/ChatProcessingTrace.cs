@@ -11,6 +11,13 @@ using System.Text.Json.Nodes;
 /// </summary>
 public sealed record ChatProcessingTrace
 {
+    /// <summary>
+    /// Every required member has a default, so an initializer (or a stored trace) that leaves
+    /// some out still builds a complete trace.
+    /// </summary>
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public ChatProcessingTrace() { }
+
     public ScreenChatMetadata? ChatMetadata { get; init; }
     public required string RawOriginal { get; init; } = "";
     public required string LocalCorrectedOriginal { get; init; } = "";

@@ -229,8 +229,8 @@ public sealed class OverlayChatItem : INotifyPropertyChanged
         TranslatedText = update.TranslatedText;
         PronunciationText = update.PronunciationText;
         TranslationStatus = update.IsFinal
-            ? update.Error == TranslationUpdateError.None
-                ? ChatTranslationStatus.Succeeded
+            ? update.Error == TranslationError.None
+                ? ChatTranslationStatus.Completed
                 : ChatTranslationStatus.Failed
             : ChatTranslationStatus.Translating;
         return true;

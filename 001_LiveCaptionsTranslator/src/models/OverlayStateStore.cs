@@ -46,7 +46,7 @@ namespace LiveCaptionsTranslator.models
         {
             RecognitionChannel channel = segment.Speaker == SpeakerRole.Self
                 ? RecognitionChannel.Self
-                : RecognitionChannel.Room;
+                : RecognitionChannel.Teammate;
             // A segment with the same session and id but a lower revision than the stored one is
             // ignored, so a late stale revision cannot overwrite newer text. An equal or higher
             // revision, or a different segment, replaces it.
@@ -75,7 +75,7 @@ namespace LiveCaptionsTranslator.models
             // Finalized and expired records leave the pending set, and removing a key that is
             // absent does nothing. Every other change adds or replaces the record under its live
             // key.
-            if (change.Kind is ChatRecordChangeKind.Finalized or ChatRecordChangeKind.Expired)
+            if (change.Kind is ChatRecordChangeKind.OverlayDismissed or ChatRecordChangeKind.Dropped)
             {
                 records.TryRemove(key, out _);
             }
@@ -85,15 +85,15 @@ namespace LiveCaptionsTranslator.models
             }
             RecognitionChannel channel = change.Record.Speaker == ChatSpeaker.Self
                 ? RecognitionChannel.Self
-                : RecognitionChannel.Room;
+                : RecognitionChannel.Teammate;
             // RecognitionUpdated means the text is waiting on translation. Any other kind that is
             // not a removal marks the lane Completed.
             laneStates[channel] = new RecognitionLaneUiState(
                 channel,
                 change.Kind switch
                 {
-                    ChatRecordChangeKind.RecognitionUpdated => RecognitionLanePhase.Translating,
-                    ChatRecordChangeKind.Finalized or ChatRecordChangeKind.Expired =>
+                    ChatRecordChangeKind.Recognized => RecognitionLanePhase.Translating,
+                    ChatRecordChangeKind.OverlayDismissed or ChatRecordChangeKind.Dropped =>
                         RecognitionLanePhase.Waiting,
                     _ => RecognitionLanePhase.Completed
                 },
@@ -108,10 +108,10 @@ namespace LiveCaptionsTranslator.models
         {
             RecognitionChannel channel = update.Direction == TranslationDirection.SelfToRoomLanguage
                 ? RecognitionChannel.Self
-                : RecognitionChannel.Room;
+                : RecognitionChannel.Teammate;
             laneStates[channel] = new RecognitionLaneUiState(
                 channel,
-                update.Error == TranslationErrorKind.None
+                update.Error == TranslationError.None
                     ? update.IsFinal ? RecognitionLanePhase.Completed : RecognitionLanePhase.Translating
                     : RecognitionLanePhase.TranslationFailed,
                 update.SessionId,

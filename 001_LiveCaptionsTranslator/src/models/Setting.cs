@@ -212,6 +212,23 @@ namespace LiveCaptionsTranslator.models
 
         public static string DefaultPath => EchoAppData.PathFor(FILENAME);
 
+        /// <summary>
+        /// Starts every collection and nested state empty, so a file that lacks them, new
+        /// Setting() and the packaged defaults all read without null checks. The setters that
+        /// run while a file is deserialized (the TTS voice, the background opacity percent) read
+        /// these before the file's own values arrive.
+        /// </summary>
+        public Setting()
+        {
+            configs = new Dictionary<string, List<TranslateAPIConfig>>();
+            configIndices = new Dictionary<string, int>();
+            windowBounds = new Dictionary<string, string>();
+            ttsModelProfiles = new Dictionary<string, TtsModelRuntimeProfile>(StringComparer.OrdinalIgnoreCase);
+            mainWindowState = new MainWindowState();
+            overlayWindowState = new OverlayWindowState();
+            prompt = "";
+        }
+
         public event PropertyChangedEventHandler? PropertyChanged;
         public string PersonalVoiceSelectionId { get; set; } = "";
         public long PersonalVoiceSelectionAccountId { get; set; } = 0;
@@ -2013,6 +2030,9 @@ namespace LiveCaptionsTranslator.models
             double mainHeight = Math.Min(926, screenHeight);
             var setting = new Setting
             {
+                // Stamped current, so the file these defaults are saved to is not migrated again
+                // as an unversioned one on the next start.
+                settingsSchemaVersion = CurrentSchemaVersion,
                 teammateRecognition = new RecognitionLaneSettings
                 {
                     ModelId = PackagedSharedVocabularyModel,
@@ -2185,6 +2205,17 @@ namespace LiveCaptionsTranslator.models
         }
 
         public static bool IsReadOnlyExternalHost => externalReadOnlyHost;
+
+        /// <summary>
+        /// For the objects held inside the settings (API configs, overlay state): their changes
+        /// schedule the deferred save of the loaded settings, unless the host is read-only or no
+        /// settings are loaded yet.
+        /// </summary>
+        internal static void ScheduleCurrentSave()
+        {
+            if (externalReadOnlyHost || Translator.Setting is not { } setting) return;
+            ScheduleDeferredSave(setting);
+        }
         public static void UseReadOnlyExternalHost() => externalReadOnlyHost = true;
 
         /// <summary>

@@ -40,7 +40,7 @@ namespace LiveCaptionsTranslator.models
             TonePrompts = NormalizeTonePrompts(TonePrompts);
             PronunciationPrompts = NormalizePronunciationPrompts(PronunciationPrompts);
             if (!Enum.IsDefined(Tone)) Tone = TranslationTone.Natural;
-            if (!Enum.IsDefined(Pronunciation)) Pronunciation = self ? PronunciationMode.Off : PronunciationMode.Romaji;
+            if (!Enum.IsDefined(Pronunciation)) Pronunciation = self ? PronunciationMode.None : PronunciationMode.Romaji;
         }
 
         private static Dictionary<string, string> NormalizeStringDictionary(Dictionary<string, string> source)

@@ -30,7 +30,8 @@ public enum TranslationError
     CredentialsMissing,
     Network,
     Provider,
-    InvalidResponse
+    InvalidResponse,
+    RateLimited
 }
 
 /// <summary>

@@ -779,7 +779,7 @@ public sealed class GameVoiceCaptionService : IAsyncDisposable
             ProcessingTrace = CreateRecognitionTrace(segment, settings),
             TranslationStatus = sameLanguage
                 ? ChatTranslationStatus.ChinesePassthrough
-                : ChatTranslationStatus.Pending
+                : ChatTranslationStatus.Waiting
         };
     }
 
@@ -1077,7 +1077,7 @@ public sealed class GameVoiceCaptionService : IAsyncDisposable
                 {
                     ObserveProviderPhase = phase =>
                     {
-                        if (phase == TranslationProviderPhase.RequestDispatched)
+                        if (phase == TranslationProviderPhase.HttpDispatch)
                         {
                             dispatchMs ??= promptReady.ElapsedMilliseconds;
                             dispatchCount++;
@@ -1306,8 +1306,8 @@ public sealed class GameVoiceCaptionService : IAsyncDisposable
             // NetworkUnavailable and anything else to ProviderError.
             TranslationError error = providerException?.Error
                 ?? (exception is HttpRequestException
-                    ? TranslationError.NetworkUnavailable
-                    : TranslationError.ProviderError);
+                    ? TranslationError.Network
+                    : TranslationError.Provider);
             var failed = new TranslationUpdate(
                 segment.Id,
                 segment.Revision,

@@ -59,14 +59,16 @@ internal static class DialogChrome
         content.Children.Add(header);
         var copy = new StackPanel { Margin = new Thickness(0, 0, 46, 0) };
         header.Children.Add(copy);
-        copy.Children.Add(new TextBlock
+        // The heading follows the window title, so a dialog that changes mode retitles both.
+        var heading = new TextBlock
         {
-            Text = title,
             Style = (Style)window.FindResource("BetaDialogTitle"),
             FontSize = 24,
             LineHeight = 38,
             TextWrapping = TextWrapping.Wrap
-        });
+        };
+        heading.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(Window.Title)) { Source = window });
+        copy.Children.Add(heading);
         descriptionText = Text(window, description);
         descriptionText.Margin = new Thickness(0, 4, 0, 0);
         copy.Children.Add(descriptionText);

@@ -210,7 +210,7 @@ public static class TranslationPromptComposer
         var pronunciationLanguage = request.Direction == TranslationDirection.TeammateToChinese
             ? request.SourceLanguage
             : request.TargetLanguage;
-        var pronunciationSupported = profile.Pronunciation != PronunciationMode.Off
+        var pronunciationSupported = profile.Pronunciation != PronunciationMode.None
             && TranslationPromptCatalog.SupportsPronunciation(
                 pronunciationLanguage,
                 profile.Pronunciation);
@@ -309,7 +309,7 @@ public static class TranslationPromptComposer
             contextIds,
             outputContract.Contract)
         {
-            PronunciationMode = pronunciationSupported ? profile.Pronunciation : PronunciationMode.Off
+            PronunciationMode = pronunciationSupported ? profile.Pronunciation : PronunciationMode.None
         };
     }
 

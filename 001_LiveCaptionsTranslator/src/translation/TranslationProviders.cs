@@ -65,7 +65,7 @@ public static class TranslationProviderFactory
         // The Bailian provider takes its key and endpoint from the recognition credentials, not
         // from the per-provider store; without them it uses the public compatible-mode URL with an
         // empty key.
-        var alibaba = new CloudRecognitionCredentialStore(store).LoadAlibaba(asr: "asr");
+        var alibaba = new CloudRecognitionCredentialStore(store).LoadAlibaba(purpose: "asr");
         return provider switch
         {
             Tencent => new TencentTranslationProvider(),

@@ -68,7 +68,7 @@ public static class TranslationTermConstraintExecutor
             {
                 TranslatedText = first.Text,
                 IsFinal = true,
-                TranslationReadyForSpeech = last.IsFinal && last.Error == TranslationErrorKind.None && ReadyForSpeech(request, last)
+                TranslationReadyForSpeech = last.IsFinal && last.Error == TranslationError.None && ReadyForSpeech(request, last)
             };
             yield break;
         }
@@ -129,7 +129,7 @@ public static class TranslationTermConstraintExecutor
     private static bool ReadyForSpeech(TranslationRequest request, TranslationUpdate update)
     {
         // Speech requires settled source text and no error, whatever the translation looks like.
-        if (!update.IsSourceFinal || update.Error != TranslationErrorKind.None) return false;
+        if (!update.IsSourceFinal || update.Error != TranslationError.None) return false;
         string? contract = request.ComposedPrompt?.OutputContract;
         string speakable;
         if (TranslationOutputParser.HasFields(contract))

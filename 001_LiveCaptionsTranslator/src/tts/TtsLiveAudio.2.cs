@@ -7,20 +7,6 @@ namespace LiveCaptionsTranslator.tts;
 internal sealed partial class TtsLiveAudio
 {
     /// <summary>
-    /// Total PCM bytes kept so far; only whole 16-bit samples are counted.
-    /// </summary>
-    internal int Bytes
-    {
-        get
-        {
-            lock (sync)
-            {
-                return bytes;
-            }
-        }
-    }
-
-    /// <summary>
     /// Keeps the chunk for every reader and hands it to the headset preview while one is
     /// attached. A trailing odd byte waits for the next chunk, so readers only ever see whole
     /// samples; the first kept audio fires the first-audio callback once.

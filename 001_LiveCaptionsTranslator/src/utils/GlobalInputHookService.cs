@@ -1,26 +1,36 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using System.Windows.Interop;
 
 namespace LiveCaptionsTranslator.utils;
 
 /// <summary>
-/// Publishes the configured shortcuts globally. The low-level keyboard hook reports keys while any
-/// window has focus; while recognition runs, configured gestures are also polled, which covers
-/// mouse side buttons and games that swallow hooked keys. Both sources are merged so each physical
-/// press gives one press and one release.
+/// Publishes the configured shortcuts globally. The low-level keyboard hook reports keys and Raw
+/// Input reports the mouse side buttons while any window has focus; while recognition runs,
+/// configured gestures are also polled for games that swallow hooked input. All sources are merged
+/// so each physical press gives one press and one release.
 /// </summary>
 public sealed class GlobalInputHookService
 {
     private static readonly TimeSpan PollingInterval = TimeSpan.FromMilliseconds(15);
+    private const int WmInput = 0x00FF;
+    private const uint RidInput = 0x10000003;
+    private const uint RimTypeMouse = 0;
+    private const uint RidevInputSink = 0x00000100;
+    // Raw mouse button flags for the side buttons and their virtual keys (VK_XBUTTON1/2).
+    private static readonly (ushort Flag, int VirtualKey, bool Down)[] SideButtonFlags =
+        [(0x0040, 0x05, true), (0x0080, 0x05, false), (0x0100, 0x06, true), (0x0200, 0x06, false)];
 
     private readonly object sync = new();
     private readonly GlobalInputEventDeduplicator deduplicator = new();
     private readonly HashSet<int> heldKeys = new();
     private readonly GlobalKeyboardHook? keyboardHook;
+    private readonly HwndSource? rawInputWindow;
     private PollingLease? polling;
     private int suppressions;
 
@@ -36,6 +46,21 @@ public sealed class GlobalInputHookService
             // Without the hook only polling remains, which runs while recognition is on.
             DiagnosticLog.Warning("global-input", "全局键盘钩子不可用，仅在识别运行时轮询快捷键：" + exception.Message);
         }
+        try
+        {
+            // A message-only window receives the mouse's Raw Input even while a game has focus.
+            rawInputWindow = new HwndSource(new HwndSourceParameters("GameVoiceCN.RawInput") { ParentWindow = new IntPtr(-3), WindowStyle = 0 });
+            rawInputWindow.AddHook(OnWindowMessage);
+            var mouse = new RawInputDevice { UsagePage = 0x01, Usage = 0x02, Flags = RidevInputSink, Target = rawInputWindow.Handle };
+            if (!RegisterRawInputDevices([mouse], 1, (uint)Marshal.SizeOf<RawInputDevice>()))
+                throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+        }
+        catch (Exception exception)
+        {
+            rawInputWindow?.Dispose();
+            rawInputWindow = null;
+            DiagnosticLog.Warning("global-input", "鼠标侧键的全局输入不可用：" + exception.Message);
+        }
     }
 
     /// <summary>
@@ -50,7 +75,8 @@ public sealed class GlobalInputHookService
     public event Action<HotkeyGesture, bool>? GestureStateChanged;
 
     /// <summary>
-    /// Raised on the hook's thread for every hooked key, bound or not, with the modifiers held.
+    /// Raised on the input thread for every hooked key and mouse side button, bound or not, with
+    /// the modifiers held.
     /// </summary>
     public event Action<HotkeyGesture, bool>? PhysicalGestureObserved;
 
@@ -114,21 +140,64 @@ public sealed class GlobalInputHookService
                 heldKeys.Remove(virtualKey);
             incoming = Describe(virtualKey);
         }
+        OnPhysicalInput(GlobalInputSource.Hook, incoming, down);
+    }
+
+    private IntPtr OnWindowMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
+    {
+        if (message != WmInput)
+            return IntPtr.Zero;
+        var headerSize = (uint)Marshal.SizeOf<RawInputHeader>();
+        uint size = 0;
+        GetRawInputData(lParam, RidInput, IntPtr.Zero, ref size, headerSize);
+        if (size < headerSize + 8)
+            return IntPtr.Zero;
+        var buffer = Marshal.AllocHGlobal((int)size);
+        try
+        {
+            if (GetRawInputData(lParam, RidInput, buffer, ref size, headerSize) != size
+                || Marshal.PtrToStructure<RawInputHeader>(buffer).Type != RimTypeMouse)
+                return IntPtr.Zero;
+            // RAWMOUSE starts with usFlags and two bytes of padding; usButtonFlags follows.
+            var buttonFlags = (ushort)Marshal.ReadInt16(buffer, (int)headerSize + 4);
+            foreach (var (flag, virtualKey, down) in SideButtonFlags)
+            {
+                if ((buttonFlags & flag) == 0)
+                    continue;
+                HotkeyGesture incoming;
+                lock (heldKeys)
+                    incoming = Describe(virtualKey) with { IsMouse = true };
+                OnPhysicalInput(GlobalInputSource.RawInput, incoming, down);
+            }
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(buffer);
+        }
+        return IntPtr.Zero;
+    }
+
+    private void OnPhysicalInput(GlobalInputSource source, HotkeyGesture incoming, bool down)
+    {
         try
         {
             PhysicalGestureObserved?.Invoke(incoming, down);
+            // Raw Input can report a last press after the button was already released, so its
+            // presses must still be physically held.
+            if (!GlobalInputPhysicalStatePolicy.ShouldAccept(source, down, source == GlobalInputSource.RawInput && incoming.IsPressed()))
+                return;
             if (!down)
             {
                 // A release is matched by key alone; its modifiers may already be up.
-                Observe(GlobalInputSource.Hook, incoming, false);
+                Observe(source, incoming, false);
                 return;
             }
             if (HotkeyActionResolver.Resolve(incoming, ActionGestureProvider()) is { } configured)
-                Observe(GlobalInputSource.Hook, configured, true);
+                Observe(source, configured, true);
         }
         catch (Exception exception)
         {
-            // An exception must never return into the native hook chain.
+            // An exception must never return into the native hook or message chain.
             DiagnosticLog.Error("global-input", "处理全局按键失败。", exception);
         }
     }
@@ -156,6 +225,30 @@ public sealed class GlobalInputHookService
         if (deduplicator.TryObserve(source, gesture, down, out var published))
             GestureStateChanged?.Invoke(published, down);
     }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct RawInputDevice
+    {
+        public ushort UsagePage;
+        public ushort Usage;
+        public uint Flags;
+        public IntPtr Target;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct RawInputHeader
+    {
+        public uint Type;
+        public uint Size;
+        public IntPtr Device;
+        public IntPtr WParam;
+    }
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool RegisterRawInputDevices(RawInputDevice[] devices, uint count, uint size);
+
+    [DllImport("user32.dll")]
+    private static extern uint GetRawInputData(IntPtr rawInput, uint command, IntPtr data, ref uint size, uint headerSize);
 
     private sealed class Suppression(GlobalInputHookService owner) : IDisposable
     {

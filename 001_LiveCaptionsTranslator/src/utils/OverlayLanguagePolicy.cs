@@ -36,7 +36,7 @@ public static class OverlayLanguagePolicy
             "", 0, language, text, default, default, true)
             {
                 Speaker = SpeakerRole.Teammate,
-                AudioSource = screenChat ? AudioSourceKind.ScreenChat : AudioSourceKind.Teammate
+                AudioSource = screenChat ? AudioSourceKind.ScreenChat : AudioSourceKind.SystemLoopback
             },
             myLanguage);
     }

@@ -12,9 +12,11 @@
 # AvailableLanguages.
 
 $ErrorActionPreference = 'Stop'
+# The standard streams are opened directly, so the host's console code page never applies.
 $utf8 = New-Object System.Text.UTF8Encoding $false
-[Console]::InputEncoding = $utf8
-[Console]::OutputEncoding = $utf8
+$stdin = New-Object System.IO.StreamReader ([Console]::OpenStandardInput()), $utf8
+$stdout = New-Object System.IO.StreamWriter ([Console]::OpenStandardOutput()), $utf8
+$stdout.AutoFlush = $true
 # Some hosts add type data that makes arrays serialize as {"value":…,"Count":…}.
 Remove-TypeData System.Array -ErrorAction SilentlyContinue
 
@@ -160,7 +162,7 @@ function Invoke-Request($request, $reply) {
 }
 
 while ($true) {
-    $text = [Console]::In.ReadLine()
+    $text = $stdin.ReadLine()
     if ($null -eq $text) { break }
     if ([string]::IsNullOrWhiteSpace($text)) { continue }
     $reply = New-Reply
@@ -171,6 +173,5 @@ while ($true) {
         $reply.Error = 'Windows 文字识别失败，请重试。'
         $reply.DebugError = $_.Exception.Message
     }
-    [Console]::Out.WriteLine((ConvertTo-Json -InputObject $reply -Compress -Depth 5))
-    [Console]::Out.Flush()
+    $stdout.WriteLine((ConvertTo-Json -InputObject $reply -Compress -Depth 5))
 }

@@ -3,12 +3,12 @@ using System.Reflection;
 
 namespace LiveCaptionsTranslator.utils;
 
-public static class RuntimeVersion
+public static class AppVersion
 {
     /// <summary>
     /// User-visible runtime version, sourced from the assembly identity.
     /// </summary>
-    public static string Current =>
+    public static string Display =>
         Format(Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0, 0));
 
     public static string Format(Version version)
