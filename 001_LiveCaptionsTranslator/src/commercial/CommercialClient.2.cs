@@ -108,7 +108,7 @@ public sealed partial class CommercialClient
                 };
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException
-            or JsonException or NotSupportedException or InvalidOperationException
+            or InvalidDataException or JsonException or NotSupportedException or InvalidOperationException
             || exception is TaskCanceledException && !cancellationToken.IsCancellationRequested)
         {
             utils.DiagnosticLog.Warning("glossary-sync",
@@ -285,8 +285,8 @@ public sealed partial class CommercialClient
                     3, resources[0].ConfigVersion, gameId, resources), null, cancellationToken);
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException
-            or UnauthorizedAccessException or InvalidOperationException or JsonException
-            or NotSupportedException or CryptographicException)
+            or InvalidDataException or UnauthorizedAccessException or InvalidOperationException
+            or JsonException or NotSupportedException or CryptographicException)
         {
             utils.DiagnosticLog.Warning("glossary-sync",
                 "运行时词库资源准备失败，继续使用已采用缓存；错误=" + exception.GetType().Name);

@@ -1705,7 +1705,7 @@ public sealed partial class CommercialClient : IDisposable
             // itself counts as the first contact.
             while (!cancellationToken.IsCancellationRequested && sessionId is not null)
             {
-                await Task.Delay(HeartbeatInterval, cancellationToken);
+                await Task.Delay(HeartbeatInterval, timeProvider, cancellationToken);
                 // The session id is re-read after the delay because stop or a rejection may have
                 // cleared it in the meantime.
                 string? heartbeatRuntime = sessionId;
@@ -1724,8 +1724,7 @@ public sealed partial class CommercialClient : IDisposable
                     if (externalStop is not null)
                         await externalStop();
                     else
-                        await Application.Current.Dispatcher.InvokeAsync(
-                            () => Translator.RecognitionController.StopRecognitionAsync(true));
+                        await StopRecognitionOnDispatcher();
                     // After recognition has stopped, the session may already be cleared. A
                     // best-effort stop and local cleanup run only if a runtime is still recorded.
                     // CancellationToken.None is used so this shutdown message is not cut off by
@@ -1754,6 +1753,10 @@ public sealed partial class CommercialClient : IDisposable
             }
         }
     }
+    // Kept out of RunHeartbeatAsync so that the loop itself names no WPF type.
+    private static Task StopRecognitionOnDispatcher() =>
+        Application.Current.Dispatcher.InvokeAsync(
+            () => Translator.RecognitionController.StopRecognitionAsync(true)).Task;
     internal string MeteringDiagnostics =>
         $"runtime={sessionId ?? "none"};outcome={lastHeartbeatOutcome};" +
         $"lastConfirmed={lastSuccessfulMeteringContactUtc:O};stopReason={lastHeartbeatStopReason}";

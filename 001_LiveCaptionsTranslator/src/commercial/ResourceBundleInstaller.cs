@@ -23,7 +23,7 @@ public static class ResourceBundleInstaller
                 bundle, progress, cancellationToken);
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException
-            or JsonException or InvalidOperationException or UnauthorizedAccessException)
+            or JsonException or InvalidDataException or InvalidOperationException or UnauthorizedAccessException)
         {
             utils.DiagnosticLog.Error("resource-install", displayName + "准备失败。", exception);
             throw new IOException($"{displayName}下载失败，请检查网络后重试。", exception);
