@@ -70,7 +70,8 @@ internal sealed class LoopbackServer : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        listener.Stop();
+        // Close alone: after Stop, the managed listener's Close binds the port again to unregister
+        // it, which can take a port another server has just been given.
         listener.Close();
         try { await loop; } catch (Exception) { }
     }
