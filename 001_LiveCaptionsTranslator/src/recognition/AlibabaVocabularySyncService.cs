@@ -54,8 +54,8 @@ public sealed class AlibabaVocabularySyncService : IDisposable
             gameId.Equals("other", StringComparison.OrdinalIgnoreCase) ? null! : gameId,
             language,
             cancellationToken).ConfigureAwait(false);
+        // The compiler already leaves out hotwords that fail IsValidHotwordText.
         IReadOnlyList<RecognitionHotword> hotwords = GlossaryIndexCompiler.Compile(glossary, language).Hotwords
-            .Where(hotword => IsValidHotwordText(hotword.Text))
             .Take(MaximumHotwords)
             .ToArray();
 
