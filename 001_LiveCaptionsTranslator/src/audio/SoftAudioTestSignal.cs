@@ -53,7 +53,7 @@ internal sealed class SoftAudioTestSignal : ISampleProvider
             // Both channels of a frame share one time value, since position counts interleaved
             // samples.
             var time = (position / 2) / (double)sampleRate;
-            buffer[offset + i] = (float)(PeakGain * Envelope(time) * Math.Sin(Phase(time)));
+            buffer[offset + i] = (float)Sample(time);
             position++;
         }
         return available;
@@ -70,8 +70,7 @@ internal sealed class SoftAudioTestSignal : ISampleProvider
         double referenceEnergy = 0;
         for (var i = 0; i < reference.Length; i++)
         {
-            var time = i / (double)MatchSampleRate;
-            reference[i] = (float)(PeakGain * Envelope(time) * Math.Sin(Phase(time)));
+            reference[i] = (float)Sample(i / (double)MatchSampleRate);
             referenceEnergy += reference[i] * (double)reference[i];
         }
         if (samples.Length < reference.Length)
@@ -109,6 +108,9 @@ internal sealed class SoftAudioTestSignal : ISampleProvider
             amplitude,
             bestConfidence);
     }
+
+    /// <summary>The chirp at a time from its start: what Read plays and what Match looks for.</summary>
+    private double Sample(double time) => PeakGain * Envelope(time) * Math.Sin(Phase(time));
 
     private double Phase(double time) =>
         2 * Math.PI * (startFrequency * time + (endFrequency - startFrequency) * time * time / (2 * Duration.TotalSeconds));

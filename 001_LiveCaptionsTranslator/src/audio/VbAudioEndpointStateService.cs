@@ -22,7 +22,7 @@ public sealed class VbAudioEndpointStateService
     public Task<VbAudioEndpointChangeResult> EnableAllVoiceMeeterEndpointsAsync(
         CancellationToken cancellationToken = default) =>
         Task.Run(() => SetVisibility(
-            Enumerate(DeviceState.Disabled).Select(endpoint => endpoint.InstanceId).ToArray(),
+            InstanceIds(DeviceState.Disabled, _ => true),
             true,
             "已显示全部 VoiceMeeter 端点。",
             cancellationToken), cancellationToken);
@@ -31,27 +31,21 @@ public sealed class VbAudioEndpointStateService
     public Task<VbAudioEndpointChangeResult> EnsureEndpointsEnabledAsync(
         IReadOnlyCollection<string> endpointIds,
         CancellationToken cancellationToken = default) =>
-        Task.Run(() =>
-        {
-            var disabled = Enumerate(DeviceState.Disabled)
-                .Select(endpoint => endpoint.InstanceId)
-                .Where(id => endpointIds.Contains(id, StringComparer.OrdinalIgnoreCase))
-                .ToArray();
-            return SetVisibility(disabled, true, "必要 VoiceMeeter 端点已启用。", cancellationToken);
-        }, cancellationToken);
+        Task.Run(() => SetVisibility(
+            InstanceIds(DeviceState.Disabled, id => endpointIds.Contains(id, StringComparer.OrdinalIgnoreCase)),
+            true,
+            "必要 VoiceMeeter 端点已启用。",
+            cancellationToken), cancellationToken);
 
     /// <summary>Hides every active VoiceMeeter endpoint that is not protected.</summary>
     public Task<VbAudioEndpointChangeResult> HideUnusedAsync(
         IReadOnlyCollection<string> protectedEndpointIds,
         CancellationToken cancellationToken = default) =>
-        Task.Run(() =>
-        {
-            var unused = Enumerate(DeviceState.Active)
-                .Select(endpoint => endpoint.InstanceId)
-                .Where(id => !protectedEndpointIds.Contains(id, StringComparer.OrdinalIgnoreCase))
-                .ToArray();
-            return SetVisibility(unused, false, "已隐藏未使用的 VoiceMeeter 端点。", cancellationToken);
-        }, cancellationToken);
+        Task.Run(() => SetVisibility(
+            InstanceIds(DeviceState.Active, id => !protectedEndpointIds.Contains(id, StringComparer.OrdinalIgnoreCase)),
+            false,
+            "已隐藏未使用的 VoiceMeeter 端点。",
+            cancellationToken), cancellationToken);
 
     public Task<VbAudioEndpointChangeResult> RehideEndpointsAsync(
         IReadOnlyCollection<string> endpointIds,
@@ -64,6 +58,10 @@ public sealed class VbAudioEndpointStateService
         CancellationToken cancellationToken = default) =>
         Task.Run(() => SetVisibility(endpointIds, true, "已恢复隐藏的 VoiceMeeter 端点。", cancellationToken),
             cancellationToken);
+
+    /// <summary>The instance IDs of the VoiceMeeter endpoints in the given state that pass the filter.</summary>
+    private static string[] InstanceIds(DeviceState state, Func<string, bool> include) =>
+        Enumerate(state).Select(endpoint => endpoint.InstanceId).Where(include).ToArray();
 
     private static IReadOnlyList<VbAudioEndpointState> Enumerate(DeviceState state)
     {
