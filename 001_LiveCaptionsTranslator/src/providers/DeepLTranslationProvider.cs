@@ -33,9 +33,7 @@ public sealed class DeepLTranslationProvider : TranslationProviderBase, IDisposa
         Uri? endpoint = null)
     {
         this.apiKey = apiKey;
-        this.client = client ?? ClientNetwork.CreateHttpClient();
-        if (client is null)
-            this.client.Timeout = TimeSpan.FromSeconds(20);
+        this.client = client ?? ClientNetwork.CreateHttpClient(TimeSpan.FromSeconds(20));
         this.endpoint = endpoint ?? new Uri(freeApi
             ? "https://api-free.deepl.com/v2/translate"
             : "https://api.deepl.com/v2/translate");

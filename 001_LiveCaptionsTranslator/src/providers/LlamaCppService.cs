@@ -19,20 +19,17 @@ public sealed class LlamaCppService : ILocalLlmService
     private static readonly TimeSpan StartupTimeout = TimeSpan.FromMinutes(2);
 
     private readonly LocalLlmOptions options;
-    private readonly HttpClient client;
-    private readonly bool ownsClient;
+    // The server is on loopback, so requests never go through a proxy.
+    private readonly HttpClient client = new(new SocketsHttpHandler { UseProxy = false })
+    {
+        Timeout = TimeSpan.FromSeconds(2)
+    };
     private readonly SemaphoreSlim gate = new(1, 1);
     private Process? process;
 
-    public LlamaCppService(LocalLlmOptions options, HttpClient? client = null)
+    public LlamaCppService(LocalLlmOptions options)
     {
         this.options = options;
-        // The server is on loopback, so requests never go through a proxy.
-        this.client = client ?? new HttpClient(new SocketsHttpHandler { UseProxy = false })
-        {
-            Timeout = TimeSpan.FromSeconds(2)
-        };
-        ownsClient = client is null;
         Endpoint = new Uri($"http://127.0.0.1:{options.Port}/");
     }
 
@@ -103,7 +100,7 @@ public sealed class LlamaCppService : ILocalLlmService
             await process.WaitForExitAsync();
         }
         process?.Dispose();
-        if (ownsClient) client.Dispose();
+        client.Dispose();
         gate.Dispose();
     }
 }
