@@ -64,13 +64,17 @@ function New-Reply {
 
 function Invoke-Request($request, $reply) {
     $tag = [string] $request.Language
-    $reply.AvailableLanguages = Get-AvailableLanguages
     if ([string]::IsNullOrWhiteSpace($tag)) {
         $reply.Error = '未指定聊天识别语言。'
         return
     }
     $language = New-Object Windows.Globalization.Language $tag
     $reply.LanguageAvailable = [Windows.Media.Ocr.OcrEngine]::IsLanguageSupported($language)
+    # The installed list answers probes and a missing language; frames, read several times a
+    # second, skip it.
+    if ($request.probeOnly -or -not $reply.LanguageAvailable) {
+        $reply.AvailableLanguages = Get-AvailableLanguages
+    }
     if ($request.probeOnly) {
         $reply.Skipped = $true
         return
