@@ -2,8 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Input;
 using LiveCaptionsTranslator.ocr;
 using LiveCaptionsTranslator.presentation;
@@ -23,85 +21,14 @@ public sealed class EchoConfirmWindow : Window
 
     public EchoConfirmWindow(string title, string description, string acceptText, string? detail = null, bool noticeOnly = false)
     {
-        Title = title;
-        Width = 740;
-        SizeToContent = SizeToContent.Height;
-        WindowStyle = WindowStyle.None;
-        ResizeMode = ResizeMode.NoResize;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        // The styles must be merged before any FindResource call below, or those lookups throw
-        // because the keys are not yet reachable.
-        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/GameVoiceCN;component/src/presentation/Beta13DialogStyles.xaml", UriKind.Relative) });
-
-        var root = new Grid();
-        // The shadow is a separate non-hit-testable sibling drawn under Surface, because Surface
-        // clips to its rounded radius and would clip its own DropShadowEffect. It shares Surface's
-        // margin so both line up exactly.
-        var shadow = new Border
-        {
-            Background = (Brush)FindResource("BetaDialogBackground"),
-            CornerRadius = new CornerRadius(36),
-            Margin = new Thickness(90, 62, 90, 118),
-            IsHitTestVisible = false,
-            Effect = new DropShadowEffect { Color = Color.FromRgb(16, 20, 24), Opacity = 0.28, BlurRadius = 120, ShadowDepth = 28, Direction = 270 }
-        };
-        root.Children.Add(shadow);
-        Surface = new Border
-        {
-            Background = (Brush)FindResource("BetaDialogBackground"),
-            CornerRadius = new CornerRadius(36),
-            Margin = shadow.Margin,
-            Padding = new Thickness(32)
-        };
-        RoundedSurface.SetClipToRadius(Surface, true);
-        root.Children.Add(Surface);
-
-        var content = new StackPanel();
-        Surface.Child = content;
-        var header = new Grid();
-        PrototypeDialog.SetIsDragHandle(header, true);
-        content.Children.Add(header);
-        var copy = new StackPanel { Margin = new Thickness(0, 0, 46, 0) };
-        header.Children.Add(copy);
-        copy.Children.Add(new TextBlock
-        {
-            Text = title,
-            Style = (Style)FindResource("BetaDialogTitle"),
-            FontSize = 24,
-            LineHeight = 38,
-            TextWrapping = TextWrapping.Wrap
-        });
-        copy.Children.Add(new TextBlock
-        {
-            Text = description,
-            Style = (Style)FindResource("BetaDialogDescription"),
-            FontSize = 12,
-            LineHeight = 19,
-            Margin = new Thickness(0, 4, 0, 0),
-            TextWrapping = TextWrapping.Wrap
-        });
-        var close = new Button
-        {
-            Content = "×",
-            Style = (Style)FindResource("BetaDialogClose"),
-            HorizontalAlignment = HorizontalAlignment.Right,
-            VerticalAlignment = VerticalAlignment.Top,
-            ToolTip = "关闭"
-        };
-        close.Click += (_, _) => Close();
-        header.Children.Add(close);
+        StackPanel content = DialogChrome.Apply(this, title, description, out _);
+        Surface = (Border)content.Parent;
         if (!string.IsNullOrWhiteSpace(detail))
-            content.Children.Add(new TextBlock
-            {
-                Text = detail,
-                Style = (Style)FindResource("BetaDialogDescription"),
-                FontSize = 12,
-                LineHeight = 19,
-                Margin = new Thickness(0, 24, 0, 0),
-                TextWrapping = TextWrapping.Wrap
-            });
+        {
+            TextBlock detailText = DialogChrome.Text(this, detail);
+            detailText.Margin = new Thickness(0, 24, 0, 0);
+            content.Children.Add(detailText);
+        }
 
         var actions = new Grid { Margin = new Thickness(0, 24, 0, 0) };
         content.Children.Add(actions);
@@ -137,8 +64,6 @@ public sealed class EchoConfirmWindow : Window
         // the accept result reaches either caller by the same route.
         AcceptButton.Click += (_, _) => NonBlockingWindow.Complete(this, true);
 
-        Content = root;
-        EchoMotion.SetDialog(this, true);
         // Confirm dialogs focus Cancel so a stray Enter or Space does not accept by accident.
         // Notice dialogs focus the only visible button.
         Loaded += (_, _) => Keyboard.Focus(noticeOnly ? AcceptButton : CancelButton);
