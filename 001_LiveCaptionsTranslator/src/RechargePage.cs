@@ -166,14 +166,19 @@ public sealed class RechargePage : Page
             if (order is null && await client.GetPendingMonthlyOrderAsync(token) is { } pending && !token.IsCancellationRequested)
                 ShowOrder(FromJianPay(pending));
         }
-        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or JsonException
-            or InvalidOperationException or OperationCanceledException)
+        catch (Exception ex) when (IsServiceFailure(ex))
         {
             if (!token.IsCancellationRequested)
                 statusText.Text = "充值服务暂时不可用：" + ClientSafePresentation.Error(ex.Message);
         }
     }
+
+    /// <summary>
+    /// The failures a load or an order shows as a status line; the handlers write nothing once
+    /// the page's token is cancelled, so a cancellation by unloading passes silently.
+    /// </summary>
+    private static bool IsServiceFailure(Exception ex) => ex is HttpRequestException or InvalidDataException
+        or JsonException or InvalidOperationException or OperationCanceledException;
 
     private async Task RefreshBalanceAsync(CancellationToken token)
     {
@@ -253,9 +258,7 @@ public sealed class RechargePage : Page
             }
             ShowOrder(FromJianPay(created));
         }
-        catch (OperationCanceledException) when (current.IsCancellationRequested) { }
-        catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or JsonException
-            or InvalidOperationException or OperationCanceledException)
+        catch (Exception ex) when (IsServiceFailure(ex))
         {
             if (!current.IsCancellationRequested)
                 statusText.Text = "订单没有创建成功：" + ClientSafePresentation.Error(ex.Message);

@@ -32,8 +32,7 @@ internal sealed class Accounts
         lock (gate)
         {
             Account? existing = Find(email);
-            if (purpose == "register" && existing is not null) return Failure("identity_exists");
-            if (purpose == "change_email" && existing is not null) return Failure("identity_exists");
+            if (purpose is "register" or "change_email" && existing is not null) return Failure("identity_exists");
             if (purpose == "reset_password" && existing is null) return Failure("account_not_found");
             string throttle = purpose + "|" + email;
             if (lastSent.TryGetValue(throttle, out DateTimeOffset sent) && DateTimeOffset.UtcNow - sent < ResendInterval)
