@@ -20,7 +20,6 @@ public sealed class GameInputInjectionService : IGameInputInjectionService
     private const uint KeyEventScanCode = 0x0008;
     private const uint MouseEventXDown = 0x0080;
     private const uint MouseEventXUp = 0x0100;
-    private const int VkXButton1 = 0x05;
     private const int VkXButton2 = 0x06;
 
     private readonly object sync = new();
@@ -40,11 +39,11 @@ public sealed class GameInputInjectionService : IGameInputInjectionService
             var downs = new List<Input>();
             // Modifiers go down first with the side the binding names; an unsided binding uses the
             // left key.
-            if (gesture.Modifiers.HasFlag(ModifierKeys.Control)) downs.Add(Key(gesture.RightControl ? 0xA3 : 0xA2, false));
-            if (gesture.Modifiers.HasFlag(ModifierKeys.Alt)) downs.Add(Key(gesture.RightAlt ? 0xA5 : 0xA4, false));
-            if (gesture.Modifiers.HasFlag(ModifierKeys.Shift)) downs.Add(Key(gesture.RightShift ? 0xA1 : 0xA0, false));
-            if (gesture.Modifiers.HasFlag(ModifierKeys.Windows)) downs.Add(Key(0x5B, false));
-            downs.Add(gesture.IsMouse ? XButton(gesture.VirtualKey, false) : Key(gesture.VirtualKey, false));
+            if (gesture.Modifiers.HasFlag(ModifierKeys.Control)) downs.Add(Key(gesture.RightControl ? 0xA3 : 0xA2));
+            if (gesture.Modifiers.HasFlag(ModifierKeys.Alt)) downs.Add(Key(gesture.RightAlt ? 0xA5 : 0xA4));
+            if (gesture.Modifiers.HasFlag(ModifierKeys.Shift)) downs.Add(Key(gesture.RightShift ? 0xA1 : 0xA0));
+            if (gesture.Modifiers.HasFlag(ModifierKeys.Windows)) downs.Add(Key(0x5B));
+            downs.Add(gesture.IsMouse ? XButton(gesture.VirtualKey) : Key(gesture.VirtualKey));
             foreach (var input in downs)
             {
                 Send(input);
@@ -79,10 +78,10 @@ public sealed class GameInputInjectionService : IGameInputInjectionService
         ReleaseAll();
     }
 
-    private static Input Key(int virtualKey, bool up)
+    private static Input Key(int virtualKey)
     {
         var scanCode = (ushort)MapVirtualKey((uint)virtualKey, 0);
-        var flags = KeyEventScanCode | (IsExtended(virtualKey) ? KeyEventExtendedKey : 0) | (up ? KeyEventKeyUp : 0);
+        var flags = KeyEventScanCode | (IsExtended(virtualKey) ? KeyEventExtendedKey : 0);
         return new Input
         {
             Type = InputKeyboard,
@@ -90,7 +89,7 @@ public sealed class GameInputInjectionService : IGameInputInjectionService
         };
     }
 
-    private static Input XButton(int virtualKey, bool up) => new()
+    private static Input XButton(int virtualKey) => new()
     {
         Type = InputMouse,
         Data = new InputUnion
@@ -98,14 +97,20 @@ public sealed class GameInputInjectionService : IGameInputInjectionService
             Mouse = new MouseInput
             {
                 MouseData = virtualKey == VkXButton2 ? 2u : 1u,
-                Flags = up ? MouseEventXUp : MouseEventXDown
+                Flags = MouseEventXDown
             }
         }
     };
 
-    private static Input Release(Input pressed) => pressed.Type == InputMouse
-        ? XButton(pressed.Data.Mouse.MouseData == 2 ? VkXButton2 : VkXButton1, true)
-        : Key(pressed.Data.Keyboard.VirtualKey, true);
+    /// <summary>
+    /// The same input with its release flag: a key keeps its scan code and extended flag.
+    /// </summary>
+    private static Input Release(Input pressed)
+    {
+        if (pressed.Type == InputMouse) pressed.Data.Mouse.Flags = MouseEventXUp;
+        else pressed.Data.Keyboard.Flags |= KeyEventKeyUp;
+        return pressed;
+    }
 
     /// <summary>
     /// Right-hand modifiers, the navigation block and the arrows carry the extended-key flag, or
