@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace LiveCaptionsTranslator.commercial;
 
 /// <summary>
-/// JSON snapshot files of the commercial caches. A read that fails for any file reason is a
-/// cache miss; a write goes to a side file that then replaces the target in one move.
+/// JSON snapshot files and stored clips of the commercial caches. A read that fails for any file
+/// reason is a cache miss; a write goes to a side file that then replaces the target in one move.
 /// </summary>
 internal static class CommercialCacheFile {
     private static readonly JsonSerializerOptions JsonOptions = new() {
@@ -22,11 +22,14 @@ internal static class CommercialCacheFile {
         }
     }
 
-    internal static async Task WriteAsync<T>(string path, T value, CancellationToken cancellationToken) {
+    internal static Task WriteAsync<T>(string path, T value, CancellationToken cancellationToken) =>
+        WriteBytesAsync(path, JsonSerializer.SerializeToUtf8Bytes(value, JsonOptions), cancellationToken);
+
+    internal static async Task WriteBytesAsync(string path, byte[] bytes, CancellationToken cancellationToken) {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try {
-            await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(value, JsonOptions), cancellationToken);
+            await File.WriteAllBytesAsync(temporary, bytes, cancellationToken);
             File.Move(temporary, path, true);
         } finally {
             if (File.Exists(temporary)) File.Delete(temporary);

@@ -55,8 +55,7 @@ public sealed partial class CommercialClient
             {
                 // A refresh endpoint that could not be reached leaves the licence unknown; only an
                 // answer of the service itself decides it.
-                if (authenticationRejected || (int)response.StatusCode >= 500
-                    || response.StatusCode is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests)
+                if (authenticationRejected || IsServiceOutage(response.StatusCode))
                     return new CommercialLicense(CommercialOutcome.ServerUnavailable,
                         $"http_{(int)response.StatusCode}", null);
                 if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
@@ -157,6 +156,12 @@ public sealed partial class CommercialClient
     public bool HasUsableLocalTrust(CommercialLicense status) =>
         status.Outcome is null && status.Reply is { Valid: true, RemainingSeconds: > 0 }
         && !string.IsNullOrWhiteSpace(DeviceToken);
+
+    /// <summary>
+    /// Server errors, 408 and 429: the service was out or throttled and judged nothing.
+    /// </summary>
+    private static bool IsServiceOutage(HttpStatusCode status) =>
+        (int)status >= 500 || status is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests;
 
     private static CommercialException LicenseServiceUnavailable() =>
         new("无法连接授权服务，请检查网络后重试。");
@@ -438,8 +443,7 @@ public sealed partial class CommercialClient
                 null, HttpCompletionOption.ResponseContentRead, cancellationToken);
             // Server errors and throttling are outages; every other status is the server's answer,
             // with or without a readable reply.
-            answered = (int)response.StatusCode < 500
-                && response.StatusCode is not (HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests);
+            answered = !IsServiceOutage(response.StatusCode);
             if (answered)
                 result = await ReadJsonOrNullAsync<MeterReply>(response, cancellationToken);
             confirmed = response.IsSuccessStatusCode && result?.Active == true

@@ -2,9 +2,6 @@ namespace LiveCaptionsTranslator.commercial;
 
 /// <summary>最近一份有效套餐目录。</summary>
 public sealed class CommercialPaymentProductCache {
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new() {
-        PropertyNameCaseInsensitive = true,
-    };
     private readonly string path;
 
     public CommercialPaymentProductCache(string? rootDirectory = null) {
@@ -15,14 +12,8 @@ public sealed class CommercialPaymentProductCache {
     }
 
     public CommercialPaymentProductSnapshot? Load() {
-        if (!File.Exists(path)) return null;
-        try {
-            var snapshot = System.Text.Json.JsonSerializer.Deserialize<CommercialPaymentProductSnapshot>(
-                File.ReadAllText(path), JsonOptions);
-            return IsValid(snapshot) ? snapshot : null;
-        } catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException or UnauthorizedAccessException) {
-            return null;
-        }
+        var snapshot = CommercialCacheFile.Read<CommercialPaymentProductSnapshot>(path);
+        return IsValid(snapshot) ? snapshot : null;
     }
 
     public async Task StoreAsync(IEnumerable<JianPayProductReply> products, DateTimeOffset savedAt,
@@ -32,11 +23,8 @@ public sealed class CommercialPaymentProductCache {
         if (!values.All(IsValid)) throw new InvalidDataException("套餐目录不完整，保留上一份有效缓存。");
         // Writes to a side file then replaces in one move, so a failed or cancelled write never
         // truncates the last valid cache.
-        string temporary = path + ".tmp";
         var snapshot = new CommercialPaymentProductSnapshot(1, savedAt, values);
-        await File.WriteAllTextAsync(temporary, System.Text.Json.JsonSerializer.Serialize(snapshot, JsonOptions),
-            cancellationToken);
-        File.Move(temporary, path, true);
+        await CommercialCacheFile.WriteAsync(path, snapshot, cancellationToken);
     }
 
     /// <summary>

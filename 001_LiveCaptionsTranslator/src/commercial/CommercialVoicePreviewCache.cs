@@ -108,15 +108,7 @@ public sealed class CommercialVoicePreviewCache {
         byte[] audio = await response.Content.ReadAsByteArrayAsync(cancellationToken);
         if (!Hash(audio).Equals(preview.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("试听音频 SHA-256 校验失败。");
-        string path = AudioPath(preview.Sha256);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        string temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try {
-            await File.WriteAllBytesAsync(temporary, audio, cancellationToken);
-            File.Move(temporary, path, true);
-        } finally {
-            if (File.Exists(temporary)) File.Delete(temporary);
-        }
+        await CommercialCacheFile.WriteBytesAsync(AudioPath(preview.Sha256), audio, cancellationToken);
     }
 
     private string IndexPath(string language) => Path.Combine(root, "index-" + language + ".json");
