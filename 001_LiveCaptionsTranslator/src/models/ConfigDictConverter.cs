@@ -50,7 +50,12 @@ namespace LiveCaptionsTranslator.models
             writer.WriteEndObject();
         }
 
-        private static Type ConfigType(string apiName)
+        /// <summary>
+        /// With a namespace-qualified name and no assembly, Type.GetType searches only the calling
+        /// assembly and the core library. A config class for an API must live in this assembly
+        /// under this namespace, or the base TranslateAPIConfig is used.
+        /// </summary>
+        internal static Type ConfigType(string apiName)
         {
             var configType = Type.GetType($"LiveCaptionsTranslator.models.{apiName}Config");
             return configType != null && typeof(TranslateAPIConfig).IsAssignableFrom(configType)

@@ -69,10 +69,7 @@ namespace LiveCaptionsTranslator.models
         {
             var defaults = self ? CreateSelf() : new RecognitionLaneSettings();
             LanguageMode = LanguageMode is FollowHomepage or Automatic or Fixed ? LanguageMode : defaults.LanguageMode;
-            string code = LanguageCode?.Trim().ToLowerInvariant() ?? "";
-            LanguageCode = code.Length > 0 && code.All(character => char.IsLetter(character) || character == '-')
-                ? code
-                : defaults.LanguageCode;
+            LanguageCode = Setting.NormalizeRecognitionLanguage(LanguageCode, defaults.LanguageCode);
             ModelId = string.IsNullOrWhiteSpace(ModelId) ? defaults.ModelId : ModelId.Trim();
             SampleRate = SampleRate is 8000 or 16000 ? SampleRate : 0;
             NoiseThreshold = double.IsFinite(NoiseThreshold) ? Math.Clamp(NoiseThreshold, -1.0, 1.0) : 0;

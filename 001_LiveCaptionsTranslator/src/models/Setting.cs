@@ -1945,23 +1945,10 @@ namespace LiveCaptionsTranslator.models
             {
                 if (!setting.Configs.ContainsKey(apiName))
                 {
-                    // With a namespace-qualified name and no assembly, Type.GetType searches only
-                    // the calling assembly and the core library. A config class for an API must
-                    // live in this assembly under this namespace, or the base TranslateAPIConfig
-                    // is used.
-                    var configType = Type.GetType($"LiveCaptionsTranslator.models.{apiName}Config");
-                    
-                    if (configType != null && typeof(TranslateAPIConfig).IsAssignableFrom(configType))
+                    setting.Configs[apiName] = new List<TranslateAPIConfig>
                     {
-                        setting.Configs[apiName] = new List<TranslateAPIConfig>
-                        {
-                            (TranslateAPIConfig)Activator.CreateInstance(configType)!
-                        };
-                    }
-                    else
-                    {
-                        setting.Configs[apiName] = new List<TranslateAPIConfig> { new TranslateAPIConfig() };
-                    }
+                        (TranslateAPIConfig)Activator.CreateInstance(ConfigDictConverter.ConfigType(apiName))!
+                    };
                 }
             }
 
@@ -2327,7 +2314,7 @@ namespace LiveCaptionsTranslator.models
         /// Lower-cases and trims. Anything holding a character that is not a letter or '-' returns
         /// the fallback. Example: "en-US" becomes "en-us", while "zh_CN" falls back.
         /// </summary>
-        private static string NormalizeRecognitionLanguage(string value, string fallback)
+        internal static string NormalizeRecognitionLanguage(string value, string fallback)
         {
             if (string.IsNullOrWhiteSpace(value)) return fallback;
             string normalized = value.Trim().ToLowerInvariant();

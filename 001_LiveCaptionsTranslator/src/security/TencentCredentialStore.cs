@@ -55,7 +55,7 @@ public sealed class TencentCredentialStore
     /// Copies managed bytes into unmanaged blobs for the native call and frees every buffer in
     /// finally, also when the call fails.
     /// </summary>
-    private static byte[] RunDpapi(byte[] data, byte[] entropy, bool protect)
+    internal static byte[] RunDpapi(byte[] data, byte[] entropy, bool protect)
     {
         var input = DataBlob.From(data);
         var optionalEntropy = DataBlob.From(entropy);

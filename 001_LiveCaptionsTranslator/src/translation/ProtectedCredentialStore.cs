@@ -1,8 +1,8 @@
 using System.ComponentModel;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using LiveCaptionsTranslator.security;
 using LiveCaptionsTranslator.utils;
 
 namespace LiveCaptionsTranslator.translation;
@@ -15,7 +15,6 @@ namespace LiveCaptionsTranslator.translation;
 /// </summary>
 public sealed class ProtectedCredentialStore
 {
-    private const int CryptProtectUiForbidden = 0x1;
     /// <summary>
     /// The errors DPAPI reports for data it cannot decrypt: a wrong purpose, another user or
     /// machine, or damaged bytes.
@@ -105,66 +104,18 @@ public sealed class ProtectedCredentialStore
     }
 
     /// <summary>
-    /// Copies the managed bytes into native blobs for the call and frees every buffer in finally,
-    /// also when the call fails.
+    /// The DPAPI call is TencentCredentialStore's; on unprotect, the errors DPAPI reports for data
+    /// it cannot decrypt become CryptographicException.
     /// </summary>
     private static byte[] RunDpapi(byte[] data, string purpose, bool protect)
     {
-        var input = DataBlob.From(data);
-        var entropy = DataBlob.From(Encoding.UTF8.GetBytes(purpose));
-        var output = new DataBlob();
         try
         {
-            bool ok = protect
-                ? CryptProtectData(ref input, null, ref entropy, IntPtr.Zero, IntPtr.Zero, CryptProtectUiForbidden, ref output)
-                : CryptUnprotectData(ref input, IntPtr.Zero, ref entropy, IntPtr.Zero, IntPtr.Zero, CryptProtectUiForbidden, ref output);
-            if (!ok)
-            {
-                int error = Marshal.GetLastWin32Error();
-                var failure = new Win32Exception(error);
-                if (!protect && error is ErrorInvalidData or NteBadData)
-                    throw new CryptographicException("受保护的数据无法解密：用途不符或数据已损坏。", failure);
-                throw failure;
-            }
-            byte[] result = new byte[output.Size];
-            Marshal.Copy(output.Data, result, 0, output.Size);
-            return result;
+            return TencentCredentialStore.RunDpapi(data, Encoding.UTF8.GetBytes(purpose), protect);
         }
-        finally
+        catch (Win32Exception failure) when (!protect && failure.NativeErrorCode is ErrorInvalidData or NteBadData)
         {
-            input.Free();
-            entropy.Free();
-            // DPAPI allocates the output and it must be released with LocalFree.
-            if (output.Data != IntPtr.Zero) LocalFree(output.Data);
-        }
-    }
-
-    [DllImport("crypt32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CryptProtectData(ref DataBlob dataIn, string? description, ref DataBlob optionalEntropy, IntPtr reserved, IntPtr promptStruct, int flags, ref DataBlob dataOut);
-    [DllImport("crypt32.dll", SetLastError = true)]
-    private static extern bool CryptUnprotectData(ref DataBlob dataIn, IntPtr description, ref DataBlob optionalEntropy, IntPtr reserved, IntPtr promptStruct, int flags, ref DataBlob dataOut);
-    [DllImport("kernel32.dll")] private static extern IntPtr LocalFree(IntPtr memory);
-
-    /// <summary>
-    /// The native DATA_BLOB layout: size first, then pointer.
-    /// </summary>
-    private struct DataBlob
-    {
-        public int Size;
-        public IntPtr Data;
-
-        public static DataBlob From(byte[] bytes)
-        {
-            // At least one byte is allocated, so an empty input still passes a valid pointer.
-            var blob = new DataBlob { Size = bytes.Length, Data = Marshal.AllocHGlobal(Math.Max(1, bytes.Length)) };
-            Marshal.Copy(bytes, 0, blob.Data, bytes.Length);
-            return blob;
-        }
-
-        public void Free()
-        {
-            if (Data != IntPtr.Zero) Marshal.FreeHGlobal(Data);
-            Data = IntPtr.Zero;
+            throw new CryptographicException("受保护的数据无法解密：用途不符或数据已损坏。", failure);
         }
     }
 }

@@ -23,50 +23,42 @@ internal static class ProxyFallbackClientWebSocket
         using (var attempt = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
         {
             attempt.CancelAfter(ProxyAttemptTimeout);
-            var socket = new ClientWebSocket();
             try
             {
-                configure(socket.Options);
-                await socket.ConnectAsync(endpoint, proxyInvoker, attempt.Token);
-                return socket;
+                return await ConnectCoreAsync(endpoint, configure, proxyInvoker, false, attempt.Token);
             }
             catch (Exception exception) when (exception is WebSocketException or HttpRequestException
                 || exception is OperationCanceledException && !cancellationToken.IsCancellationRequested)
             {
-                socket.Dispose();
                 DiagnosticLog.Warning("network", $"代理 WebSocket 连接失败，改为直连；地址={endpoint.Host}；原因={exception.GetType().Name}");
             }
-            catch
-            {
-                socket.Dispose();
-                throw;
-            }
         }
-        return await ConnectDirectCoreAsync(endpoint, configure, directInvoker, cancellationToken);
+        return await ConnectCoreAsync(endpoint, configure, directInvoker, true, cancellationToken);
     }
 
     public static Task<ClientWebSocket> ConnectDirectAsync(
         Uri endpoint,
         Action<ClientWebSocketOptions> configure,
         CancellationToken cancellationToken) =>
-        ConnectDirectCoreAsync(endpoint, configure, null, cancellationToken);
+        ConnectCoreAsync(endpoint, configure, null, true, cancellationToken);
 
     /// <summary>
-    /// Without a transport of its own the socket's proxy is cleared; a given direct transport
-    /// already bypasses the proxy.
+    /// A socket that fails to connect is disposed. Without a transport of its own a direct
+    /// socket's proxy is cleared; a given direct transport already bypasses the proxy.
     /// </summary>
-    private static async Task<ClientWebSocket> ConnectDirectCoreAsync(
+    private static async Task<ClientWebSocket> ConnectCoreAsync(
         Uri endpoint,
         Action<ClientWebSocketOptions> configure,
-        HttpMessageInvoker? directInvoker,
+        HttpMessageInvoker? invoker,
+        bool direct,
         CancellationToken cancellationToken)
     {
         var socket = new ClientWebSocket();
         try
         {
             configure(socket.Options);
-            if (directInvoker is null) socket.Options.Proxy = null;
-            await socket.ConnectAsync(endpoint, directInvoker, cancellationToken);
+            if (direct && invoker is null) socket.Options.Proxy = null;
+            await socket.ConnectAsync(endpoint, invoker, cancellationToken);
             return socket;
         }
         catch
