@@ -76,6 +76,24 @@ public sealed class SettingsTests
         Assert.Equal(RecognitionLaneSettings.Fixed, setting.SelfRecognition.LanguageMode);
     }
 
+    /// <summary>
+    /// A settings file that is not JSON is moved aside to ".bak", and packaged defaults are built in
+    /// its place. The defaults read the screen size through WPF, whose native start fails off
+    /// Windows, so here only the set-aside is checked.
+    /// </summary>
+    [Fact]
+    public void AFileThatIsNotJsonIsSetAside()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Setting.DefaultPath)!);
+        File.WriteAllText(Setting.DefaultPath, "{ not json");
+
+        try { Setting.Load(); }
+        catch (TypeInitializationException) when (!OperatingSystem.IsWindows()) { }
+
+        Assert.Equal("{ not json", File.ReadAllText(Setting.DefaultPath + ".bak"));
+        Assert.False(File.Exists(Setting.DefaultPath));
+    }
+
     private static Setting Load(string json)
     {
         var path = Path.Combine(TestHost.Root, $"setting-{Guid.NewGuid():N}.json");
