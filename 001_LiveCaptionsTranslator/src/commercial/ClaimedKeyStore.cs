@@ -7,8 +7,6 @@ namespace LiveCaptionsTranslator.commercial;
 /// </summary>
 internal static class ClaimedKeyStore
 {
-    private const string CredentialName = "gamevoice-commercial-license";
-
     /// <summary>
     /// Runs off the UI thread; false when nothing was stored or the store could not be changed.
     /// </summary>
@@ -17,9 +15,9 @@ internal static class ClaimedKeyStore
         try
         {
             var store = new LiveCaptionsTranslator.translation.ProtectedCredentialStore(null);
-            if (store.Load(CredentialName) is null)
+            if (store.Load(CommercialClient.CredentialName) is null)
                 return false;
-            store.Delete(CredentialName);
+            store.Delete(CommercialClient.CredentialName);
             return true;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException

@@ -25,7 +25,7 @@ namespace LiveCaptionsTranslator.commercial;
 
 public sealed partial class CommercialClient : IDisposable
 {
-    private const string CredentialName = "gamevoice-commercial-license";
+    internal const string CredentialName = "gamevoice-commercial-license";
     private const string BetaCredentialName = "gamevoice-beta-license";
     private const string DevelopmentCredentialName = "echo-development-runtime";
     private const string AccountCredentialName = "gamevoice-account-session";

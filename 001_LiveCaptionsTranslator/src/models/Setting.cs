@@ -2270,7 +2270,7 @@ namespace LiveCaptionsTranslator.models
         /// <summary>
         /// Trims first, then keeps at most 2000 UTF-16 code units. Null becomes "".
         /// </summary>
-        private static string LimitPrompt(string value)
+        internal static string LimitPrompt(string value)
         {
             string normalized = value?.Trim() ?? "";
             return normalized.Length > 2000 ? normalized[..2000] : normalized;

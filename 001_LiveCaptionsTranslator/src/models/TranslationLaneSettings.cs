@@ -65,8 +65,8 @@ namespace LiveCaptionsTranslator.models
                 : 0.1;
             TimeoutSeconds = Math.Clamp(TimeoutSeconds, 1, 120);
             ContextCount = Math.Clamp(ContextCount, 0, 5);
-            BackgroundPrompt = LimitPrompt(BackgroundPrompt);
-            TerminologyPrompt = LimitPrompt(TerminologyPrompt);
+            BackgroundPrompt = Setting.LimitPrompt(BackgroundPrompt);
+            TerminologyPrompt = Setting.LimitPrompt(TerminologyPrompt);
         }
 
         /// <summary>
@@ -78,12 +78,6 @@ namespace LiveCaptionsTranslator.models
             return trimmed.Length > 0 && trimmed.All(character => char.IsLetterOrDigit(character) || character == '-')
                 ? trimmed
                 : follow;
-        }
-
-        private static string LimitPrompt(string value)
-        {
-            string trimmed = value?.Trim() ?? "";
-            return trimmed.Length > 2000 ? trimmed[..2000] : trimmed;
         }
     }
 }
