@@ -294,24 +294,10 @@ public sealed class AccountTests : IDisposable
     }
 
     /// <summary>The update endpoint answers the manifest; any other path serves the bytes, ranges included.</summary>
-    private async Task Serve(HttpListenerContext context, UpdateManifest manifest, byte[]? bytes = null)
-    {
-        if (context.Request.Url!.AbsolutePath == "/api/v1/updates/latest")
-        {
-            await LoopbackServer.WriteAsync(context, JsonSerializer.Serialize(manifest, Web));
-            return;
-        }
-        bytes ??= package;
-        int from = context.Request.Headers["Range"] is { } range ? int.Parse(range["bytes=".Length..].TrimEnd('-')) : 0;
-        if (from > 0)
-        {
-            context.Response.StatusCode = 206;
-            context.Response.AddHeader("Content-Range", $"bytes {from}-{bytes.Length - 1}/{bytes.Length}");
-        }
-        context.Response.AddHeader("ETag", "\"pkg\"");
-        context.Response.ContentLength64 = bytes.Length - from;
-        await context.Response.OutputStream.WriteAsync(bytes.AsMemory(from));
-    }
+    private Task Serve(HttpListenerContext context, UpdateManifest manifest, byte[]? bytes = null) =>
+        context.Request.Url!.AbsolutePath == "/api/v1/updates/latest"
+            ? LoopbackServer.WriteAsync(context, JsonSerializer.Serialize(manifest, Web))
+            : LoopbackServer.WriteRangeAsync(context, bytes ?? package, "\"pkg\"");
 
     private static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
 

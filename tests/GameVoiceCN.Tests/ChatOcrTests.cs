@@ -101,24 +101,18 @@ public sealed class ChatOcrTests
         var interrupt = true;
         await using var server = new LoopbackServer(async context =>
         {
-            context.Response.AddHeader("ETag", "\"v1\"");
-            var from = context.Request.Headers["Range"] is { } range ? int.Parse(range[6..^1]) : 0;
-            if (from > 0)
+            if (!interrupt)
             {
-                context.Response.StatusCode = 206;
-                context.Response.AddHeader("Content-Range", $"bytes {from}-{payload.Length - 1}/{payload.Length}");
-            }
-            context.Response.ContentLength64 = payload.Length - from;
-            if (interrupt)
-            {
-                // The first transfer breaks off after 16 KiB.
-                interrupt = false;
-                await context.Response.OutputStream.WriteAsync(payload.AsMemory(0, 16 * 1024));
-                await context.Response.OutputStream.FlushAsync();
-                context.Response.Abort();
+                await LoopbackServer.WriteRangeAsync(context, payload, "\"v1\"");
                 return;
             }
-            await context.Response.OutputStream.WriteAsync(payload.AsMemory(from));
+            // The first transfer breaks off after 16 KiB.
+            interrupt = false;
+            context.Response.AddHeader("ETag", "\"v1\"");
+            context.Response.ContentLength64 = payload.Length;
+            await context.Response.OutputStream.WriteAsync(payload.AsMemory(0, 16 * 1024));
+            await context.Response.OutputStream.FlushAsync();
+            context.Response.Abort();
         });
         var (asset, cache) = Asset(server, payload);
         var downloader = new OcrAssetDownloader(new HttpClient());

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using GameVoiceCN.Tests.Support;
 using LiveCaptionsTranslator.commercial;
+using LiveCaptionsTranslator.feedback;
 using LiveCaptionsTranslator.models;
 using LiveCaptionsTranslator.security;
 using LiveCaptionsTranslator.services;
@@ -170,27 +171,14 @@ public sealed class TtsTests
         return Encoding.UTF8.GetString(message.ToArray());
     }
 
-    /// <summary>A canonical mono 16-bit PCM wave holding a 440 Hz tone.</summary>
+    /// <summary>A canonical mono 16-bit PCM wave holding a 440 Hz tone, wrapped as stored TTS audio is.</summary>
     private static byte[] Wave(int seconds, int amplitude, int rate = 24000)
     {
-        var data = seconds * rate * 2;
-        var wave = new byte[44 + data];
-        "RIFF"u8.CopyTo(wave);
-        BinaryPrimitives.WriteInt32LittleEndian(wave.AsSpan(4), wave.Length - 8);
-        "WAVEfmt "u8.CopyTo(wave.AsSpan(8));
-        BinaryPrimitives.WriteInt32LittleEndian(wave.AsSpan(16), 16);
-        BinaryPrimitives.WriteInt16LittleEndian(wave.AsSpan(20), 1);
-        BinaryPrimitives.WriteInt16LittleEndian(wave.AsSpan(22), 1);
-        BinaryPrimitives.WriteInt32LittleEndian(wave.AsSpan(24), rate);
-        BinaryPrimitives.WriteInt32LittleEndian(wave.AsSpan(28), rate * 2);
-        BinaryPrimitives.WriteInt16LittleEndian(wave.AsSpan(32), 2);
-        BinaryPrimitives.WriteInt16LittleEndian(wave.AsSpan(34), 16);
-        "data"u8.CopyTo(wave.AsSpan(36));
-        BinaryPrimitives.WriteInt32LittleEndian(wave.AsSpan(40), data);
-        for (var i = 0; i < data / 2; i++)
-            BinaryPrimitives.WriteInt16LittleEndian(wave.AsSpan(44 + i * 2),
+        var pcm = new byte[seconds * rate * 2];
+        for (var i = 0; i < pcm.Length / 2; i++)
+            BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 2),
                 (short)Math.Clamp(Math.Round(amplitude * Math.Sin(2 * Math.PI * 440 * i / rate)), short.MinValue, short.MaxValue));
-        return wave;
+        return TtsAudioFormatParser.PrepareForStorage(pcm, $"audio/pcm; rate={rate}").Audio;
     }
 
     /// <summary>The headset preview the coordinator hands the live audio to.</summary>

@@ -65,6 +65,23 @@ internal sealed class LoopbackServer : IAsyncDisposable
         await context.Response.OutputStream.WriteAsync(bytes);
     }
 
+    /// <summary>
+    /// Answers the bytes with an ETag, from the start of a "bytes=N-" range on (206 with its
+    /// Content-Range) when the request asks for one.
+    /// </summary>
+    public static async Task WriteRangeAsync(HttpListenerContext context, byte[] bytes, string etag)
+    {
+        int from = context.Request.Headers["Range"] is { } range ? int.Parse(range["bytes=".Length..].TrimEnd('-')) : 0;
+        if (from > 0)
+        {
+            context.Response.StatusCode = 206;
+            context.Response.AddHeader("Content-Range", $"bytes {from}-{bytes.Length - 1}/{bytes.Length}");
+        }
+        context.Response.AddHeader("ETag", etag);
+        context.Response.ContentLength64 = bytes.Length - from;
+        await context.Response.OutputStream.WriteAsync(bytes.AsMemory(from));
+    }
+
     public static async Task<WebSocket> AcceptWebSocketAsync(HttpListenerContext context)
         => (await context.AcceptWebSocketAsync(null)).WebSocket;
 
