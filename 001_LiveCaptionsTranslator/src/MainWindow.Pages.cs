@@ -362,9 +362,14 @@ namespace LiveCaptionsTranslator
                         && confirmed == true
                         && status_window.Action == ActivationStatusAction.SignInAgain)
                     {
+                        var activation_window = new ActivationWindow(restoringActivation: true);
                         var activation = await NonBlockingWindow.ShowDialogAsync("activation-recovery",
-                            () => new ActivationWindow(restoringActivation: true));
-                        if (activation == true && CommercialClient.Instance.Enabled) continue;
+                            () => activation_window);
+                        // 充值 and 退出账号 also close the dialog: they open the recharge page or
+                        // go back to the account gate instead of checking the licence again.
+                        if (activation_window.SignOutRequested) ReturnToAccountGate();
+                        else if (activation_window.OpenRechargeRequested) NavigateToRechargePage();
+                        else if (activation == true && CommercialClient.Instance.Enabled) continue;
                         return false;
                     }
                     ReturnToAccountGate();

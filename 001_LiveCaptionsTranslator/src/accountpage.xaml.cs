@@ -187,6 +187,7 @@ namespace LiveCaptionsTranslator
             // have changed.
             if (IsLoaded) RefreshIdentity();
             if (dialog.SignOutRequested) host.ReturnToAccountGate();
+            else if (dialog.OpenRechargeRequested) host.NavigateToRechargePage();
         }
 
         private void Copy_Click(object sender, RoutedEventArgs e)

@@ -71,8 +71,9 @@ public sealed class AccountTests : IDisposable
         Assert.DoesNotContain(server.Requests, request => request.PathAndQuery == "/package.zip");
     }
 
+    /// <summary>A corrupted package is refused, and the next try ("重新下载") starts again from zero.</summary>
     [Fact]
-    public async Task UpdateWithACorruptedPackageIsRefused()
+    public async Task UpdateWithACorruptedPackageIsRefusedAndDownloadedAgain()
     {
         UpdateManifest manifest = Manifest();
         package[^1] ^= 0xFF;
@@ -81,6 +82,12 @@ public sealed class AccountTests : IDisposable
 
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => client.DownloadUpdateAsync(manifest));
         Assert.Contains("SHA256", error.Message);
+
+        package[^1] ^= 0xFF;
+        string path = await client.DownloadUpdateAsync(manifest);
+
+        Assert.Equal(package, await File.ReadAllBytesAsync(path));
+        Assert.All(server.Requests, request => Assert.Null(request.Headers["Range"]));
     }
 
     [Fact]

@@ -303,7 +303,9 @@ internal sealed class UpdatePackageDownloader(
                 }
 
                 // A hash mismatch is not transient, so it escapes the retry loop; the partial file
-                // is left on disk.
+                // is closed and deleted, so the next download starts from zero.
+                await file.DisposeAsync();
+                Discard();
                 throw new InvalidDataException("SHA256 mismatch");
             }
             catch (ResumedTransfer) when (!cancellationToken.IsCancellationRequested)
