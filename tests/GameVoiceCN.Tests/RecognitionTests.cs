@@ -79,30 +79,34 @@ public sealed class RecognitionTests
         await using var server = new LoopbackServer(context => LoopbackServer.WriteAsync(context,
             "{\"choices\":[{\"message\":{\"content\":\"我来了\",\"annotations\":[{\"language\":\"zh\"}]}}]}"));
         using var credential = GrantRuntimeCredential(AlibabaAsrModelCatalog.QwenRecorded, "self_asr", server, "http");
-        var microphone = new ToneSource(10, 0);
-        await using var session = new MicrophoneUtteranceSession(null, TimeSpan.Zero, () => microphone);
-        await using var engine = CreateEngine(AlibabaAsrModelCatalog.QwenRecorded, "self");
-        // Usage is kept aside: the client's own recorder needs the Windows machine identity.
-        UsageAttempt.TestRecorder.Value = (_, _) => Task.CompletedTask;
 
-        await session.StartAsync();
-        var recognition = Task.Run(async () =>
-        {
-            var segments = new List<CaptionSegment>();
-            await foreach (var segment in engine.RecognizeAsync(session.AudioSource))
-                segments.Add(segment);
-            return segments;
-        });
-        await microphone.Drained.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        await session.CompleteAsync();
-
-        var caption = Assert.Single(await recognition.WaitAsync(TimeSpan.FromSeconds(20)));
+        var caption = Assert.Single(await RecognizePushToTalkAsync(AlibabaAsrModelCatalog.QwenRecorded));
         Assert.True(caption.IsFinal);
         Assert.Equal("我来了", caption.Text);
         Assert.Equal("zh", caption.Language);
         var request = Assert.Single(server.Requests);
         Assert.Equal("/api/v1/alibaba/raw/qwen3-asr-flash/compatible-mode/v1/chat/completions", request.PathAndQuery);
         Assert.Contains("data:audio/wav;base64,", request.Body);
+    }
+
+    [Fact]
+    public async Task SentenceTheServiceEndsEmptyDropsItsInterimInsteadOfPublishingIt()
+    {
+        var heard = 0;
+        await using var server = new LoopbackServer(context => ServeTaskAsync(context, async (socket, taskId, message) =>
+        {
+            if (message is null && Interlocked.Exchange(ref heard, 1) == 0)
+                await SendAsync(socket, Result(taskId, "嗯", false, 100, null, ""));
+            else if (message == "finish-task")
+            {
+                await SendAsync(socket, Result(taskId, "", true, 100, 300, ""));
+                await SendAsync(socket, Event(taskId, "task-finished"));
+            }
+        }));
+        using var credential = GrantRuntimeCredential(AlibabaAsrModelCatalog.FunRealtime, "self_asr", server, "ws");
+
+        var interim = Assert.Single(await RecognizePushToTalkAsync(AlibabaAsrModelCatalog.FunRealtime));
+        Assert.Equal(("嗯", false), (interim.Text, interim.IsFinal));
     }
 
     /// <summary>
@@ -184,6 +188,31 @@ public sealed class RecognitionTests
     private static IRecognitionEngine CreateEngine(string modelId, string channel)
         => RecognitionEngineFactory.Create(RecognitionEngineFactory.AlibabaStreaming, "", alibabaOptions: new AlibabaRecognitionOptions(
             modelId, "zh", ["zh"], WordTimestampsEnabled: true, Channel: channel, LocalTaskFinishSilenceMs: 500, TimeoutSeconds: 5));
+
+    /// <summary>
+    /// One push-to-talk press of 200 ms of speech on the self lane: the captions it yields by the
+    /// time recognition ends after the release.
+    /// </summary>
+    private static async Task<List<CaptionSegment>> RecognizePushToTalkAsync(string modelId)
+    {
+        var microphone = new ToneSource(10, 0);
+        await using var session = new MicrophoneUtteranceSession(null, TimeSpan.Zero, () => microphone);
+        await using var engine = CreateEngine(modelId, "self");
+        // Usage is kept aside: the client's own recorder needs the Windows machine identity.
+        UsageAttempt.TestRecorder.Value = (_, _) => Task.CompletedTask;
+
+        await session.StartAsync();
+        var recognition = Task.Run(async () =>
+        {
+            var segments = new List<CaptionSegment>();
+            await foreach (var segment in engine.RecognizeAsync(session.AudioSource))
+                segments.Add(segment);
+            return segments;
+        });
+        await microphone.Drained.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await session.CompleteAsync();
+        return await recognition.WaitAsync(TimeSpan.FromSeconds(20));
+    }
 
     /// <summary>
     /// The coordinator of the teammate lane; the source waits until the engine subscribes, as

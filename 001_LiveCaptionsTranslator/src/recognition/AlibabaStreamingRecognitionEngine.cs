@@ -498,6 +498,8 @@ public sealed class AlibabaStreamingRecognitionEngine : CloudStreamingRecognitio
                 Emit(task, task.SentenceIndex.ToString(System.Globalization.CultureInfo.InvariantCulture), text,
                     ReadMilliseconds(sentence, "begin_time"), ReadMilliseconds(sentence, "end_time"), isFinal, sentence);
             }
+            else if (isFinal)
+                task.Pending = null;
             if (isFinal)
                 task.SentenceIndex++;
         }
