@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using GameVoiceCN.Tests.Support;
 using LiveCaptionsTranslator.commercial;
@@ -246,6 +248,26 @@ public sealed class CommercialClientTests : IAsyncDisposable
         File.WriteAllText(snapshot, invalid.ToJsonString());
         using CommercialClient restarted = NewClient();
         Assert.Null(await restarted.LoadCachedBootstrapAsync());
+    }
+
+    [Fact]
+    public async Task PreviewClipWithAWrongHashIsSkippedAndTheOtherClipsAreStillCached()
+    {
+        string language = "en-" + server.BaseUri.Port;
+        string clip = "good clip " + language;
+        static string Sha(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+        Answer("GET /api/v1/tts/voice-previews", new[]
+        {
+            new CommercialVoicePreview("tts", "bad", "", "audio/wav", Sha("expected"), "previews/bad"),
+            new CommercialVoicePreview("tts", "good", "", "audio/wav", Sha(clip), "previews/good")
+        });
+        routes["GET /previews/bad"] = context => LoopbackServer.WriteAsync(context, "tampered", contentType: "audio/wav");
+        routes["GET /previews/good"] = context => LoopbackServer.WriteAsync(context, clip, contentType: "audio/wav");
+
+        await client.RefreshVoicePreviewsAsync(language);
+
+        Assert.Null(client.LoadVoicePreview(language, "tts", "bad"));
+        Assert.Equal(clip, Encoding.UTF8.GetString(client.LoadVoicePreview(language, "tts", "good")!.Audio));
     }
 
     private Task PrepareAsync() =>

@@ -82,7 +82,10 @@ public sealed class CommercialVoicePreviewCache {
                     .ReadFromJsonAsync<CommercialVoicePreview[]>(cancellationToken) ?? []).Where(IsValid).ToArray();
                 foreach (CommercialVoicePreview preview in previews)
                     if (!File.Exists(AudioPath(preview.Sha256)))
-                        await DownloadAsync(preview, cancellationToken);
+                        try { await DownloadAsync(preview, cancellationToken); }
+                        catch (InvalidDataException) {
+                            utils.DiagnosticLog.Warning("voice-preview", "试听音频校验失败，已跳过；音色=" + preview.VoiceId);
+                        }
                 await CommercialCacheFile.WriteAsync(IndexPath(language),
                     new CommercialVoicePreviewSnapshot(1, DateTimeOffset.UtcNow, previews), cancellationToken);
             } finally {
