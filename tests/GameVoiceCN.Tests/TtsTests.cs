@@ -6,11 +6,13 @@ using System.Text;
 using System.Text.Json;
 using GameVoiceCN.Tests.Support;
 using LiveCaptionsTranslator.commercial;
+using LiveCaptionsTranslator.contracts;
 using LiveCaptionsTranslator.feedback;
 using LiveCaptionsTranslator.models;
 using LiveCaptionsTranslator.security;
 using LiveCaptionsTranslator.services;
 using LiveCaptionsTranslator.tts;
+using LiveCaptionsTranslator.utils;
 
 namespace GameVoiceCN.Tests;
 
@@ -49,6 +51,25 @@ public sealed class TtsTests
         Assert.Equal(Audio, player.Received.ToArray());
         Assert.True(player.Completed);
         Assert.Equal(TtsRunState.Ready, coordinator.CurrentTelemetry.State);
+    }
+
+    [Fact]
+    public async Task APushToTalkPressThatFailsPartWayIsReleased()
+    {
+        await using var server = TaskServer((socket, taskId, _) => SendAudioAndFinishAsync(socket, taskId));
+        Setting.UseReadOnlyExternalHost();
+        var settings = new Setting { TtsEnabled = true, SourceLanguage = "en", TtsSendShortcutEnabled = true, TtsSendHotkey = "F8",
+            TtsAutomaticGamePttEnabled = true, TtsAutomaticGamePttRiskAcknowledged = true, TtsGamePushToTalkKey = "Ctrl+K" };
+        var input = new RefusedKeyInput();
+        var coordinator = new TtsCoordinator(() => settings, Adapter(server), new AlibabaTtsService(),
+            (_, _, _) => new RecordingPlayer(), (_, _) => new NullTtsHistorySink(), input, PersonalVoiceClient.Instance);
+        await coordinator.HandleTranslationUpdateAsync(new TranslationUpdate("segment-1", 1, "推B", "push B", "llm", true, true,
+            TranslationDirection.SelfToRoomLanguage, TimeSpan.Zero, SessionId: "session-1", TranslationReadyForSpeech: true));
+
+        HotkeyGesture.TryParse("F8", out var send);
+        coordinator.OnGlobalGesture(send!, true);
+
+        await input.Released.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Theory]
@@ -179,6 +200,27 @@ public sealed class TtsTests
             BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 2),
                 (short)Math.Clamp(Math.Round(amplitude * Math.Sin(2 * Math.PI * 440 * i / rate)), short.MinValue, short.MaxValue));
         return TtsAudioFormatParser.PrepareForStorage(pcm, $"audio/pcm; rate={rate}").Audio;
+    }
+
+    /// <summary>Game input whose main key is refused after Ctrl went down, as SendInput can.</summary>
+    private sealed class RefusedKeyInput : IGameInputInjectionService
+    {
+        public TaskCompletionSource Released { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public bool IsHolding { get; private set; }
+
+        public void Press(HotkeyGesture gesture)
+        {
+            IsHolding = true;
+            throw new InvalidOperationException("SendInput refused the key.");
+        }
+
+        public void ReleaseAll()
+        {
+            IsHolding = false;
+            Released.TrySetResult();
+        }
+
+        public void Dispose() { }
     }
 
     /// <summary>The headset preview the coordinator hands the live audio to.</summary>

@@ -509,8 +509,9 @@ public sealed class TtsCoordinator
             if (settings.TtsAutomaticGamePttEnabled && settings.TtsAutomaticGamePttRiskAcknowledged
                 && HotkeyGesture.TryParse(room ? settings.TtsRoomPushToTalkKey : settings.TtsGamePushToTalkKey, out var pushToTalk))
             {
-                gameInput.Press(pushToTalk!);
+                // A press that fails part way can leave input held, so it is released too.
                 pressed = true;
+                gameInput.Press(pushToTalk!);
                 await Task.Delay(settings.TtsPttLeadMs, playback.Token);
             }
             var device = settings.TtsVirtualInputDeviceId;
