@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 
@@ -28,6 +29,34 @@ public sealed class ResourceLookupTests
         Assert.Empty(used.Where(key => !defined.Contains(key))
             .Concat(paths.Where(path => !File.Exists(Path.Combine(project, path))))
             .Distinct());
+    }
+
+    /// <summary>
+    /// The subtitle page's step buttons name their value in the Tag ("Name|min|max|step", with an
+    /// "OverlayWindow." prefix for the overlay state) and its sliders bind it; a name that is not a
+    /// writable property of the settings, a range the wrong way round or a − that steps up leaves
+    /// the control doing nothing or the wrong thing.
+    /// </summary>
+    [Fact]
+    public void EverySubtitleStepButtonAndSliderNamesASetting()
+    {
+        var page = File.ReadAllText(Path.Combine(ProjectFolder(), "src", "SubtitleSettingPage.xaml"));
+        var controls = Regex.Matches(page, @"<(Button|Slider)\b[^>]*>").Select(match => match.Value)
+            .Where(control => control.Contains("Step_Click") || control.StartsWith("<Slider")).ToArray();
+
+        Assert.NotEmpty(controls);
+        Assert.DoesNotContain(controls, control =>
+        {
+            var tag = Regex.Match(control, @"Tag=""([\w.]+)\|([-\d.]+)\|([-\d.]+)\|([-\d.]+)""");
+            var path = tag.Success ? tag.Groups[1].Value : Regex.Match(control, @"Value=""\{Binding ([\w.]+), Mode=TwoWay\}""").Groups[1].Value;
+            System.Reflection.PropertyInfo? property = null;
+            Type? type = typeof(LiveCaptionsTranslator.models.Setting);
+            foreach (var name in path.Split('.'))
+                type = (property = type?.GetProperty(name))?.PropertyType;
+            double Number(int group) => double.Parse(tag.Groups[group].Value, CultureInfo.InvariantCulture);
+            return property is not { CanWrite: true }
+                || tag.Success && (Number(2) >= Number(3) || Number(4) == 0 || Number(4) < 0 != control.Contains("Content=\"−\""));
+        });
     }
 
     private static HashSet<string> Captures(IEnumerable<string> texts, string pattern) => texts
