@@ -43,6 +43,9 @@ public sealed class SettingsTests
         Assert.Equal("ko", setting.TeammateRecognition.LanguageCode);
         Assert.Equal(200, setting.TeammateRecognition.SentenceSilenceMs);
         Assert.Equal("zh", setting.SelfRecognition.LanguageCode);
+        // The player's own language chosen on the home page is the one the self lane recognises.
+        setting.SelfRecognitionLanguage = "EN";
+        Assert.Equal("en", setting.SelfRecognition.ResolveLanguage(setting.SourceLanguage));
         Assert.Equal("ja", setting.SelfTranslation.ResolveTargetLanguage("en"));
         Assert.Equal(5, setting.SelfTranslation.ContextCount);
         Assert.Equal(1, setting.SelfTranslation.TimeoutSeconds);

@@ -36,4 +36,12 @@ public sealed record MeterReply(
     AccountBalanceSummary? Balance = null,
     JsonElement? PersonalVoiceGrant = null);
 
-public sealed record CommercialOption(string Id, string Name);
+public sealed record CommercialOption(string Id, string Name)
+{
+    /// <summary>
+    /// The name under the property that the home page's language boxes show, as on the offline
+    /// RecognitionLanguageOption items. Not written to the bootstrap cache.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string DisplayName => Name;
+}

@@ -39,7 +39,8 @@ namespace LiveCaptionsTranslator.models
         public bool PreferredNameNormalizationEnabled { get; set; } = true;
 
         /// <summary>
-        /// The self lane listens for the player's Chinese with its own fixed language.
+        /// The self lane listens for the player's own language with a fixed code, Chinese until
+        /// Setting.SelfRecognition sets it to SelfRecognitionLanguage.
         /// </summary>
         public static RecognitionLaneSettings CreateSelf() => new()
         {

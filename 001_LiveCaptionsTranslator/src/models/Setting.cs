@@ -255,7 +255,8 @@ namespace LiveCaptionsTranslator.models
         }
         public RecognitionLaneSettings SelfRecognition
         {
-            get => selfRecognition ??= RecognitionLaneSettings.CreateSelf();
+            // The self lane's fixed language is the player's own language chosen on the home page.
+            get { var lane = selfRecognition ??= RecognitionLaneSettings.CreateSelf(); lane.LanguageCode = SelfRecognitionLanguage; return lane; }
             set { selfRecognition = value ?? RecognitionLaneSettings.CreateSelf(); OnPropertyChanged(); }
         }
         public TranslationLaneSettings TeammateTranslation
