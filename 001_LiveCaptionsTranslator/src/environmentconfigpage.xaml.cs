@@ -840,13 +840,13 @@ namespace LiveCaptionsTranslator
                     "正在修复设备与音频线路…", true);
                 var result = await Task.Run(() => voiceMeeter.RepairAsync(Translator.Setting, default));
                 ShowActionStatus(result.Message);
-                // The result phase decides which guide mode opens: device-selection phases open
-                // the guide with true, and configuration or an audio engine failure open it with
-                // false.
-                if (result.Phase == VoiceMeeterEnvironmentPhase.OpenConfiguration)
+                // The result phase decides which guide mode opens: a missing headset or microphone
+                // opens the guide at device selection (true), and a missing VoiceMeeter or an audio
+                // engine failure open it from the start (false).
+                if (result.Phase == VoiceMeeterEnvironmentPhase.NotInstalled)
                     (Application.Current as App)?.OpenAudioSetupGuide(false);
-                else if (result.Phase is VoiceMeeterEnvironmentPhase.SelectTeammateDevice
-                    or VoiceMeeterEnvironmentPhase.SelectGameDevice)
+                else if (result.Phase is VoiceMeeterEnvironmentPhase.NeedsHeadset
+                    or VoiceMeeterEnvironmentPhase.NeedsMicrophone)
                     (Application.Current as App)?.OpenAudioSetupGuide(true);
                 else if (result.FailureStage == VoiceMeeterFailureStage.A1AudioEngine)
                     (Application.Current as App)?.OpenAudioSetupGuide(false);

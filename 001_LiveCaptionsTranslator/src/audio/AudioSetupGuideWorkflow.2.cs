@@ -24,9 +24,6 @@ public enum VoiceMeeterEnvironmentPhase
     Healthy,
     NeedsRepair,
     Failed,
-    OpenConfiguration,
-    SelectGameDevice,
-    SelectTeammateDevice,
 }
 
 public enum VoiceMeeterInstallationStatus
