@@ -16,7 +16,7 @@ using SeenRequest = (string Method, string PathAndQuery, System.Net.WebHeaderCol
 namespace GameVoiceCN.Tests;
 
 /// <summary>
-/// Issue 4: a caption translated by a provider with game terms kept exact, the providers' own
+/// A caption translated by a provider with game terms kept exact, the providers' own
 /// request/response paths, and glossary normalisation of recognised text.
 /// </summary>
 public sealed class TranslationTests
