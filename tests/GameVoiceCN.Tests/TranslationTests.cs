@@ -72,8 +72,12 @@ public sealed class TranslationTests
         using var client = new HttpClient();
         var updates = new List<TranslationUpdate>();
         ChatRecord? completed = null;
+        // A new Setting gives a translation one second, too little for a first call on a loaded
+        // machine; a setter would otherwise save through the app's loaded settings.
+        Setting.UseReadOnlyExternalHost();
+        var settings = new Setting { CloudLlmTimeoutSeconds = 30 };
         await using var service = new GameVoiceCaptionService(
-            () => new Setting(),
+            () => settings,
             new ChatHistoryStore(Path.Combine(TestHost.Root, "history-" + Guid.NewGuid().ToString("N"))),
             providerFactory: _ => new AlibabaQwen37FlashTranslationProvider(
                 new Uri(server.BaseUri, "compatible-mode/v1/chat/completions"), "test-key", client,
