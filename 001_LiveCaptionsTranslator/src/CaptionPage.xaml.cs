@@ -524,8 +524,15 @@ namespace LiveCaptionsTranslator {
             (Application.Current.MainWindow as MainWindow)?.UnifiedOverlayWindow?.RefreshGameAndLanguage();
             // A running session is restarted so the recognizer uses the new language. A stopped
             // session only saves the setting.
-            if (Translator.RecognitionController.IsRunning)
-                await Translator.RecognitionController.RestartRecognitionAsync();
+            try
+            {
+                if (Translator.RecognitionController.IsRunning)
+                    await Translator.RecognitionController.RestartRecognitionAsync();
+            }
+            catch (Exception exception)
+            {
+                ShowRecognitionStartupError(exception);
+            }
         }
 
         /// <summary>
@@ -1168,8 +1175,15 @@ namespace LiveCaptionsTranslator {
             }
             CommercialClient.Instance.RefreshVoicePreviewsAsync(s.SelfTranslation.ResolveTargetLanguage(s.SourceLanguage));
             (Application.Current.MainWindow as MainWindow)?.UnifiedOverlayWindow?.RefreshGameAndLanguage();
-            if (Translator.RecognitionController.IsRunning)
-                await Translator.RecognitionController.RestartRecognitionAsync();
+            try
+            {
+                if (Translator.RecognitionController.IsRunning)
+                    await Translator.RecognitionController.RestartRecognitionAsync();
+            }
+            catch (Exception exception)
+            {
+                ShowRecognitionStartupError(exception);
+            }
         }
 
         /// <summary>
@@ -1406,8 +1420,15 @@ namespace LiveCaptionsTranslator {
                     // Binding or clearing the push-to-talk key also turns self speech on or off. A
                     // running self lane is restarted to pick up the new key.
                     Translator.Setting.SelfSpeechEnabled = !string.IsNullOrWhiteSpace(value);
-                    if (Translator.RecognitionController.IsRunning)
-                        await Translator.RecognitionController.RestartRecognitionLaneAsync(RecognitionChannel.Self, true);
+                    try
+                    {
+                        if (Translator.RecognitionController.IsRunning)
+                            await Translator.RecognitionController.RestartRecognitionLaneAsync(RecognitionChannel.Self, true);
+                    }
+                    catch (Exception exception)
+                    {
+                        ShowRecognitionStartupError(exception);
+                    }
                     break;
                 case "replay": Translator.Setting.TtsReplayHotkey = value; break;
                 case "send": Translator.Setting.TtsSendHotkey = value; break;

@@ -360,8 +360,15 @@ namespace LiveCaptionsTranslator
                     // A running recognition lane for the self channel is restarted, so it picks up
                     // the new push-to-talk key.
                     s.MicrophonePushToTalkKey = value;
-                    if (Translator.RecognitionController.IsRunning)
-                        await Translator.RecognitionController.RestartRecognitionLaneAsync(RecognitionChannel.Self, true);
+                    try
+                    {
+                        if (Translator.RecognitionController.IsRunning)
+                            await Translator.RecognitionController.RestartRecognitionLaneAsync(RecognitionChannel.Self, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        CaptionPage.ShowRecognitionStartupError(ex);
+                    }
                     break;
                 case "replay": s.TtsReplayHotkey = value; break;
                 case "send": s.TtsSendHotkey = value; break;
