@@ -482,7 +482,11 @@ namespace LiveCaptionsTranslator
                 // The page is newest first, so inserting each record at index 0 leaves the oldest
                 // of the page at the top.
                 foreach (var record in historyPage.Records)
+                {
+                    // Live appends shift page offsets, so the older page can repeat rows already shown.
+                    if (historyMessages.Any(item => item.SessionId == record.SessionId && item.SegmentId == record.SegmentId)) continue;
                     historyMessages.Insert(0, new(record));
+                }
                 oldestLoadedPage = page;
                 totalPages = historyPage.TotalPages;
                 UpdateEmptyHistoryState();
