@@ -111,7 +111,7 @@ internal class PersonalVoiceDialog : Window
             if (e.Key!=Key.Escape)
                 return;
             // Escape that closes an open dropdown must not also close the dialog.
-            if (e.OriginalSource is ComboBox combo && combo.IsDropDownOpen)
+            if ((e.OriginalSource is ComboBox combo && combo.IsDropDownOpen) || (e.OriginalSource is ComboBoxItem entry && ItemsControl.ItemsControlFromItemContainer(entry) is ComboBox parent && parent.IsDropDownOpen))
                 return;
             Close(); e.Handled=true;
         };
