@@ -34,30 +34,39 @@ public sealed class CompositeAudioCaptureSource : IAudioCaptureSource
 		// Unbounded so a slow reader never blocks either pump; frames from both sources interleave
 		// in arrival order.
 		var channel = Channel.CreateUnbounded<AudioFrame>();
+		var pumpCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 		var teammatePump = PumpAsync(
 			teammateSource,
 			AudioSourceKind.SystemLoopback,
 			SpeakerRole.Teammate,
 			channel.Writer,
-			cancellationToken);
+			pumpCts.Token);
 		var microphonePump = PumpAsync(
 			microphoneSource,
 			AudioSourceKind.Microphone,
 			SpeakerRole.Self,
 			channel.Writer,
-			cancellationToken);
+			pumpCts.Token);
 
 		// The channel ends only after both pumps finish; a fault in either is handed to the
 		// reader, and a clean finish of both ends the stream normally.
-		_ = Task.WhenAll(teammatePump, microphonePump)
+		var pumpsDone = Task.WhenAll(teammatePump, microphonePump)
 			.ContinueWith(
 				task => channel.Writer.TryComplete(task.Exception?.GetBaseException()),
 				CancellationToken.None,
 				TaskContinuationOptions.ExecuteSynchronously,
 				TaskScheduler.Default);
 
-		await foreach (var frame in channel.Reader.ReadAllAsync(cancellationToken))
-			yield return frame;
+		try
+		{
+			await foreach (var frame in channel.Reader.ReadAllAsync(cancellationToken))
+				yield return frame;
+		}
+		finally
+		{
+			pumpCts.Cancel();
+			_ = pumpsDone.ContinueWith(_ => pumpCts.Dispose(), TaskScheduler.Default);
+		}
 	}
 
 	public async IAsyncEnumerable<ReadOnlyMemory<byte>> CaptureAsync(
