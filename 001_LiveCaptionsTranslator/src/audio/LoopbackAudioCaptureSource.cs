@@ -112,7 +112,8 @@ public sealed class LoopbackAudioCaptureSource : IAudioCaptureSource
 		onConnected?.Invoke(Name);
 		// The default device is only watched when no device id was given; a fixed purpose or an
 		// explicit id never follows default changes.
-		Task monitor = requestedDeviceId is null ? MonitorDefaultDeviceAsync(DeviceId, cancellationToken) : Task.CompletedTask;
+		using var monitorCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+		Task monitor = requestedDeviceId is null && fixedPurpose is null ? MonitorDefaultDeviceAsync(DeviceId, monitorCts.Token) : Task.CompletedTask;
 		try
 		{
 			await foreach (ReadOnlyMemory<byte> chunk in channel.Reader.ReadAllAsync(cancellationToken))
@@ -126,6 +127,7 @@ public sealed class LoopbackAudioCaptureSource : IAudioCaptureSource
 			{
 				// Waits for the monitor so it does not outlive the enumeration; its cancellation
 				// on exit is expected and swallowed.
+				monitorCts.Cancel();
 				await monitor.ConfigureAwait(false);
 			}
 			catch (OperationCanceledException)
