@@ -1368,8 +1368,11 @@ public sealed partial class CommercialClient : IDisposable
             temporaryCredentials.Clear();
             recognitionProfiles = [];
             translationProfiles = [];
-            recognitionResources.Clear();
-            glossaryEntries.Clear();
+            lock (glossaryResourceLock)
+            {
+                recognitionResources.Clear();
+                glossaryEntries.Clear();
+            }
             // The heartbeat is cancelled and awaited before the stop request is sent, so no
             // heartbeat for this runtime can race with or follow the final stop message.
             heartbeatCancellation?.Cancel();
@@ -1573,6 +1576,7 @@ public sealed partial class CommercialClient : IDisposable
             // identity's ranking or output policy in memory.
             recognitionResources.Clear();
             glossaryEntries.Clear();
+            glossaryEntriesByVersion.Clear();
         }
     }
     private byte[] DecodeResourceResponse(RecognitionResourceDescriptor descriptor,
