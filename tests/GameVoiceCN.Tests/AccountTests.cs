@@ -132,6 +132,21 @@ public sealed class AccountTests : IDisposable
         Assert.DoesNotContain(UpdateDownloadStage.Retrying, stages);
     }
 
+    /// <summary>A partial download of a package that has changed since is dropped and fetched again from zero.</summary>
+    [Fact]
+    public async Task UpdateResumedOnAChangedPackageStartsAgainFromZero()
+    {
+        string updates = Directory.CreateDirectory(EchoAppData.PathFor("updates")).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(updates, "download.partial"), new byte[1000]);
+        await File.WriteAllTextAsync(Path.Combine(updates, "validator"), "\"old\"");
+        await using var server = new LoopbackServer(context => Serve(context, Manifest()));
+        using CommercialClient client = Client(server);
+
+        string path = await client.DownloadUpdateAsync(Manifest());
+
+        Assert.Equal(package, await File.ReadAllBytesAsync(path));
+    }
+
     /// <summary>
     /// A component offer downloads only the files whose installed copy differs, and the package
     /// always carries the main program, taken from the install folder when it is unchanged.

@@ -359,12 +359,13 @@ internal sealed class UpdatePackageDownloader(
     }
 
     /// <summary>
-    /// Connection errors with no status, 408, 429, 5xx, cancellations other than the caller's, and
-    /// IO errors are retried; other HTTP statuses fail at once.
+    /// Connection errors with no status, 408, 429, 5xx, failures raised on a 200 or 206 reply,
+    /// cancellations other than the caller's, and IO errors are retried; other HTTP statuses fail at once.
     /// </summary>
     private static bool IsTransient(Exception error) => error is HttpRequestException
     {
         StatusCode: null or HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests
+            or HttpStatusCode.PartialContent or HttpStatusCode.OK
             or >= HttpStatusCode.InternalServerError
     }
         or OperationCanceledException or IOException;
