@@ -157,7 +157,7 @@ internal sealed class UsageOutbox
             return entry;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or
-            CryptographicException or JsonException) { warn?.Invoke("usage_outbox_unreadable"); return null; }
+            CryptographicException or JsonException or InvalidDataException) { warn?.Invoke("usage_outbox_unreadable"); return null; }
         finally { if (bytes != null) CryptographicOperations.ZeroMemory(bytes); }
     }
 
