@@ -183,6 +183,7 @@ public sealed class CommercialRecognitionEntryProvider : IRecognitionEntryProvid
                         grouping => grouping.Value,
                         StringComparer.OrdinalIgnoreCase);
                 var ordered = entries
+                    .OrderByDescending(entry => entry.UsesOrderedTranslationCandidates)
                     .SelectMany(entry => entry.OrderedExpressionsByLanguage)
                     .Where(pair => pair.Value.Length > 0)
                     .GroupBy(pair => pair.Key, StringComparer.OrdinalIgnoreCase)
