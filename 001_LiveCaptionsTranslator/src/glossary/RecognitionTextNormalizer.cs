@@ -341,7 +341,7 @@ public sealed class RecognitionTextNormalizer
 	private static bool ContainsMetalinguisticExplanation(string text) =>
 		text.Contains("と読みます", StringComparison.Ordinal) ||
 		text.Contains("と読む", StringComparison.Ordinal) ||
-		text.Contains("という", StringComparison.Ordinal);
+		text.Contains("という読み", StringComparison.Ordinal);
 
 	private sealed record CorrectionMatch(RecognitionCorrectionRule Rule, int StartIndex, int Length);
 	private sealed record ProtectedFormMatch(int StartIndex, int Length);
