@@ -176,7 +176,7 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
 		// semicolon; "apiKey: abc123, x" becomes "apiKey=[已隐藏], x".
 		string sanitized = Regex.Replace(
 			value,
-			@"(?i)(authorization|api[-_ ]?key|secret(?:id|key)?|token)\s*[:=]\s*[^,\s;]+",
+			@"(?i)(authorization|api[-_ ]?key|secret(?:id|key)?|token)\s*[:=]\s*(?:bearer\s+)?[^,\s;]+",
 			"$1=[已隐藏]");
 		sanitized = Regex.Replace(
 			sanitized,
