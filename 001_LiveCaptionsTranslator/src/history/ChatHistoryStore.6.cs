@@ -41,7 +41,9 @@ namespace LiveCaptionsTranslator.history
                         reader.GetInt64(0),
                         reader.GetString(1),
                         reader.GetString(2),
-                        columns.Select((_, index) => reader.IsDBNull(index + 3) ? null : reader.GetString(index + 3)).ToArray()));
+                        // A value that a failed earlier run already encrypted is read back as
+                        // plaintext, so it is encrypted once and the backup keeps plaintext.
+                        columns.Select((column, index) => reader.IsDBNull(index + 3) ? null : HistoryFieldProtection.Unprotect(reader.GetString(index + 3), reader.GetString(1), reader.GetString(2), column)).ToArray()));
             }
             if (rows.Count > 0)
             {
