@@ -126,6 +126,23 @@ public sealed class ChatOcrTests
     }
 
     [Fact]
+    public async Task AnAssetPartialTheServerNoLongerResumesIsDroppedForTheNextTry()
+    {
+        var payload = RandomNumberGenerator.GetBytes(64 * 1024);
+        // The server ignores ranges and answers the whole file.
+        await using var server = new LoopbackServer(async context => await context.Response.OutputStream.WriteAsync(payload));
+        var (asset, cache) = Asset(server, payload);
+        Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
+        File.WriteAllBytes(OcrAssetDownloader.PartialPath(cache, asset.Url), payload[..(16 * 1024)]);
+        var downloader = new OcrAssetDownloader(new HttpClient());
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => downloader.DownloadAsync(asset, cache, null, default));
+        await downloader.DownloadAsync(asset, cache, null, default);
+
+        Assert.Equal(payload, File.ReadAllBytes(cache));
+    }
+
+    [Fact]
     public async Task TheAssetDownloadRejectsAFileWithTheWrongHash()
     {
         var payload = RandomNumberGenerator.GetBytes(4096);

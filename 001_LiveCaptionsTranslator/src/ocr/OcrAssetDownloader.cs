@@ -81,7 +81,7 @@ internal sealed class OcrAssetDownloader(HttpClient http, OcrDownloadOptions? op
                 // length and ends before the total.
                 if(saved>0 && (response.StatusCode!=System.Net.HttpStatusCode.PartialContent
                     || content?.From!=saved || content.To>=content.Length))
-                    throw new HttpRequestException("镜像拒绝合法断点续传分片",null,response.StatusCode);
+                    {DeletePartial();throw new HttpRequestException("镜像拒绝合法断点续传分片",null,response.StatusCode);}
                 var etag=response.Headers.ETag;
                 // The response ETag must match the stored validator exactly, so bytes from a
                 // changed file are never appended.
