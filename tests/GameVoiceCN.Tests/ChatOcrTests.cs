@@ -47,6 +47,17 @@ public sealed class ChatOcrTests
     }
 
     [Fact]
+    public void AChatRowReadAsTwoSegmentsIsOneMessage()
+    {
+        var team = Row("[Team] Kirito: rotate B", 20);
+        Frame(true, team);
+
+        var said = Frame(true, team, new OcrChatLine("[All] Tenz:", 4, 44, 90, 16, 0.93), new OcrChatLine("nice try", 100, 44, 70, 16, 0.93));
+
+        Assert.Equal([("Tenz", "all", "nice try")], Said(said));
+    }
+
+    [Fact]
     public void ALineSeenAgainOrScrolledIsNotSubmittedAgain()
     {
         var team = Row("[Team] Kirito: rotate B", 20);

@@ -375,9 +375,9 @@ public static class ValorantChatParser
         }
         foreach (var current in groups.OrderBy(g => g.Min(l => l.Y)))
         {
-            // Segments within a row are joined with newlines, not spaces. Normalize later
-            // collapses them to single spaces.
-            var text = string.Join('\n', current.OrderBy(l => l.X).Select(p => p.Text.Trim()));
+            // Segments within a row are joined with single spaces. Normalize later
+            // collapses repeated whitespace.
+            var text = string.Join(' ', current.OrderBy(l => l.X).Select(p => p.Text.Trim()));
             var minX = current.Min(p => p.X);
             var minY = current.Min(p => p.Y);
             yield return new()
