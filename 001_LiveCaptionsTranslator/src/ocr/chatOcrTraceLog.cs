@@ -119,11 +119,11 @@ public sealed class ChatOcrTraceLog : IAsyncDisposable {
                 // original byte count. The stub never carries Data, so it fits within the 512-byte
                 // minimum limit.
                 if (bytes.Length > maxRecordBytes) {
-                    line = JsonSerializer.Serialize(new {
+                    line = RedactStrings(JsonSerializer.SerializeToNode(new {
                         schemaVersion = 1, at = entry.At, session, sequence = eventSequence, kind = entry.Kind, frame = entry.Frame,
                         droppedBeforeThis = previouslyDropped, truncated = true, originalBytes = bytes.Length,
                         reason = "record_size_limit"
-                    }, Json);
+                    }, Json))!.ToJsonString(Json);
                     bytes = System.Text.Encoding.UTF8.GetBytes(line + "\n");
                 }
                 // A new file is started when none is open, when the file is gone, or when this
