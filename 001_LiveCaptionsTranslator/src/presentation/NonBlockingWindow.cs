@@ -52,7 +52,7 @@ internal static class NonBlockingWindow
             // it selects an item instead.
             for (DependencyObject? source = e.OriginalSource as DependencyObject;
                  source is not null;
-                 source = source is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(source) : System.Windows.LogicalTreeHelper.GetParent(source))
+                 source = (source is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(source) : null) ?? System.Windows.LogicalTreeHelper.GetParent(source))
             {
                 if (source is System.Windows.Controls.ComboBox { IsDropDownOpen: true }) return;
             }
