@@ -271,6 +271,33 @@ public sealed class TranslationTests
     }
 
     [Fact]
+    public async Task AStalledEventStreamEndsAtTheRequestTimeout()
+    {
+        var release = new TaskCompletionSource();
+        await using var server = new LoopbackServer(async context =>
+        {
+            // Headers and a keep-alive comment go out, then the stream stalls without closing.
+            await LoopbackServer.WriteAsync(context, ": ping\n\n", contentType: "text/event-stream");
+            await context.Response.OutputStream.FlushAsync();
+            await release.Task;
+        });
+        var provider = new AlibabaQwen37FlashTranslationProvider(
+            new Uri(server.BaseUri, "compatible-mode/v1/chat/completions"), "test-key", new HttpClient(),
+            (_, _) => Task.CompletedTask, usageRecorderCaptured: true);
+        var request = TranslationRequestBuilder.BuildCommercialRequest(new Setting(),
+            new CaptionSegment("seg-2", 1, "ja", Source, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, true) { Speaker = SpeakerRole.Teammate },
+            [], TranslationDirection.TeammateToChinese, TeammateRuntime, []) with { TimeoutSeconds = 5, StreamResponse = true };
+        try
+        {
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(async () =>
+            {
+                await foreach (var _ in provider.TranslateStreamAsync(request)) { }
+            }).WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        finally { release.TrySetResult(); }
+    }
+
+    [Fact]
     public async Task OllamaProviderStreamsChatLinesUntilDone()
     {
         var (updates, request) = await TranslateWithAsync(

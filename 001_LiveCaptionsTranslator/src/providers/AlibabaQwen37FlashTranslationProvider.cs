@@ -179,10 +179,11 @@ public sealed class AlibabaQwen37FlashTranslationProvider(
         var translated = new System.Text.StringBuilder();
         var measuredUsage = default(TranslationUsage);
         string? measuredRequestId = null;
-        while (!reader.EndOfStream)
+        while (true)
         {
             token.ThrowIfCancellationRequested();
             var line = await reader.ReadLineAsync(token);
+            if (line is null) break;
             // Only server-sent event "data:" lines are parsed. Blank keep-alive lines, comments
             // and other fields are skipped.
             if (string.IsNullOrWhiteSpace(line) || !line.StartsWith("data:", StringComparison.OrdinalIgnoreCase))

@@ -820,10 +820,11 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
         await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var reader = new StreamReader(stream, Encoding.UTF8);
         var result = new StringBuilder();
-        while (!reader.EndOfStream)
+        while (true)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var line = await reader.ReadLineAsync(cancellationToken);
+            if (line is null) break;
             if (string.IsNullOrWhiteSpace(line) || !line.StartsWith("data:", StringComparison.OrdinalIgnoreCase)) continue;
             var data = line[5..].Trim();
             if (data == "[DONE]") break;
