@@ -90,6 +90,22 @@ public sealed class RecognitionTests
     }
 
     [Fact]
+    public async Task RecordedFileTranscriptionKeepsTheTranscriptOnceAndNotItsSentencesAgain()
+    {
+        await using var server = new LoopbackServer(context => LoopbackServer.WriteAsync(context, context.Request.Url!.AbsolutePath switch
+        {
+            var path when path.EndsWith("/upload/paraformer-v2") => "{\"url\":\"https://oss.invalid/a.wav\"}",
+            var path when path.EndsWith("/transcription") => "{\"output\":{\"task_id\":\"t1\"}}",
+            var path when path.EndsWith("/tasks/t1") => "{\"output\":{\"task_status\":\"SUCCEEDED\",\"results\":[{\"transcription_url\":\"https://oss.invalid/r.json\"}]}}",
+            _ => "{\"transcripts\":[{\"channel_id\":0,\"text\":\"我来了。快走。\",\"sentences\":[{\"text\":\"我来了。\"},{\"text\":\"快走。\"}]}]}"
+        }));
+        using var credential = GrantRuntimeCredential(AlibabaAsrModelCatalog.ParaformerRecorded, "self_asr", server, "http");
+
+        var caption = Assert.Single(await RecognizePushToTalkAsync(AlibabaAsrModelCatalog.ParaformerRecorded));
+        Assert.Equal("我来了。快走。", caption.Text);
+    }
+
+    [Fact]
     public async Task SentenceTheServiceEndsEmptyDropsItsInterimInsteadOfPublishingIt()
     {
         var heard = 0;

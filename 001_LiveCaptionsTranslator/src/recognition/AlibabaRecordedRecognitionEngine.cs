@@ -1161,8 +1161,8 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
 
 
     /// <summary>
-    /// Text is gathered from every "text" property in the document and joined with spaces. The
-    /// first language, emotion and speaker id found are kept.
+    /// Text is gathered from the outermost "text" property on each branch of the document and
+    /// joined with spaces. The first language, emotion and speaker id found are kept.
     /// </summary>
     private static RecordedResult ReadTranscriptionDocument(JsonElement root)
     {
@@ -1204,9 +1204,14 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
     {
         if (element.ValueKind == JsonValueKind.Object)
         {
+            var childTexts = texts;
             if (element.TryGetProperty("text", out var text)
                 && text.ValueKind == JsonValueKind.String)
+            {
                 texts.Add(text.GetString() ?? "");
+                // Nested text under an object that already has text repeats it, so it is not kept.
+                childTexts = new List<string>();
+            }
             if (language.Length == 0
                 && element.TryGetProperty("language", out var langElement)
                 && langElement.ValueKind == JsonValueKind.String)
@@ -1222,7 +1227,7 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
                 if (property.Name is "text" or "language" or "emotion" or "emo_tag"
                     or "speaker_id" or "words")
                     continue;
-                CollectTimingTexts(property.Value, texts, ref language, ref emotion, ref speakerId);
+                CollectTimingTexts(property.Value, childTexts, ref language, ref emotion, ref speakerId);
             }
         }
         else if (element.ValueKind == JsonValueKind.Array)
