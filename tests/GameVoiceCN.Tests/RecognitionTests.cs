@@ -74,6 +74,30 @@ public sealed class RecognitionTests
     }
 
     [Fact]
+    public async Task TeammateRecognitionEndsWhenTheConsumerLeavesWithoutCancelling()
+    {
+        await using var server = new LoopbackServer(context => ServeTaskAsync(context, async (socket, taskId, message) =>
+        {
+            if (message == "finish-task")
+            {
+                await SendAsync(socket, Result(taskId, "你好", true, 100, 300, ""));
+                await SendAsync(socket, Event(taskId, "task-finished"));
+            }
+        }));
+        using var credential = GrantRuntimeCredential(AlibabaAsrModelCatalog.FunRealtime, "teammate_asr", server, "ws");
+        await using var capture = await StartTeammateCaptureAsync(new ToneSource(15, 30));
+        await using var engine = CreateEngine(AlibabaAsrModelCatalog.FunRealtime, "teammate");
+
+        // The consumer stops at the first caption and never cancels its token.
+        var recognition = Task.Run(async () =>
+        {
+            await foreach (var _ in engine.RecognizeAsync(capture))
+                break;
+        });
+        await recognition.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task PushToTalkUtteranceIsRecognisedOnReleaseAsOneFinalCaption()
     {
         await using var server = new LoopbackServer(context => LoopbackServer.WriteAsync(context,

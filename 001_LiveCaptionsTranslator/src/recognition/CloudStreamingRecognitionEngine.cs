@@ -80,9 +80,10 @@ public abstract class CloudStreamingRecognitionEngine : IRecognitionEngine
             AllowSynchronousContinuations = false
         });
         // The loop runs on its own task with CancellationToken.None so it always starts and can
-        // reach its finally block, which completes the channel. The caller's token is passed
-        // inside to stop it.
-        Task loop = Task.Run(() => RunReconnectLoopAsync(audioSource, output.Writer, cancellationToken), CancellationToken.None);
+        // reach its finally block, which completes the channel. A token linked to the caller's is
+        // passed inside to stop it, so it also stops when the consumer stops enumerating.
+        using CancellationTokenSource loopCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        Task loop = Task.Run(() => RunReconnectLoopAsync(audioSource, output.Writer, loopCancellation.Token), CancellationToken.None);
         try
         {
             IAsyncEnumerator<CaptionSegment> enumerator = output.Reader.ReadAllAsync(cancellationToken).GetAsyncEnumerator();
@@ -101,9 +102,10 @@ public abstract class CloudStreamingRecognitionEngine : IRecognitionEngine
         finally
         {
             // Awaiting the loop after the reader stops surfaces session exceptions to the caller.
-            // Cancellation caused by the caller's own token is swallowed.
+            // Cancellation caused by the caller's token or by the consumer stopping is swallowed.
+            loopCancellation.Cancel();
             try { await loop; }
-            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { }
+            catch (OperationCanceledException) when (loopCancellation.IsCancellationRequested) { }
         }
     }
 
