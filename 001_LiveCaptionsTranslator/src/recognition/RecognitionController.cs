@@ -460,6 +460,7 @@ public sealed class RecognitionController : IAsyncDisposable
             }
             else
             {
+                await CancelAllSelfUtterancesAsync().ConfigureAwait(false);
                 await DisposeSelfAudioAsync().ConfigureAwait(false);
                 PublishSelfDisabled();
             }
@@ -538,6 +539,7 @@ public sealed class RecognitionController : IAsyncDisposable
             if (!ShouldRunSelf(settings))
             {
                 StopInputPolling();
+                await CancelAllSelfUtterancesAsync().ConfigureAwait(false);
                 await DisposeSelfAudioAsync().ConfigureAwait(false);
                 PublishSelfDisabled();
                 return;
@@ -1244,7 +1246,26 @@ public sealed class RecognitionController : IAsyncDisposable
         try
         {
             await lazySession.PrepareAsync(cancellationToken).ConfigureAwait(false);
-            preparedSelfUtterance = prepared;
+            var stored = false;
+            await selfUtteranceGate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                if (preparedSelfUtterance is null && activeSelfUtterance is null && IsRunning
+                    && !drainingAcceptedUtterances && sessionCancellation?.IsCancellationRequested == false)
+                {
+                    preparedSelfUtterance = prepared;
+                    stored = true;
+                }
+            }
+            finally
+            {
+                selfUtteranceGate.Release();
+            }
+            if (!stored)
+            {
+                await prepared.DisposeAsync().ConfigureAwait(false);
+                return;
+            }
             globalInputHook?.ReportUtteranceStage(
                 prepared.Id,
                 "microphone_prebuffer_ready");
