@@ -87,6 +87,8 @@ public sealed class StreamingUtteranceBoundary
                 {
                     pending = null;
                     boundaryFallback = null;
+                    boundaryRequested = false;
+                    ResetSpeechState();
                 }
                 else
                 {
