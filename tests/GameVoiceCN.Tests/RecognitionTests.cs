@@ -225,6 +225,15 @@ public sealed class RecognitionTests
     public void LevelOfSilenceIsZeroAndOfAFullScaleToneIs95(float amplitude, int expected)
         => Assert.Equal(expected, AudioCaptureCoordinator.CalculateLevel(Tone(amplitude)));
 
+    [Fact]
+    public void TeammateSegmenterEndsEnglishSentencesAtPeriodsButNotInsideNumbers()
+    {
+        var segmenter = new TeammateSubtitleSegmenter(new TeammateSubtitleSegmenterOptions("teammate"));
+        segmenter.ConsumeRecognition(new CaptionSegment("s1", 1, "en", "Push mid now. They have 2.5k gold. Wait",
+            DateTimeOffset.UnixEpoch, DateTimeOffset.UnixEpoch.AddSeconds(3), false));
+        Assert.Equal(["Push mid now.", "They have 2.5k gold."], segmenter.CurrentSegments.Select(segment => segment.Text));
+    }
+
     private static IRecognitionEngine CreateEngine(string modelId, string channel)
         => RecognitionEngineFactory.Create(RecognitionEngineFactory.AlibabaStreaming, "", alibabaOptions: new AlibabaRecognitionOptions(
             modelId, "zh", ["zh"], WordTimestampsEnabled: true, Channel: channel, LocalTaskFinishSilenceMs: 500, TimeoutSeconds: 5));

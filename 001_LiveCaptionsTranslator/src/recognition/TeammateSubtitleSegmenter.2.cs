@@ -232,7 +232,8 @@ public sealed class TeammateSubtitleSegmenter(TeammateSubtitleSegmenterOptions o
             // below zero.
             if (IsOpeningBracket(ch)) bracketDepth++;
             else if (IsClosingBracket(ch)) bracketDepth = Math.Max(0, bracketDepth - 1);
-            else if (bracketDepth == 0 && IsSentenceEnd(ch))
+            else if (bracketDepth == 0 && IsSentenceEnd(ch)
+                     && (ch != '.' || i + 1 == text.Length || char.IsWhiteSpace(text[i + 1])))
             {
                 while (i + 1 < text.Length && IsSentenceEnd(text[i + 1])) i++;
                 string sentence = text[sentenceStart..(i + 1)].Trim();
@@ -265,7 +266,7 @@ public sealed class TeammateSubtitleSegmenter(TeammateSubtitleSegmenterOptions o
     }
 
     private static bool IsSentenceEnd(char ch)
-        => ch is '!' or '?' or '…' or '。' or '！' or '？';
+        => ch is '.' or '!' or '?' or '…' or '。' or '！' or '？';
 
     private static bool IsOpeningBracket(char ch)
         => ch is '(' or '[' or '《' or '「' or '『' or '【' or '（';
