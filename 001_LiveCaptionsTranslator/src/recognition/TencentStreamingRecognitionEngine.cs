@@ -249,7 +249,7 @@ public sealed class TencentStreamingRecognitionEngine : CloudStreamingRecognitio
             sessionCancellation.Cancel();
             try { await sender; }
             catch (OperationCanceledException) { }
-            catch (Exception) when (sessionToken.IsCancellationRequested || !string.IsNullOrWhiteSpace(rotationReason)) { }
+            catch (Exception) when (cancellationToken.IsCancellationRequested || !string.IsNullOrWhiteSpace(rotationReason)) { }
             if (socket.State == WebSocketState.Open ||
                 socket.State == WebSocketState.CloseReceived)
             {
