@@ -44,7 +44,7 @@ public sealed class TencentCredentialStore
             byte[] plainText = Unprotect(File.ReadAllBytes(path), Encoding.UTF8.GetBytes(Entropy));
             return JsonSerializer.Deserialize<TencentCredentials>(plainText);
         }
-        catch (Exception exception) when (exception is CryptographicException or JsonException or IOException)
+        catch (Exception exception) when (exception is CryptographicException or JsonException or IOException or System.ComponentModel.Win32Exception)
         {
             return null;
         }
@@ -67,7 +67,7 @@ public sealed class TencentCredentialStore
                 ? CryptProtectData(ref input, null, ref optionalEntropy, IntPtr.Zero, IntPtr.Zero, CryptProtectUiForbidden, ref output)
                 : CryptUnprotectData(ref input, IntPtr.Zero, ref optionalEntropy, IntPtr.Zero, IntPtr.Zero, CryptProtectUiForbidden, ref output);
             // Surfaces as Win32Exception, which derives from ExternalException, not
-            // CryptographicException, so Load's filter does not catch it.
+            // CryptographicException, so Load's filter names it separately.
             if (!ok) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
             byte[] result = new byte[output.Size];
             Marshal.Copy(output.Data, result, 0, output.Size);
