@@ -37,6 +37,8 @@ public static class AlibabaLlmModelCatalog
     {
         // Lookup ignores case but does not trim, so " qwen-plus " misses the list and becomes an
         // unknown descriptor with id "qwen-plus".
+        if (string.IsNullOrWhiteSpace(id))
+            return BuiltIn[0];
         return BuiltIn.FirstOrDefault(model => model.Id.Equals(
                    id, StringComparison.OrdinalIgnoreCase))
                ?? new AlibabaLlmModelDescriptor(
