@@ -20,6 +20,7 @@ public sealed class TranslationCoordinator : ITranslationProvider, IAsyncDisposa
     private readonly Task worker;
     private TranslationCoordinatorStatus status;
     private bool disposed;
+    private int primaryFailures;
 
     public TranslationCoordinator(
         ITranslationProvider primary,
@@ -202,9 +203,24 @@ public sealed class TranslationCoordinator : ITranslationProvider, IAsyncDisposa
                 });
             }
 
-            var primaryResult = await primary.TranslateAsync(request, cancellationToken);
+            TranslationResult primaryResult;
+            try
+            {
+                primaryResult = await primary.TranslateAsync(request, cancellationToken);
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                primaryResult = new TranslationResult(
+                    request.SourceText,
+                    string.Empty,
+                    primary.Name,
+                    TimeSpan.Zero,
+                    TranslationError.Provider,
+                    ex.Message);
+            }
             if (primaryResult.IsSuccess)
             {
+                primaryFailures = 0;
                 // The recovery message is set only when this success ended a probe.
                 var recovered = status.State == TranslationCoordinatorState.ProbingPrimary;
                 SetStatus(new TranslationCoordinatorStatus(
@@ -215,7 +231,22 @@ public sealed class TranslationCoordinator : ITranslationProvider, IAsyncDisposa
                     recovered ? "云翻译已恢复。" : null));
                 return primaryResult;
             }
-            return primaryResult;
+            if (!CanFallback(primaryResult.Error))
+                return primaryResult;
+
+            primaryFailures++;
+            if (status.State == TranslationCoordinatorState.ProbingPrimary ||
+                primaryFailures >= failuresBeforeFallback)
+            {
+                SetStatus(new TranslationCoordinatorStatus(
+                    TranslationCoordinatorState.LocalFallback,
+                    fallback.Name,
+                    primaryFailures,
+                    clock.GetUtcNow() + primaryProbeInterval,
+                    "云翻译不可用，已切换到本地翻译。"));
+            }
+            var fallbackResult = await fallback.TranslateAsync(request, cancellationToken);
+            return MarkFallback(fallbackResult, primary.Name, primaryResult.ErrorMessage ?? string.Empty);
         }
 
         return await fallback.TranslateAsync(request, cancellationToken);
