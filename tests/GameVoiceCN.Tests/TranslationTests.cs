@@ -167,6 +167,22 @@ public sealed class TranslationTests
         Assert.Equal(final.TranslatedText, run.Record!.TranslatedText);
     }
 
+    [Fact]
+    public async Task ATermWrittenWithItsSourceNameIsNotRewrittenAgainWhenTheModelWroteItOnce()
+    {
+        // Two "Spike" placeholders whose exact writing keeps the English name.
+        var spike = new MatchedTranslationTerm("spike", "spike-en", "Spike", "Spike（炸弹）", GlossaryTranslationConstraint.Exact, 7, 0, 5);
+        var request = new TranslationRequest(
+            new CaptionSegment("seg-3", 1, "en", "Spike down, Spike down", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, true), [],
+            ExactTermPlaceholders: [new("⟦GVTERM_1⟧", spike), new("⟦GVTERM_2⟧", spike with { StartIndex = 12 })]);
+
+        var result = await Task.Run(() => TranslationTermConstraintExecutor.Enforce(request, "Spike（炸弹）已安放"))
+            .WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.False(result.Satisfied);
+        Assert.Equal("Spike（炸弹）已安放", result.Text);
+    }
+
     [Theory]
     [InlineData("ジェットが右から来る", "ジェットが右から来る")]
     [InlineData("ジェットが左から来る", "ジェッドが右から来る")]

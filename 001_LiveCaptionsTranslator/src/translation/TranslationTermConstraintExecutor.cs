@@ -243,12 +243,15 @@ public static class TranslationTermConstraintExecutor
         foreach (var group in placeholders.GroupBy(item => item.Term.TargetText, StringComparer.Ordinal))
         {
             int expected = group.Count();
-            while (CountOccurrences(text, group.Key) < expected)
+            for (int before = -1, count; (count = CountOccurrences(text, group.Key)) < expected && count > before; before = count)
             {
                 // Every fallback uses the first placeholder of the group. Same-target placeholders
                 // are assumed to share their source and term data.
                 var placeholder = group.First();
-                if (TryReplaceFirstSource(text, placeholder.Term.SourceText, placeholder.Term.TargetText, out string replaced))
+                // A target that contains its source (or equals it ignoring case) rewrites the same
+                // match without adding an occurrence, so such a rewrite is not taken.
+                if (TryReplaceFirstSource(text, placeholder.Term.SourceText, placeholder.Term.TargetText, out string replaced)
+                    && CountOccurrences(replaced, group.Key) > CountOccurrences(text, group.Key))
                 {
                     text = replaced;
                     actions.Add("safe_source_replacement");
