@@ -73,6 +73,13 @@ public sealed class TtsTests
     }
 
     [Theory]
+    [InlineData("```json\n{\"english\":\"push B\"}\n```", "en", "push B")]
+    [InlineData("42", "en", "42")]
+    [InlineData("左\nローマ字: hidari", "ja", "左")]
+    public void SpeechTextLeavesOutTheJsonWrapperAndTheReadingAid(string translated, string language, string spoken) =>
+        Assert.Equal(spoken, SpeechTextExtractor.Extract(translated, language));
+
+    [Theory]
     [InlineData("""{"header":{"event":"task-failed","task_id":"{id}","error_code":"InvalidVoice","error_message":"voice not found"}}""", "voice not found")]
     [InlineData("""{"header":{"event":"task-failed","task_id":"{id}"}}""", "TTS任务失败。")]
     [InlineData(null, "TTS连接在语音完成前关闭，请重试。")]

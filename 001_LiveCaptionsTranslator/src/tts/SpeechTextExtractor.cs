@@ -19,6 +19,8 @@ public static partial class SpeechTextExtractor
 
         // 1. JSON 解析
         var jsonValue = TryExtractJson(text, targetLanguage);
+        if (string.IsNullOrWhiteSpace(jsonValue))
+            jsonValue = TryExtractJson(text.Replace("```json", "", StringComparison.OrdinalIgnoreCase).Replace("```", "").Trim(), targetLanguage);
         if (!string.IsNullOrWhiteSpace(jsonValue))
             return Clean(jsonValue);
 
@@ -41,7 +43,7 @@ public static partial class SpeechTextExtractor
                     return Clean(match.Groups[1].Value);
             }
             // Any character from U+3040 to U+30FF (hiragana and katakana) marks a Japanese line.
-            var kana = lines.FirstOrDefault(ContainsJapaneseKana);
+            var kana = lines.FirstOrDefault(line => !RomajiLabel().IsMatch(line) && ContainsJapaneseKana(line));
             if (!string.IsNullOrWhiteSpace(kana))
                 return Clean(RemoveLeadingLabel(kana));
             // Without kana, only the text before a romaji section is kept. The section has to
@@ -65,10 +67,12 @@ public static partial class SpeechTextExtractor
     private static string TryExtractJson(string text, string language)
     {
         try {
-            // A root that is an array or a scalar makes TryGetProperty throw
-            // InvalidOperationException, and that exception is not caught here.
+            // A root that is an array or a scalar would make TryGetProperty throw
+            // InvalidOperationException, so only an object root is read.
             using var doc = JsonDocument.Parse(text);
             var root = doc.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+                return "";
             foreach (var key in language.StartsWith("ja", StringComparison.OrdinalIgnoreCase)
                          ? new[] { "japanese", "translation", "translated_text", "text" }
                          : new[] { "english", "translation", "translated_text", "text" })
