@@ -45,8 +45,7 @@ public static class TtsPunctuationPolicy
             }
             // A space goes in only between Latin-range letters or digits; CJK text is joined with
             // no spaces.
-            if (output.Length > 0 && (space || pending) && IsWordPart(output[^1]) && IsWordPart(item) &&
-                !(char.IsDigit(output[^1]) && char.IsDigit(item)))
+            if (output.Length > 0 && (space || pending) && IsWordPart(output[^1]) && IsWordPart(item))
                 output.Append(' ');
             output.Append(item);
             pending = space = false;
