@@ -53,10 +53,11 @@ public static class EchoAppData
         string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         string currentRoot = Path.Combine(localAppData, "Echo");
         string legacyRoot = Path.Combine(localAppData, "GameVoiceCN");
+        string migratedMarker = Path.Combine(currentRoot, ".legacy-migrated");
 
-        // Without a legacy directory there is nothing to migrate and the current root is just
-        // created.
-        if (!Directory.Exists(legacyRoot))
+        // Without a legacy directory, or once a migration has completed, there is nothing to
+        // migrate and the current root is just created.
+        if (!Directory.Exists(legacyRoot) || File.Exists(migratedMarker))
         {
             Directory.CreateDirectory(currentRoot);
             return currentRoot;
@@ -67,6 +68,7 @@ public static class EchoAppData
             // A partial copy still returns the current root once every file is copied; a throw
             // leaves files split, so the legacy root remains the single store.
             MigrateLegacyDirectory(legacyRoot, currentRoot);
+            File.WriteAllText(migratedMarker, string.Empty);
             return currentRoot;
         }
         catch
