@@ -93,7 +93,7 @@ internal class Program
                 var executable = Path.GetFullPath(arguments.Restart);
                 // The separator is appended, so the restart file must lie inside the target
                 // folder, not merely share its prefix.
-                if (!executable.StartsWith(target + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+                if (!executable.StartsWith(Path.TrimEndingDirectorySeparator(target) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
                     !File.Exists(executable)) throw new InvalidDataException("Restart executable is outside the target directory.");
                 if (Process.Start(new ProcessStartInfo { FileName = executable, WorkingDirectory = target, UseShellExecute = true }) == null)
                     throw new InvalidOperationException("无法重新启动回音石。");

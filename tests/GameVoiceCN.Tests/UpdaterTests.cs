@@ -37,6 +37,17 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task InstallsIntoATargetGivenWithATrailingSeparator()
+    {
+        var package = Package(("GameVoiceCN.exe", "#!/bin/sh\n"));
+        var code = await RunAsync("--package", package, "--target", target + Path.DirectorySeparatorChar,
+            "--process-id", ExitedProcessId().ToString(), "--restart", Path.Combine(target, "GameVoiceCN.exe"));
+
+        Assert.Equal(0, code);
+        Assert.Equal("#!/bin/sh\n", File.ReadAllText(Path.Combine(target, "GameVoiceCN.exe")));
+    }
+
+    [Fact]
     public async Task RefusesMissingArgumentsAndMissingPackage()
     {
         Assert.Equal(2, await RunAsync("--package", "x.zip", "--target", target));
