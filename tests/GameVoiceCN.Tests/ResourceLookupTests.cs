@@ -68,8 +68,8 @@ public sealed class ResourceLookupTests
     {
         foreach (var start in new[] { Path.GetDirectoryName(source), AppContext.BaseDirectory })
             for (var folder = start; folder is not null; folder = Path.GetDirectoryName(folder))
-                if (Directory.Exists(Path.Combine(folder, "001_LiveCaptionsTranslator")))
-                    return Path.Combine(folder, "001_LiveCaptionsTranslator");
-        throw new DirectoryNotFoundException("001_LiveCaptionsTranslator");
+                if (Directory.Exists(Path.Combine(folder, "LiveCaptionsTranslator")))
+                    return Path.Combine(folder, "LiveCaptionsTranslator");
+        throw new DirectoryNotFoundException("LiveCaptionsTranslator");
     }
 }
