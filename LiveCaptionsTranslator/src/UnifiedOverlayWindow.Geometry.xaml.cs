@@ -478,10 +478,10 @@ namespace LiveCaptionsTranslator
                 if (followLatest && teammateTarget > 0
                     && TeammateHistoryList.Items.Count > 0)
                 {
-                    double growableHeight = OverlayHistoryHeading.ActualHeight
+                    double headingHeight = OverlayHistoryHeading.ActualHeight
                         + OverlayHistoryHeading.Margin.Top
                         + OverlayHistoryHeading.Margin.Bottom;
-                    PrepareHistoryCardHeight(preferredHeight - growableHeight);
+                    PrepareHistoryCardHeight(preferredHeight - headingHeight);
                     ScrollToLatestCore();
                     SnapExpandedHistoryToCompleteCards();
                 }
@@ -646,7 +646,7 @@ namespace LiveCaptionsTranslator
         /// </summary>
         private async void RecognitionButton_Click(object sender, RoutedEventArgs e)
         {
-            string anchor = PointerButtonFocus.TakeInput(RecognitionButton);
+            string input = PointerButtonFocus.TakeInput(RecognitionButton);
             RecognitionButton.IsEnabled = false;
             overlayActionError = "";
             overlayPendingLabel = Translator.RecognitionController.IsRunning ? "正在停止" : "正在启动";
@@ -654,7 +654,7 @@ namespace LiveCaptionsTranslator
             RefreshCurrentLaneVisibility();
             try
             {
-                await CaptionPage.ToggleRecognitionAsync("overlay_button", anchor);
+                await CaptionPage.ToggleRecognitionAsync("overlay_button", input);
             }
             catch (Exception ex)
             {

@@ -247,10 +247,10 @@ namespace LiveCaptionsTranslator
         {
             if (!expanded) return;
             var source = e.OriginalSource as DependencyObject;
-            var overTop = IsDescendantOf(source, SelfHistoryList);
-            var overBottom = IsDescendantOf(source, TeammateHistoryList);
-            if (!overTop && !overBottom) return;
-            var targetList = overTop ? SelfHistoryList : TeammateHistoryList;
+            var overSelf = IsDescendantOf(source, SelfHistoryList);
+            var overTeammate = IsDescendantOf(source, TeammateHistoryList);
+            if (!overSelf && !overTeammate) return;
+            var targetList = overSelf ? SelfHistoryList : TeammateHistoryList;
             var targetViewer = FindScrollViewer(targetList);
             var nestedViewer = FindAncestor<ScrollViewer>(source);
             // A nested scroller that can still move in the wheel's direction consumes the wheel
@@ -282,8 +282,8 @@ namespace LiveCaptionsTranslator
                 // Reaching the older edge pulls in earlier history; which edge counts as older
                 // depends on whether this is the self list or the teammate list.
                 if (OverlayHistoryViewport.ReachedOlderEdge(
-                    targetViewer.VerticalOffset, targetViewer.ScrollableHeight, overTop))
-                    await LoadPreviousHistoryPageIfNeededAsync(overTop);
+                    targetViewer.VerticalOffset, targetViewer.ScrollableHeight, overSelf))
+                    await LoadPreviousHistoryPageIfNeededAsync(overSelf);
             }
             e.Handled = true;
         }

@@ -182,13 +182,13 @@ public partial class UnifiedOverlayWindow : Window, System.ComponentModel.INotif
     {
         var telemetry = channel == RecognitionChannel.Self
             ? Translator.RecognitionController.SelfTelemetry : Translator.RecognitionController.TeammateTelemetry;
-        var volumeState = RecognitionOverlayStatusText.Resolve(telemetry, Translator.RecognitionController.IsRunning);
+        var statusText = RecognitionOverlayStatusText.Resolve(telemetry, Translator.RecognitionController.IsRunning);
         // While running, an idle channel reads as actively recognizing rather than silent.
         if (Translator.RecognitionController.IsRunning && telemetry.State == RecognitionRunState.Idle)
             return "正在识别";
         // The "未开启" state is shown as "未启动" so an idle channel never reads as switched off.
-        return !string.Equals(volumeState, "未开启", StringComparison.Ordinal)
-            ? volumeState : "未启动";
+        return !string.Equals(statusText, "未开启", StringComparison.Ordinal)
+            ? statusText : "未启动";
     }
 
     private bool HasActiveOverlayContent() =>

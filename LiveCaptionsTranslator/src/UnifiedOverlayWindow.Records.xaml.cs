@@ -462,11 +462,11 @@ namespace LiveCaptionsTranslator
 
         private static string TtsSendReadyText()
         {
-            var self = DisplayShortcut(Translator.Setting.TtsSendHotkey);
+            var teammate = DisplayShortcut(Translator.Setting.TtsSendHotkey);
             var room = Translator.Setting.TtsRoomSendHotkey;
             // The room shortcut is shown only when one is configured. Otherwise only the teammate
             // send shortcut appears.
-            return string.IsNullOrWhiteSpace(room) ? $"{self}可发送队友" : $"队友 {self} / 房间 {DisplayShortcut(room!)}";
+            return string.IsNullOrWhiteSpace(room) ? $"{teammate}可发送队友" : $"队友 {teammate} / 房间 {DisplayShortcut(room!)}";
         }
 
         // MARK: LANE UPDATE

@@ -307,12 +307,12 @@ namespace LiveCaptionsTranslator
             // The 4 device-independent pixels keep a small gap between the top of the history and
             // the top of the work area.
             double availableAbove = anchor - workAreaTop - belowInContent - 4;
-            double teammateCurrentHeight = SelfCurrentBorder.Visibility == Visibility.Visible
+            double selfCurrentHeight = SelfCurrentBorder.Visibility == Visibility.Visible
                 ? SelfCurrentBorder.ActualHeight + SelfCurrentBorder.Margin.Top + SelfCurrentBorder.Margin.Bottom
                 : 0;
             // The settings height covers the current card as well, so the visible current card is
             // taken off first.
-            double settingCap = Math.Max(0, Translator.Setting.TeammateHistoryExpandHeight - teammateCurrentHeight);
+            double settingCap = Math.Max(0, Translator.Setting.TeammateHistoryExpandHeight - selfCurrentHeight);
             double contentBudget = Height - OverlayRoot.Margin.Top - OverlayRoot.Margin.Bottom -
                 OverlayFooter.ActualHeight - (belowInContent - OverlayRoot.Margin.Top);
             // The result is the smallest of the settings cap, the room above the anchor and the
@@ -456,10 +456,10 @@ namespace LiveCaptionsTranslator
             }
             // Errors and pending states are always shown. The plain shortcut text is hidden in
             // compact spacing or when it is blank.
-            bool compactedHint = !string.IsNullOrWhiteSpace(overlayActionError) || overlayPendingLabel.Length > 0
+            bool showHint = !string.IsNullOrWhiteSpace(overlayActionError) || overlayPendingLabel.Length > 0
                 || (!SubtitleSpacingMetrics.IsCompact(setting.SubtitleSpacingPercent)
                     && !string.IsNullOrWhiteSpace(ShortcutHint.Text));
-            ShortcutHint.Visibility = compactedHint ? Visibility.Visible : Visibility.Collapsed;
+            ShortcutHint.Visibility = showHint ? Visibility.Visible : Visibility.Collapsed;
             OnPropertyChanged(nameof(CaptionStatusLineMargin));
             OnPropertyChanged(nameof(CaptionSelfBodyMargin));
             ShortcutHint.ToolTip = ShortcutHint.Text;
