@@ -288,7 +288,7 @@ namespace LiveCaptionsTranslator
         {
             IntPtr handle = new WindowInteropHelper(this).Handle;
             MONITORINFO monitorInfo = new() { cbSize = Marshal.SizeOf<MONITORINFO>() };
-            IntPtr monitor = WindowsAPI.MonitorFromWindow(handle, 2u);
+            IntPtr monitor = WindowsAPI.MonitorFromWindow(handle, WindowsAPI.MONITOR_DEFAULTTONEAREST);
             double scaleY = VisualTreeHelper.GetDpi(this).DpiScaleY;
             // rcWork is in physical pixels, so it is divided by the DPI scale to match WPF units.
             // For example, a top of 48 at 150% scaling becomes 32. The primary work area is used
