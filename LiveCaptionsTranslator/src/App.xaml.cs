@@ -649,24 +649,24 @@ class SnackbarHost
     public static void Show(string title = "", string message = "", SnackbarType type = SnackbarType.Info, int width = 500, int? timeout = null, bool? closeButton = null)
     {
         ControlAppearance appearance;
-        SymbolIcon iconName;
+        SymbolIcon icon;
         switch (type)
         {
             case SnackbarType.Warning:
                 appearance = ControlAppearance.Caution;
-                iconName = new SymbolIcon(SymbolRegular.Warning24, 14);
+                icon = new SymbolIcon(SymbolRegular.Warning24, 14);
                 break;
             case SnackbarType.Error:
                 appearance = ControlAppearance.Danger;
-                iconName = new SymbolIcon(SymbolRegular.ErrorCircle24, 14);
+                icon = new SymbolIcon(SymbolRegular.ErrorCircle24, 14);
                 break;
             case SnackbarType.Success:
                 appearance = ControlAppearance.Success;
-                iconName = new SymbolIcon(SymbolRegular.Checkmark24, 14);
+                icon = new SymbolIcon(SymbolRegular.Checkmark24, 14);
                 break;
             default:
                 appearance = ControlAppearance.Secondary;
-                iconName = new SymbolIcon(SymbolRegular.Info24, 14);
+                icon = new SymbolIcon(SymbolRegular.Info24, 14);
                 break;
         }
         // The Snackbar is built once and reused, so the host captured on the first call is kept.
@@ -675,14 +675,14 @@ class SnackbarHost
         snackbar.SetCurrentValue(Wpf.Ui.Controls.Snackbar.TitleProperty, title);
         snackbar.SetCurrentValue(System.Windows.Controls.ContentControl.ContentProperty, message);
         snackbar.SetCurrentValue(Wpf.Ui.Controls.Snackbar.AppearanceProperty, appearance);
-        snackbar.SetCurrentValue(Wpf.Ui.Controls.Snackbar.IconProperty, iconName);
+        snackbar.SetCurrentValue(Wpf.Ui.Controls.Snackbar.IconProperty, icon);
         // The default timeouts are 8 s for Error, 5 s for Info and 3 s for Warning and Success.
         // The close button defaults to on only for Error.
-        int n = timeout ?? (type == SnackbarType.Error ? 8 : type == SnackbarType.Info ? 5 : 3);
-        bool b = closeButton ?? (type == SnackbarType.Error);
-        snackbar.SetCurrentValue(Wpf.Ui.Controls.Snackbar.TimeoutProperty, TimeSpan.FromSeconds(n));
+        int timeoutSeconds = timeout ?? (type == SnackbarType.Error ? 8 : type == SnackbarType.Info ? 5 : 3);
+        bool showCloseButton = closeButton ?? (type == SnackbarType.Error);
+        snackbar.SetCurrentValue(Wpf.Ui.Controls.Snackbar.TimeoutProperty, TimeSpan.FromSeconds(timeoutSeconds));
         snackbar.MinWidth = width;
-        snackbar.IsCloseButtonEnabled = b;
+        snackbar.IsCloseButtonEnabled = showCloseButton;
         snackbar.Show(true);
     }
 }

@@ -139,11 +139,11 @@ namespace LiveCaptionsTranslator
         private void ApplyRecordChange(ChatRecordChange change)
         {
             var index = -1;
-            for (var index0 = 0; index0 < historyMessages.Count; index0++)
+            for (var i = 0; i < historyMessages.Count; i++)
             {
-                var item0 = historyMessages[index0];
-                if (item0.SessionId != change.Record.SessionId || item0.SegmentId != change.Record.SegmentId) continue;
-                index = index0;
+                var existing = historyMessages[i];
+                if (existing.SessionId != change.Record.SessionId || existing.SegmentId != change.Record.SegmentId) continue;
+                index = i;
                 break;
             }
 
