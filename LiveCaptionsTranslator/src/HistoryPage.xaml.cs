@@ -322,11 +322,10 @@ namespace LiveCaptionsTranslator
                 // Gather neighbouring records as context: within 15 seconds of this one, limited
                 // by the value 2.
                 var context = await feedbackHistoryStore.LoadFeedbackContextAsync(record.SessionId, record.SegmentId, record.TimestampUtc, TimeSpan.FromSeconds(15), 2, token);
-                var result = await feedbackService.SubmitAsync(new CaptionFeedbackDraft(item.SessionId, item.SegmentId,
+                submitted = await feedbackService.SubmitAsync(new CaptionFeedbackDraft(item.SessionId, item.SegmentId,
                     CaptionFeedbackKind.UnifiedReport, item.SourceText, item.TranslatedText, "", item.Speaker,
                     DateTimeOffset.UtcNow, dialog.Reason), token, record.ProcessingTrace, context.Select(ContextSnapshot).ToArray(),
                     dialog.IncludeSourceAudio, dialog.IncludeTtsAudio);
-                submitted = result;
             };
             button.IsEnabled = false;
             try

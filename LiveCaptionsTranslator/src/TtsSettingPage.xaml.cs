@@ -268,9 +268,8 @@ namespace LiveCaptionsTranslator
                 EmptyVoiceTitle.Text = "正在加载音色…";
             try
             {
-                var loaded = await CommercialClient.Instance
+                managedVoiceCatalogLoaded = await CommercialClient.Instance
                     .RefreshManagedTtsVoiceCatalogAsync();
-                managedVoiceCatalogLoaded = loaded;
                 catalogLoadFailed = false;
             }
             catch (Exception ex)

@@ -65,8 +65,7 @@ namespace LiveCaptionsTranslator
         public EnvironmentConfigPage()
         {
             InitializeComponent();
-            var installedVersion = AppVersion.Display;
-            ClientVersionText.Text = "当前版本 " + installedVersion;
+            ClientVersionText.Text = "当前版本 " + AppVersion.Display;
             DataContext = Translator.Setting;
             RefreshHotkeyLabels();
             Loaded += OnLoaded;
