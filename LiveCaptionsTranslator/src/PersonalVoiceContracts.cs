@@ -195,6 +195,6 @@ internal class PersonalVoiceDialog : Window
         // playback when the dialog closes.
         Playback?.Cancel();
         Playback=CancellationTokenSource.CreateLinkedTokenSource(Lifetime.Token);
-        await SamplePlayer.PlayAsync(new TtsAudioResult(wave,"audio/wav","本机样本试听","","","","",TimeSpan.Zero,"",default(ModelTokenUsage),(PersonalVoiceAudioOwner?)null),Translator.Setting.TtsOutputDeviceId,(float)Translator.Setting.TtsVolume,Playback.Token);
+        await SamplePlayer.PlayAsync(new TtsAudioResult(wave,"audio/wav","本机样本试听","","","","",TimeSpan.Zero,"",default(ModelTokenUsage),null),Translator.Setting.TtsOutputDeviceId,(float)Translator.Setting.TtsVolume,Playback.Token);
     }
 }
