@@ -20,7 +20,7 @@ using LiveCaptionsTranslator.utils;
 
 namespace LiveCaptionsTranslator
 {
-    /// <summary>环境与设备（AUR-15）。</summary>
+    /// <summary>环境与设备。</summary>
     public partial class EnvironmentConfigPage : Page
     {
         /// <summary>
@@ -185,7 +185,7 @@ namespace LiveCaptionsTranslator
             ActionStatusText.Visibility = Visibility.Visible;
         }
 
-        // ---- 操作（AUR-16）----
+        // ---- 操作 ----
 
         private void OpenHelpButton_Click(object sender, RoutedEventArgs e)
         {
@@ -222,7 +222,7 @@ namespace LiveCaptionsTranslator
             finally { button.IsEnabled = true; }
         }
 
-        // ---- 快捷键（AUR-17）----
+        // ---- 快捷键 ----
 
         private void RecordHotkeyButton_Click(object sender, RoutedEventArgs e)
         {
