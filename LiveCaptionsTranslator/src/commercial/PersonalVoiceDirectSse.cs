@@ -25,15 +25,15 @@ internal static class PersonalVoiceDirectSse
     try
     {
       Uri speechEndpoint = SpeechEndpoint(origin.AbsoluteUri);
-      using CancellationTokenSource response = CancellationTokenSource.CreateLinkedTokenSource(token);
+      using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
       // Pre-opening is best effort: it gives up after two seconds and ignores transport,
       // cancellation and endpoint errors.
-      response.CancelAfter(TimeSpan.FromSeconds(2));
+      deadline.CancelAfter(TimeSpan.FromSeconds(2));
       using HttpRequestMessage request = new(HttpMethod.Head, new Uri(speechEndpoint, "/"));
       using HttpResponseMessage _ = await client.SendAsync(
         request,
         HttpCompletionOption.ResponseHeadersRead,
-        response.Token);
+        deadline.Token);
     }
     catch (Exception exception) when (
       exception is HttpRequestException ||

@@ -90,8 +90,8 @@ internal sealed class UsageOutbox
         await gate.WaitAsync(cancellationToken); string[] files;
         try
         {
-            Recover(owner); string d = DirectoryFor(owner);
-            files = Directory.Exists(d) ? Directory.GetFiles(d, "*.dat").Take(100).ToArray() : Array.Empty<string>();
+            Recover(owner); string directory = DirectoryFor(owner);
+            files = Directory.Exists(directory) ? Directory.GetFiles(directory, "*.dat").Take(100).ToArray() : Array.Empty<string>();
         }
         finally { gate.Release(); }
         foreach (string path in files)
@@ -171,11 +171,11 @@ internal sealed class UsageOutbox
         string temp = path + ".tmp";
         try
         {
-            byte[] protected_ = ProtectedCredentialStore.ProtectBytes(bytes, Purpose(owner));
+            byte[] encrypted = ProtectedCredentialStore.ProtectBytes(bytes, Purpose(owner));
             // Writes to a temporary file, flushes it to disk, then renames it over the target, so
             // a crash never leaves a half-written report.
             using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
-            { stream.Write(protected_); stream.Flush(flushToDisk: true); }
+            { stream.Write(encrypted); stream.Flush(flushToDisk: true); }
             File.Move(temp, path, true);
         }
         finally

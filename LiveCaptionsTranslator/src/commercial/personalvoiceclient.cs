@@ -161,7 +161,7 @@ public sealed class PersonalVoiceClient
                     v.Id == draft.MigrationVoiceId &&
                     (v.CandidateModel is not null ||
                         v.State is "migrating" or "confirming_result"));
-            var accepted2 = accepted?.Id ?? await SubmitAsync(draft.Sample.Wave, draft.Name,
+            var voiceId = accepted?.Id ?? await SubmitAsync(draft.Sample.Wave, draft.Name,
                 draft.Sample.Language, draft.RequestKey, draft.MigrationVoiceId, token,
                 draft.ReplaceSample, account);
             // The account is verified again after submission, because the vault and draft are
@@ -174,14 +174,14 @@ public sealed class PersonalVoiceClient
             if (draft.ReplaceSample && draft.MigrationVoiceId != null)
             {
                 TryAdoptReplacement(await RefreshAsync(token), draftStore, SampleVault());
-                return accepted2;
+                return voiceId;
             }
             // The vault is keyed to the voice id. Save before removing the draft so an
             // interrupted continuation cannot make the submitted sample unrecoverable.
-            SampleVault().Save(draft.Sample with { VoiceId = accepted2 });
+            SampleVault().Save(draft.Sample with { VoiceId = voiceId });
             draftStore.Delete();
             await RefreshAsync(token);
-            return accepted2;
+            return voiceId;
         }
         finally
         {
@@ -1185,7 +1185,7 @@ public sealed class PersonalVoiceClient
             credential.Endpoint, credential.ApiKey, lease.Grant.ModelId,
             lease.Grant.ResourceId, request.Language, request.Text, profile);
         TtsAudioResult? ready = null;
-        var base_ = new TtsV0946Request(
+        var webSocketRequest = new TtsV0946Request(
             request.Text, request.Language, profile, "", player,
             () => { guard(); request.StreamingInputCompleted?.Invoke(); },
             request.ConnectionTimeoutSeconds, request.FirstAudioTimeoutSeconds,
@@ -1201,7 +1201,7 @@ public sealed class PersonalVoiceClient
         };
         // The result is returned only if the WebSocket task completed and the audio-ready callback
         // bound the audio to the lease.
-        var result = await DirectWebSocket.SynthesizeAsync(base_, token);
+        var result = await DirectWebSocket.SynthesizeAsync(webSocketRequest, token);
         guard();
         if (result.State != TtsTaskState.Completed || ready is null)
             throw new InvalidOperationException("个人音色 WebSocket 合成未完成，请重试。");
@@ -1482,11 +1482,11 @@ public sealed class PersonalVoiceClient
         if (body.Length < 4) throw new InvalidDataException("个人音色响应不完整。");
         // The body is laid out as a 4-byte little-endian snapshot length, then the snapshot (at
         // most 48,000 bytes), then the audio.
-        var metadata = BinaryPrimitives.ReadInt32LittleEndian(body);
-        if (metadata is < 0 or > 48_000 || metadata > body.Length - 4)
+        var snapshotLength = BinaryPrimitives.ReadInt32LittleEndian(body);
+        if (snapshotLength is < 0 or > 48_000 || snapshotLength > body.Length - 4)
             throw new InvalidDataException("个人音色响应无效。");
-        ReportRelaySnapshot(request, "personal-voice-relay-http", body.AsMemory(4, metadata));
-        return body.AsSpan(4 + metadata).ToArray();
+        ReportRelaySnapshot(request, "personal-voice-relay-http", body.AsMemory(4, snapshotLength));
+        return body.AsSpan(4 + snapshotLength).ToArray();
     }
 
     private static void ReportRelaySnapshot(
