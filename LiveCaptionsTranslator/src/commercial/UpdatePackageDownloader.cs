@@ -84,18 +84,18 @@ internal sealed class UpdatePackageDownloader(
         UpdateDownloadControl? control = null,
         CancellationToken cancellationToken = default)
     {
-        string @partial = Path.Combine(cacheDirectory, "download.partial");
+        string partial = Path.Combine(cacheDirectory, "download.partial");
         string validator = Path.Combine(cacheDirectory, "validator");
         Directory.CreateDirectory(cacheDirectory);
 
         // The completion marker alone is not trusted: the cached file is accepted only when its
         // hash still matches, otherwise the download restarts or resumes.
-        if (File.Exists(Path.Combine(cacheDirectory, "download.complete")) && File.Exists(@partial)
-            && await MatchesAsync(@partial, sha256, cancellationToken))
+        if (File.Exists(Path.Combine(cacheDirectory, "download.complete")) && File.Exists(partial)
+            && await MatchesAsync(partial, sha256, cancellationToken))
         {
             Report(UpdateDownloadStage.Verifying,
-                new FileInfo(@partial).Length, null);
-            return @partial;
+                new FileInfo(partial).Length, null);
+            return partial;
         }
 
         for (int attempt = 0; ; attempt++)
@@ -114,14 +114,14 @@ internal sealed class UpdatePackageDownloader(
                 try
                 {
                     parallel = new();
-                    if (await parallel.TryDownloadAsync(client, uri, @partial, sha256, progress, activeControl, settings, cancellationToken))
+                    if (await parallel.TryDownloadAsync(client, uri, partial, sha256, progress, activeControl, settings, cancellationToken))
                     {
-                        Report(UpdateDownloadStage.Verifying, new FileInfo(@partial).Length, null);
+                        Report(UpdateDownloadStage.Verifying, new FileInfo(partial).Length, null);
                         // The identity is written into the validator file, so a later resume that
                         // finds a stored validator sends this text in If-Range.
                         File.WriteAllText(validator, identity, System.Text.UTF8Encoding.UTF8);
                         File.WriteAllText(Path.Combine(cacheDirectory, "download.complete"), identity, System.Text.UTF8Encoding.UTF8);
-                        return @partial;
+                        return partial;
                     }
                 }
                 catch (Exception error) when (settings.MaximumConnections > 1)
@@ -167,7 +167,7 @@ internal sealed class UpdatePackageDownloader(
                 {
                     Discard();
                     await using FileStream fresh = new(
-                        @partial,
+                        partial,
                         FileMode.CreateNew,
                         FileAccess.Write,
                         FileShare.Read);
@@ -220,7 +220,7 @@ internal sealed class UpdatePackageDownloader(
                     File.WriteAllText(validator, remoteValidator, System.Text.UTF8Encoding.UTF8);
 
                 await using FileStream file = new(
-                    @partial,
+                    partial,
                     offset > 0 ? FileMode.Append : FileMode.Create,
                     FileAccess.Write,
                     FileShare.Read);
@@ -293,13 +293,13 @@ internal sealed class UpdatePackageDownloader(
                 // The file is still open, so its buffered tail is written out before it is hashed.
                 await file.FlushAsync(cancellationToken);
                 Report(UpdateDownloadStage.Verifying, current, total);
-                if (await MatchesAsync(@partial, sha256, cancellationToken))
+                if (await MatchesAsync(partial, sha256, cancellationToken))
                 {
                     // The validator is overwritten after a successful hash check so the completed
                     // cache matches the server copy.
                     File.WriteAllText(validator, remoteValidator, System.Text.UTF8Encoding.UTF8);
                     File.WriteAllText(Path.Combine(cacheDirectory, "download.complete"), identity, System.Text.UTF8Encoding.UTF8);
-                    return @partial;
+                    return partial;
                 }
 
                 // A hash mismatch is not transient, so it escapes the retry loop; the partial file
@@ -339,13 +339,13 @@ internal sealed class UpdatePackageDownloader(
         }
 
         // The resume point is the current size of the partial file, or zero when it is absent.
-        long ResumeOffset() => File.Exists(@partial)
-            ? new FileInfo(@partial).Length
+        long ResumeOffset() => File.Exists(partial)
+            ? new FileInfo(partial).Length
             : 0;
 
         void Discard()
         {
-            File.Delete(@partial);
+            File.Delete(partial);
             File.Delete(validator);
         }
 
