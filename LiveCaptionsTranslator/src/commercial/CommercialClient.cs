@@ -1470,7 +1470,7 @@ public sealed partial class CommercialClient : IDisposable
         {
             try
             {
-                string selective = await new ComponentUpdatePreparer(
+                return await new ComponentUpdatePreparer(
                     client, utils.EchoAppData.PathFor("updates"), new UpdateDownloadOptions(
                         MaximumAttempts: 3, MaximumRedirects: 3,
                         DiagnosticWriter: message => utils.DiagnosticLog.Info(
@@ -1479,7 +1479,6 @@ public sealed partial class CommercialClient : IDisposable
                     components, manifest.Version, manifest.MinimumVersion, manifest.Sha256,
                     manifest.ForceUpdate, Config.UpdatePublicKeyPem, InstallDirectory,
                     progress, control, cancellationToken);
-                return selective;
             }
             catch (Exception exception) when (exception is InvalidDataException
                 or CryptographicException or FormatException or JsonException

@@ -1397,7 +1397,7 @@ public sealed class PersonalVoiceClient
             // and the player. For example, chunks of 5 and 3 bytes give 4 bytes, then 1 carried
             // byte plus 3 bytes, which makes 4 more.
             var data = (odd is null ? bytes : [odd.Value, .. bytes]).ToArray();
-            odd = data.Length % 2 == 0 ? (byte?)null : data[^1];
+            odd = data.Length % 2 == 0 ? null : data[^1];
             var even = data.Length - data.Length % 2;
             if (even > 0)
             {
