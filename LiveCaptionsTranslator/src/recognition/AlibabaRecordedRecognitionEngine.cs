@@ -1032,15 +1032,15 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
     /// </summary>
     private static string ReadUploadError(string responseBody, HttpStatusCode statusCode)
     {
-        var suffix = $"阿里临时音频上传失败：HTTP {(int)statusCode}";
-        if (string.IsNullOrWhiteSpace(responseBody)) return suffix + "。";
+        var prefix = $"阿里临时音频上传失败：HTTP {(int)statusCode}";
+        if (string.IsNullOrWhiteSpace(responseBody)) return prefix + "。";
         try
         {
             var xml = XDocument.Parse(responseBody);
             var code = xml.Root?.Element("Code")?.Value?.Trim();
             var message = xml.Root?.Element("Message")?.Value?.Trim();
             if (!string.IsNullOrWhiteSpace(code) || !string.IsNullOrWhiteSpace(message))
-                return suffix + "（" + string.Join("：", new[] { code, message }
+                return prefix + "（" + string.Join("：", new[] { code, message }
                     .Where(value => !string.IsNullOrWhiteSpace(value))) + "）。";
         }
         catch (System.Xml.XmlException) { }
