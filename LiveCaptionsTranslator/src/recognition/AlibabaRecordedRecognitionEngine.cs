@@ -313,9 +313,8 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
         ChannelWriter<DemandDrivenUtterance> writer,
         CancellationToken cancellationToken)
     {
-        var vadSensitivity = options.VadSensitivity;
         var buffer = new DemandDrivenUtteranceBuffer(
-                vadSensitivity,
+                options.VadSensitivity,
                 endSilence: TimeSpan.FromMilliseconds(Math.Clamp(options.SentenceSilenceMs, 200, 2000)),
                 maximumUtteranceDuration: TimeSpan.FromMilliseconds(Math.Clamp(options.MaxSentenceDurationMs, 3000, 30000)),
                 enableMaximumBoundary: true);

@@ -301,8 +301,7 @@ public sealed class PythonLocalRecognitionEngine : IRecognitionEngine, IAsyncDis
         if (File.Exists(installed)) return installed;
 
         // 开发调试时插件目录常作为 modelRoot 传入；真正的嵌入式 Python 在此目录下。
-        var bundled = Path.Combine(modelRoot, "runtimes", "python", "Scripts", "python.exe");
-        return bundled;
+        return Path.Combine(modelRoot, "runtimes", "python", "Scripts", "python.exe");
     }
 
     private static string GetBridgePath()

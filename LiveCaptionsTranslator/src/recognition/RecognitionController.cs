@@ -1048,12 +1048,11 @@ public sealed class RecognitionController : IAsyncDisposable
         }
         catch (Exception exception)
         {
-            var details = exception;
             // On any other failure the run is removed before the exception is rethrown with its
             // original stack.
             await RemoveSelfUtteranceAsync(run).ConfigureAwait(false);
-            if (details is not null)
-                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(details).Throw();
+            if (exception is not null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception).Throw();
             return;
         }
         await RemoveSelfUtteranceAsync(run).ConfigureAwait(false);
@@ -1842,8 +1841,7 @@ public sealed class RecognitionController : IAsyncDisposable
 
     private bool ResolveStreamResults(Setting settings, RecognitionChannel channel)
     {
-        var runtime = ResolveRecognitionRuntime(channel);
-        return ResolveEngineStreamResults(settings, channel, runtime);
+        return ResolveEngineStreamResults(settings, channel, ResolveRecognitionRuntime(channel));
     }
 
     internal static bool ResolveEngineStreamResults(

@@ -55,7 +55,7 @@ public static class RecognitionEngineFactory
             throw new InvalidOperationException("商业版只允许使用专用后端提供的阿里云识别服务。");
         if (engineId == TencentStreaming)
             return new TencentStreamingRecognitionEngine(language, sentenceSilenceMs,
-                (CloudRecognitionCredentialStore?)null, hotwords, maxSentenceDurationMs,
+                null, hotwords, maxSentenceDurationMs,
                 vadSensitivity);
 
         if (engineId == AlibabaStreaming)
