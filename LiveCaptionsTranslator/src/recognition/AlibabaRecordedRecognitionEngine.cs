@@ -187,7 +187,7 @@ public sealed class AlibabaRecordedRecognitionEngine : IRecognitionEngine, IAsyn
         // so when the queue is full the new utterance is dropped instead of waiting. That keeps
         // capture from ever blocking behind recognition.
         var queue = Channel.CreateBounded<DemandDrivenUtterance>(
-            new BoundedChannelOptions(4)
+            new BoundedChannelOptions(DemandDrivenRealtimeQueuePolicy.MaximumQueuedUtterances)
             {
                 SingleReader = false,
                 SingleWriter = true,

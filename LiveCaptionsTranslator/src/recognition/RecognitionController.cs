@@ -769,7 +769,7 @@ public sealed class RecognitionController : IAsyncDisposable
             selfPushToTalkActivation = pending;
             pending.ActivationTask = BeginSelfUtteranceAfterHoldAsync(
                 settings,
-                TimeSpan.FromMilliseconds(200),
+                TimeSpan.FromMilliseconds(SelfPushToTalkHoldPolicy.ActivationDelayMilliseconds),
                 pending);
         }
         return Task.CompletedTask;
