@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using LiveCaptionsTranslator.utils;
-using LinearStopwatch = System.Diagnostics.Stopwatch;
 namespace LiveCaptionsTranslator.tts;
 
 /// <summary>
@@ -23,7 +22,7 @@ internal sealed class TtsUtteranceTiming : IDisposable
     public TtsUtteranceTiming(string liveKey)
     {
         this.liveKey = liveKey;
-        start = LinearStopwatch.GetTimestamp();
+        start = Stopwatch.GetTimestamp();
         route = "unknown";
     }
     internal void MarkDispatch() => Mark(ref dispatch);
@@ -65,11 +64,11 @@ internal sealed class TtsUtteranceTiming : IDisposable
     /// Only the first call sets the mark, and it can be made from any thread; a raw timestamp of 0
     /// is taken to mean "not reached".
     /// </summary>
-    private static void Mark(ref long stage) => Interlocked.CompareExchange(ref stage, LinearStopwatch.GetTimestamp(), 0);
+    private static void Mark(ref long stage) => Interlocked.CompareExchange(ref stage, Stopwatch.GetTimestamp(), 0);
     private string Elapsed(ref long stage)
     {
         var value = Volatile.Read(ref stage);
         // Whole milliseconds since construction, cut down rather than rounded.
-        return value == 0 ? "-" : ((long)LinearStopwatch.GetElapsedTime(start, value).TotalMilliseconds).ToString(CultureInfo.InvariantCulture);
+        return value == 0 ? "-" : ((long)Stopwatch.GetElapsedTime(start, value).TotalMilliseconds).ToString(CultureInfo.InvariantCulture);
     }
 }
