@@ -76,8 +76,8 @@ internal sealed class TtsConnectionPrewarmer : IDisposable
                     {
                         // Skips entries removed or replaced since the snapshot, and entries still
                         // waiting out their check or retry delay.
-                        if (!entries.TryGetValue(pair.Key, out var current2) || !ReferenceEquals(current2, pair.Value) || current2.Next > DateTimeOffset.UtcNow) continue;
-                        profile = current2.Profile;
+                        if (!entries.TryGetValue(pair.Key, out var entry) || !ReferenceEquals(entry, pair.Value) || entry.Next > DateTimeOffset.UtcNow) continue;
+                        profile = entry.Profile;
                         current = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
                         // Publishing the attempt lets Configure cancel an in-flight preconnect
                         // when prewarming is switched off.
