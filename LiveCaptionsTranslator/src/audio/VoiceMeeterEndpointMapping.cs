@@ -98,7 +98,7 @@ public sealed class VoiceMeeterEndpointMappingService
         // checking which capture endpoint hears it.
         var captureObservations = await CaptureWhileToneAsync(captures, auxHits[0].Id, cancellationToken);
         var b1Hits = captureObservations
-            .Where(pair => pair.Amplitude > 0.00015f)
+            .Where(pair => pair.Amplitude > SoftAudioTestSignal.MinimumDetectedAmplitude)
             .Select(pair => pair.Device).ToArray();
         if (b1Hits.Length != 1)
             return new VoiceMeeterEndpointMap(false,
@@ -127,7 +127,7 @@ public sealed class VoiceMeeterEndpointMappingService
         var auxPeaks = await MeasureVirtualStripPeaksAsync(aux.Id, remote, cancellationToken);
         var b1Observations = await CaptureWhileToneAsync(captures, aux.Id, cancellationToken);
         var b1Hits = b1Observations
-            .Where(pair => pair.Amplitude > 0.00015f)
+            .Where(pair => pair.Amplitude > SoftAudioTestSignal.MinimumDetectedAmplitude)
             .ToArray();
         // Verification must find B1 as the only capture endpoint above the threshold, and compares
         // the IDs ignoring case.
@@ -151,7 +151,7 @@ public sealed class VoiceMeeterEndpointMappingService
                     auxInputId,
                     cancellationToken);
             // Any failure other than cancellation means "not verified" rather than an exception.
-            return observations.Length == 1 && observations[0].Amplitude > 0.00015f;
+            return observations.Length == 1 && observations[0].Amplitude > SoftAudioTestSignal.MinimumDetectedAmplitude;
         }
         catch (OperationCanceledException)
         {
