@@ -96,7 +96,7 @@ public static class MmeOutputDeviceCatalog
         {
             // Devices whose capabilities cannot be read are skipped rather than failing the whole
             // list.
-            if (waveOutGetDevCapsW((UIntPtr)index, out var capabilities, (uint)Marshal.SizeOf<WaveOutCapabilities>()) != 0)
+            if (waveOutGetDevCapsW(index, out var capabilities, (uint)Marshal.SizeOf<WaveOutCapabilities>()) != 0)
                 continue;
 
             string endpointId = ReadEndpointId(index);
