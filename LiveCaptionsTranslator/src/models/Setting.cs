@@ -1352,10 +1352,10 @@ namespace LiveCaptionsTranslator.models
 
             // Looks in the current working directory. A settings.json found there is copied only
             // when no per-user file exists yet.
-            string exeDirectory = Directory.GetCurrentDirectory();
-            string dllJsonPath = Path.Combine(exeDirectory, FILENAME);
-            if (!File.Exists(localPath) && File.Exists(dllJsonPath))
-                File.Copy(dllJsonPath, localPath);
+            string workingDirectory = Directory.GetCurrentDirectory();
+            string workingDirectoryFile = Path.Combine(workingDirectory, FILENAME);
+            if (!File.Exists(localPath) && File.Exists(workingDirectoryFile))
+                File.Copy(workingDirectoryFile, localPath);
 
             try
             {
