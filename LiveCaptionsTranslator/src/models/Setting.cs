@@ -1256,7 +1256,7 @@ namespace LiveCaptionsTranslator.models
         }
 
         // Deprecated legacy prompt. Preserve it while older-schema migrations read it,
-        // but do not write it into new settings.json files.
+        // but do not write it into new setting.json files.
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string Prompt
         {
@@ -1350,7 +1350,7 @@ namespace LiveCaptionsTranslator.models
             string localPath = DefaultPath;
             Directory.CreateDirectory(Path.GetDirectoryName(localPath)!);
 
-            // Looks in the current working directory. A settings.json found there is copied only
+            // Looks in the current working directory. A setting.json found there is copied only
             // when no per-user file exists yet.
             string workingDirectory = Directory.GetCurrentDirectory();
             string workingDirectoryFile = Path.Combine(workingDirectory, FILENAME);
