@@ -1984,7 +1984,7 @@ namespace LiveCaptionsTranslator.models
             subtitleBackgroundColorHex = HasColor(json, nameof(SubtitleBackgroundColorHex)) ? json.GetProperty(nameof(SubtitleBackgroundColorHex)).GetString()! : "#000000";
             // 434 is applied only when the key is absent. A saved width, even one out of range,
             // passes through the getter clamp of 200..600.
-            if (!json.TryGetProperty(nameof(SubtitleWidth), out _)) subtitleWidth = 434;
+            if (!json.TryGetProperty(nameof(SubtitleWidth), out _)) subtitleWidth = SubtitleAppearanceDefaults.Width;
 
             // Without an OverlayWindow object the whole overlay state is replaced by the
             // appearance defaults. With one present, the deserializer has already created
@@ -1996,10 +1996,10 @@ namespace LiveCaptionsTranslator.models
             }
             // Existing schema-14 files may already have partial Overlay values.
             // Complete the newly visible fields without resetting user choices.
-            if (!overlay.TryGetProperty(nameof(OverlayWindowState.OriginalFontSize), out _)) overlayWindowState.OriginalFontSize = 8;
-            if (!overlay.TryGetProperty(nameof(OverlayWindowState.TranslatedFontSize), out _)) overlayWindowState.TranslatedFontSize = 11;
-            if (!overlay.TryGetProperty(nameof(OverlayWindowState.PronunciationFontSize), out _)) overlayWindowState.PronunciationFontSize = 9;
-            if (!overlay.TryGetProperty(nameof(OverlayWindowState.BackgroundOpacity), out _)) overlayWindowState.BackgroundOpacity = 105;
+            if (!overlay.TryGetProperty(nameof(OverlayWindowState.OriginalFontSize), out _)) overlayWindowState.OriginalFontSize = SubtitleAppearanceDefaults.OriginalFontSize;
+            if (!overlay.TryGetProperty(nameof(OverlayWindowState.TranslatedFontSize), out _)) overlayWindowState.TranslatedFontSize = SubtitleAppearanceDefaults.TranslatedFontSize;
+            if (!overlay.TryGetProperty(nameof(OverlayWindowState.PronunciationFontSize), out _)) overlayWindowState.PronunciationFontSize = SubtitleAppearanceDefaults.PronunciationFontSize;
+            if (!overlay.TryGetProperty(nameof(OverlayWindowState.BackgroundOpacity), out _)) overlayWindowState.BackgroundOpacity = SubtitleAppearanceDefaults.BackgroundOpacity;
         }
 
         /// <summary>
@@ -2060,18 +2060,18 @@ namespace LiveCaptionsTranslator.models
                 showOriginal = true,
                 showTeammatePronunciation = false,
                 showSelfPronunciation = true,
-                teammateHistoryExpandHeight = 558,
+                teammateHistoryExpandHeight = SubtitleAppearanceDefaults.HistoryHeight,
                 selfHistoryExpandHeight = 260,
                 teammateHistoryCollapsedHeight = 0,
                 selfHistoryCollapsedHeight = 0,
-                subtitleWidth = 434,
-                subtitleSpacingPercent = 40,
-                recentSubtitleMaxCount = 2,
+                subtitleWidth = SubtitleAppearanceDefaults.Width,
+                subtitleSpacingPercent = SubtitleAppearanceDefaults.SpacingPercent,
+                recentSubtitleMaxCount = SubtitleAppearanceDefaults.RecentCount,
                 expandedSubtitleCount = 4,
                 overlayAnchorScreenY = SystemParameters.PrimaryScreenHeight / 2.0,
-                recognitionPanelOpacity = 194,
-                teammateCurrentHoldMs = 8000,
-                selfCurrentHoldMs = 8000,
+                recognitionPanelOpacity = SubtitleAppearanceDefaults.RecognitionOpacity,
+                teammateCurrentHoldMs = SubtitleAppearanceDefaults.HoldMilliseconds,
+                selfCurrentHoldMs = SubtitleAppearanceDefaults.HoldMilliseconds,
                 activeGame = "valorant",
                 commercialTranslationStyleId = "polite",
                 commercialPronunciationMode = "kana",
