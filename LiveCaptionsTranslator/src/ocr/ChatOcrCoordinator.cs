@@ -214,13 +214,13 @@ public sealed class ChatOcrCoordinator : IAsyncDisposable
     {
         var tracker = new ChatMessageTracker();
         var schedule = new OcrFrameSchedule();
-        var status = "";
+        var currentRegionSession = "";
         var previousKey = "";
         var sessionKey = "";
         byte[]? previousEdges = null;
         long frameId = 0;
         IChatOcrEngine? activeEngine = null;
-        var pendingLanguage = false;
+        var enginesResetWhileDisabled = false;
         long? pendingSince = null;
         var pendingReady = false;
         var retryEmptyFrame = false;
@@ -246,17 +246,17 @@ public sealed class ChatOcrCoordinator : IAsyncDisposable
                 if (Volatile.Read(in languagePreparation) != 0) continue;
                 if (!settings.ChatOcrEnabled)
                 {
-                    // Engines are reset only once per disabled period; pendingLanguage marks that
+                    // Engines are reset only once per disabled period; enginesResetWhileDisabled marks that
                     // this has already been done.
-                    if (!pendingLanguage)
+                    if (!enginesResetWhileDisabled)
                     {
                         await windows.ResetAsync(shutdown).ConfigureAwait(false);
                         await gpu.ResetAsync(shutdown).ConfigureAwait(false);
-                        pendingLanguage = true;
+                        enginesResetWhileDisabled = true;
                     }
                     activeEngine = null;
                     sessionKey = "";
-                    status = "";
+                    currentRegionSession = "";
                     previousKey = "";
                     previousEdges = null;
                     schedule.Reset();
@@ -266,7 +266,7 @@ public sealed class ChatOcrCoordinator : IAsyncDisposable
                     SetStatus("关闭");
                     continue;
                 }
-                pendingLanguage = false;
+                enginesResetWhileDisabled = false;
                 var language = settings.TeammateRecognition.ResolveLanguage(settings.SourceLanguage);
                 var chatOcrMode = settings.ChatOcrMode;
                 // A skipped language keeps the running session voice-only until preparation runs
@@ -384,7 +384,7 @@ public sealed class ChatOcrCoordinator : IAsyncDisposable
                         // already seen.
                         tracker.Reset(region is not null && region.GameId == settings.ActiveGame &&
                             !Translator.RecognitionController.IsRunning);
-                        status = "";
+                        currentRegionSession = "";
                         previousEdges = null;
                         schedule.Reset();
                         SetStatus(blocked); continue;
@@ -408,13 +408,13 @@ public sealed class ChatOcrCoordinator : IAsyncDisposable
                         ?? settings.TeammateTranslation.ResolveTargetLanguage(settings.SourceLanguage);
                     var regionKey = $"{region}:{language}:{target}:{settings.ActiveGame}";
                     var regionSession = $"{regionKey}:{Volatile.Read(in sessionPreparationVersion)}";
-                    if (regionSession != status)
+                    if (regionSession != currentRegionSession)
                     {
                         // Tracker history survives a version bump for the same region key but is
                         // discarded when region, language, target or game changed.
                         tracker.Reset(regionKey == previousKey);
                         previousKey = regionKey;
-                        status = regionSession;
+                        currentRegionSession = regionSession;
                         previousEdges = null;
                         schedule.Reset();
                     }
@@ -586,10 +586,10 @@ public sealed class ChatOcrCoordinator : IAsyncDisposable
                     {
                         // Identity updates apply to the current caption session, which is fetched
                         // or started once for the whole batch.
-                        var identityIdentity = await Translator.CaptionService.GetOrStartSessionIdAsync().ConfigureAwait(false);
+                        var identitySessionId = await Translator.CaptionService.GetOrStartSessionIdAsync().ConfigureAwait(false);
                         foreach (var identity in identities)
                             if (identity.Metadata is not null)
-                                await captions.UpdateChatIdentityAsync(identityIdentity,
+                                await captions.UpdateChatIdentityAsync(identitySessionId,
                                     "ocr-" + identity.OccurrenceId, identity.Metadata, recognition).ConfigureAwait(false);
                     }
                     SetStatus(messages.Count > 0 ? "正在翻译新增聊天"

@@ -123,7 +123,7 @@ namespace LiveCaptionsTranslator.ocr
                 foreach (var a in assets) if (!Cached(a) || !await ValidAsync(CachePath(a), a, token)) downloads.Add(a.Id);
                 // Total counts only assets being downloaded, so progress runs from 0 to the bytes
                 // actually fetched, e.g. 30 MB and 70 MB missing give a total of 100 MB.
-                long total = assets.Where(dc => downloads.Contains(dc.Id)).Sum(@do => @do.Bytes), done = 0;
+                long total = assets.Where(a => downloads.Contains(a.Id)).Sum(a => a.Bytes), done = 0;
                 using var http = createHttp();
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("Echo-OCR/0.9.51.2");
                 foreach (var a in assets)

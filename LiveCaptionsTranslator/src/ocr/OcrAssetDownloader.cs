@@ -39,7 +39,7 @@ internal sealed class OcrAssetDownloader(HttpClient http, OcrDownloadOptions? op
         if(sources.Any(uri=>uri.Scheme!="https" && !(uri.IsLoopback && uri.Scheme=="http") || uri.UserInfo.Length!=0 || uri.Fragment.Length!=0))
             throw new InvalidOperationException("资源没有安全下载地址");
         Directory.CreateDirectory(Path.GetDirectoryName(cache)!);for(int source=0;source<sources.Length;source++){
-        var resumeUri=sources[source];int lastFailure=0;
+        var resumeUri=sources[source];int failures=0;
         while(true){if(token.IsCancellationRequested)throw new OperationCanceledException(token);
             var partial=PartialPath(cache,resumeUri.AbsoluteUri);var validator=partial+".validator";
             long SavedLength()=>File.Exists(partial)?new FileInfo(partial).Length:0;
@@ -120,9 +120,9 @@ internal sealed class OcrAssetDownloader(HttpClient http, OcrDownloadOptions? op
             catch(Exception){Report("断点下载失败",saved);}
             // A source gets at most two attempts, and only one if it is not https; after that the
             // next source is tried.
-            if(++lastFailure>=2 || sources[source].Scheme!="https"){break;}
+            if(++failures>=2 || sources[source].Scheme!="https"){break;}
             // Backoff doubles: 1 second after the first failure.
-            Report("下载中断，重试",saved);await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2,lastFailure-1)),token);
+            Report("下载中断，重试",saved);await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2,failures-1)),token);
         }}throw new HttpRequestException("OCR 资源下载、校验、续传或换源全部失败");
     }
     sealed class SlowSourceException : IOException{}

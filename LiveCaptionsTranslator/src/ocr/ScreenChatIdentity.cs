@@ -53,11 +53,11 @@ public static class ScreenChatIdentity
         var matches = Matches(concepts, sourceRole);
         // A role matching no agent concept, or several different concept ids, is ambiguous and
         // changes nothing.
-        if (matches is not [var locale]) return observed;
+        if (matches is not [var concept]) return observed;
         // Only the primary subtag is used, so "zh-CN" and "zh_TW" both look up "zh".
         var language = displayLanguage.ToLowerInvariant().Split('-', '_')[0];
         // Ordered expressions are tried before the preferred name.
-        var translated = locale.Select(c =>
+        var translated = concept.Select(c =>
             c.OrderedExpressionsByLanguage?.GetValueOrDefault(language)?.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x))
             ?? c.PreferredByLanguage.GetValueOrDefault(language) ?? "")
             .FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? "";

@@ -255,12 +255,12 @@ internal static class WindowsOcrLanguageInstaller
         using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true);
         using var cancelEvent = new ManualResetEvent(false);
         using var readLifetime = new CancellationTokenSource();
-        var messages = new object();
+        var sendSync = new object();
         void Send(OcrInstallProgress update)
         {
             try
             {
-                lock (messages)
+                lock (sendSync)
                     writer.WriteLine(JsonSerializer.Serialize(update));
             }
             catch (IOException)
