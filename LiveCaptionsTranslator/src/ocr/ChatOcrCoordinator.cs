@@ -449,8 +449,7 @@ public sealed class ChatOcrCoordinator : IAsyncDisposable
                     }
                     schedule.MarkStarted(frameId, observedAt);
 
-                    var captureGuid = Guid.NewGuid();
-                    captureId = captureGuid.ToString("N")[..12];
+                    captureId = Guid.NewGuid().ToString("N")[..12];
                     captureAnalysis = "";
                     cancellationTrace = captureId;
                     trace.TryWrite("ocr_started", captureId, new
