@@ -123,7 +123,7 @@ public static class TranslationRequestBuilder
         // cache and an old cache goes away with its runtime. Inside it, one profile is kept per
         // game id, compared ordinally. The static lambda takes the runtime's prompt values as
         // explicit state, so the cached profile reflects the runtime that created it.
-        var composerRuntime = CommercialPromptProfiles.GetValue(
+        var promptProfile = CommercialPromptProfiles.GetValue(
                 runtime,
                 _ => new ConcurrentDictionary<string, TranslationPromptProfile>(StringComparer.Ordinal))
             .GetOrAdd(
@@ -161,7 +161,7 @@ public static class TranslationRequestBuilder
             MatchedTerms: matchedTerms,
             PromptSourceTextOverride: protection.ProtectedSourceText,
             ExactTermPlaceholders: protection.Placeholders);
-        return request with { ComposedPrompt = TranslationPromptComposer.Compose(request, composerRuntime) };
+        return request with { ComposedPrompt = TranslationPromptComposer.Compose(request, promptProfile) };
     }
 
     // Consecutive self context segments that show the same language, source and

@@ -203,13 +203,13 @@ public static class TranslationTermConstraintExecutor
         if (placeholders.Count == 0) return new TranslationTermEnforcementResult(modelText, true, Array.Empty<ExactTermPlaceholder>(), "none");
         if (request.ComposedPrompt?.OutputContract == "translation-pronunciation-text")
         {
-            TranslationOutputParseResult? position = TranslationOutputParser.ParseForContract(modelText, true, request.ComposedPrompt.OutputContract, false, request.ComposedPrompt.PronunciationMode);
-            if (position == null || !position.TranslationComplete || string.IsNullOrWhiteSpace(position.Translation))
+            TranslationOutputParseResult? parsed = TranslationOutputParser.ParseForContract(modelText, true, request.ComposedPrompt.OutputContract, false, request.ComposedPrompt.PronunciationMode);
+            if (parsed == null || !parsed.TranslationComplete || string.IsNullOrWhiteSpace(parsed.Translation))
                 return new TranslationTermEnforcementResult(RemoveGeneratedTokenFragments(modelText), false, placeholders.ToArray(), "reading_text_invalid");
-            var translation = EnforcePlainText(request, position.Translation, placeholders);
+            var translation = EnforcePlainText(request, parsed.Translation, placeholders);
             return translation with
             {
-                Text = TranslationOutputParser.SerializePronunciationText(translation.Text, position.Pronunciation),
+                Text = TranslationOutputParser.SerializePronunciationText(translation.Text, parsed.Pronunciation),
                 Action = "reading_text_" + translation.Action
             };
         }
