@@ -132,8 +132,7 @@ public abstract class TranslationProviderBase : ITranslationProvider
     /// </summary>
     protected void RecordRequestSnapshot(ModelRequestSnapshot snapshot)
     {
-        var holder = currentRequestSnapshot;
-        (holder.Value ??= new RequestSnapshotHolder()).Value = snapshot;
+        (currentRequestSnapshot.Value ??= new RequestSnapshotHolder()).Value = snapshot;
     }
 
     /// <summary>
