@@ -45,14 +45,14 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
 
     // Read-only and unpooled, so the legacy file is never written and no pooled handle keeps it
     // open after disposal.
-    string sourcePath = new SqliteConnectionStringBuilder
+    string legacyConnectionString = new SqliteConnectionStringBuilder
     {
       DataSource = legacyDatabasePath,
       Mode = SqliteOpenMode.ReadOnly,
       Pooling = false
     }.ToString();
 
-    await using SqliteConnection legacyConnection = new SqliteConnection(sourcePath);
+    await using SqliteConnection legacyConnection = new SqliteConnection(legacyConnectionString);
     await legacyConnection.OpenAsync(cancellationToken);
 
     await using (SqliteCommand tableCommand = legacyConnection.CreateCommand())

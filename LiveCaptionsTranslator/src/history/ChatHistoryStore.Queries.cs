@@ -36,10 +36,10 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
             var search = searchText?.Trim() ?? "";
             if (search.Length == 0)
             {
-                await using var t = connection.CreateCommand();
-                t.CommandText = "SELECT COUNT(*) FROM ChatRecords WHERE ($speaker='' OR Speaker=$speaker)";
-                t.Parameters.AddWithValue("$speaker", speaker?.ToString() ?? "");
-                total = Convert.ToInt32(await t.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false));
+                await using var countCommand = connection.CreateCommand();
+                countCommand.CommandText = "SELECT COUNT(*) FROM ChatRecords WHERE ($speaker='' OR Speaker=$speaker)";
+                countCommand.Parameters.AddWithValue("$speaker", speaker?.ToString() ?? "");
+                total = Convert.ToInt32(await countCommand.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false));
                 // Paging is pushed to SQL only when there is no search text, and the count query
                 // uses the same speaker filter as the row query.
                 command.CommandText += " LIMIT $limit OFFSET $offset";

@@ -65,9 +65,9 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
                         new ChatProcessingDurations();
                     var existingDurations = existingTrace.Durations ??
                         new ChatProcessingDurations();
-                    // Despite the name, these are the TTS snapshots already stored on the record,
+                    // These are the TTS snapshots already stored on the record,
                     // filtered to the "tts" stage so they are carried over into the new trace.
-                    var incomingTtsSnapshots = (existingTrace.RequestSnapshots ??
+                    var existingTtsSnapshots = (existingTrace.RequestSnapshots ??
                             Array.Empty<ModelRequestSnapshot>())
                         .Where(snapshot => snapshot.Stage == "tts")
                         .ToArray();
@@ -102,8 +102,8 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
                         },
                         RequestSnapshots = ModelRequestSnapshot.AppendBounded(
                             processingTrace.RequestSnapshots ?? Array.Empty<ModelRequestSnapshot>(),
-                            incomingTtsSnapshots),
-                        RequestSnapshotStatus = incomingTtsSnapshots.Length > 0
+                            existingTtsSnapshots),
+                        RequestSnapshotStatus = existingTtsSnapshots.Length > 0
                             ? "captured"
                             : processingTrace.RequestSnapshotStatus,
                         RequestSnapshotStageStatuses = mergedStageStatuses
