@@ -71,7 +71,7 @@ namespace LiveCaptionsTranslator.history
                     update.CommandText = "UPDATE ChatRecords SET " + string.Join(',', columns.Select((column, index) => column + "=$v" + index)) + " WHERE Id=$id";
                     update.Parameters.AddWithValue("$id", row.Id);
                     for (int index = 0; index < columns.Length; index++)
-                        update.Parameters.AddWithValue("$v" + index, row.Values[index] is null ? DBNull.Value : (object)HistoryFieldProtection.Protect(row.Values[index], row.Session, row.Segment, columns[index]));
+                        update.Parameters.AddWithValue("$v" + index, row.Values[index] is null ? DBNull.Value : HistoryFieldProtection.Protect(row.Values[index], row.Session, row.Segment, columns[index]));
                     await update.ExecuteNonQueryAsync(cancellationToken);
                 }
                 await transaction.CommitAsync(cancellationToken);

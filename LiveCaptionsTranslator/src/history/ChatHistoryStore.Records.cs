@@ -47,9 +47,8 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
 			reader.GetString(reader.GetOrdinal("TranslationDirection")),
 			true,
 			out TranslationDirection translationDirection);
-		int translationStatusOrdinal = reader.GetOrdinal("TranslationStatus");
 		Enum.TryParse(
-			reader.GetString(translationStatusOrdinal),
+			reader.GetString(reader.GetOrdinal("TranslationStatus")),
 			true,
 			out ChatTranslationStatus translationStatus);
 

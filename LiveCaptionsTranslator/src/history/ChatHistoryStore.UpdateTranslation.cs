@@ -79,7 +79,7 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
                     {
                         mergedStageStatuses["tts"] = existingTtsStatus;
                     }
-                    var mergedTrace = processingTrace with
+                    processingTrace = processingTrace with
                     {
                         ChatMetadata = existing!.AudioSource == "ScreenChat"
                             ? existingTrace.ChatMetadata?.EnrichWith(processingTrace.ChatMetadata) ?? processingTrace.ChatMetadata
@@ -108,7 +108,6 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
                             : processingTrace.RequestSnapshotStatus,
                         RequestSnapshotStageStatuses = mergedStageStatuses
                     };
-                    processingTrace = mergedTrace;
                 }
             }
             await using (var command = connection.CreateCommand())
