@@ -40,9 +40,9 @@ public sealed partial class ChatHistoryStore : IChatHistoryStore, IAsyncDisposab
         // With no directory passed, the audio store gets a null path instead of a subfolder of the
         // default history directory.
         associatedAudio = historyDirectory == null
-            ? new CaptionAudioStore(null, 536870912L)
+            ? new CaptionAudioStore(null, CaptionAudioStore.DefaultMaxBytes)
             : new CaptionAudioStore(Path.Combine(HistoryDirectory, "audio"),
-                536870912L);
+                CaptionAudioStore.DefaultMaxBytes);
         // A relative legacy path is resolved against the current working directory when the store
         // is constructed, not when the legacy database is later used.
         this.legacyDatabasePath = legacyDatabasePath == null
