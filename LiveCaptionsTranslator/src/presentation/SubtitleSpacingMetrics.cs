@@ -55,10 +55,10 @@ namespace LiveCaptionsTranslator.presentation
             // A non-int binding value shows the standard label instead of throwing.
             if (value is not int number)
                 return "标准";
-            return IsCompactLabel(number);
+            return SpacingLabel(number);
         }
 
-        private static string IsCompactLabel(int number)
+        private static string SpacingLabel(int number)
         {
             if (SubtitleSpacingMetrics.IsCompact(number))
                 return "紧凑";
