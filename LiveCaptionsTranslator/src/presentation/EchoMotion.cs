@@ -427,10 +427,9 @@ namespace LiveCaptionsTranslator.presentation
                     }
                     // Content elements such as Run are not Visuals, so the walk moves to the
                     // logical tree for those steps.
-                    DependencyObject parent = current is Visual
+                    current = current is Visual
                         ? VisualTreeHelper.GetParent(current)
                         : System.Windows.LogicalTreeHelper.GetParent(current);
-                    current = parent;
                 }
                 return null;
             }
