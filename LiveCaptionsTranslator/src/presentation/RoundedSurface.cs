@@ -137,7 +137,7 @@ public static class RoundedSurface {
     private static nint KeepMaximizedInWorkArea(nint hwnd, int message, nint wParam, nint lParam, ref bool handled) {
         // WM_GETMINMAXINFO: keep the maximized bounds within the monitor's work area.
         if (message == 0x24) {
-            nint monitor = MonitorFromWindow(hwnd, 2 /* MONITOR_DEFAULTTONEAREST */);
+            nint monitor = MonitorFromWindow(hwnd, utils.WindowsAPI.MONITOR_DEFAULTTONEAREST);
             var info = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() };
             if (monitor == 0 || !GetMonitorInfo(monitor, ref info)) {
                 // If the monitor cannot be read, the default limits stay and handled stays false.
