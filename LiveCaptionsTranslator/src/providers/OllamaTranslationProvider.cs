@@ -68,10 +68,10 @@ public sealed class OllamaTranslationProvider : TranslationProviderBase, IDispos
         using var requestMessage = new HttpRequestMessage(HttpMethod.Post, new Uri(endpoint, "api/chat")) { Content = JsonContent.Create(payload) };
         // Revisions after the first are tagged separately so snapshots can tell first passes from
         // re-translations.
-        var stage = request.Segment.Revision > 1 ? "revision" : "initial";
+        var requestKind = request.Segment.Revision > 1 ? "revision" : "initial";
         var requestSnapshot = ModelRequestSnapshot.Capture(
             "llm",
-            stage,
+            requestKind,
             await requestMessage.Content.ReadAsStringAsync(cancellationToken),
             request.Segment.SessionId,
             request.Segment.Id,
@@ -155,10 +155,10 @@ public sealed class OllamaTranslationProvider : TranslationProviderBase, IDispos
             }
         };
         using var requestMessage = new HttpRequestMessage(HttpMethod.Post, new Uri(endpoint, "api/chat")) { Content = JsonContent.Create(payload) };
-        var stage = request.Segment.Revision > 1 ? "revision" : "initial";
+        var requestKind = request.Segment.Revision > 1 ? "revision" : "initial";
         RecordRequestSnapshot(ModelRequestSnapshot.Capture(
             "llm",
-            stage,
+            requestKind,
             await requestMessage.Content.ReadAsStringAsync(cancellationToken),
             request.Segment.SessionId,
             request.Segment.Id,

@@ -70,10 +70,10 @@ public class OpenAiCompatibleTranslationProvider : TranslationProviderBase, IDis
         using var message = new HttpRequestMessage(HttpMethod.Post, endpoint);
         message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
         message.Content = JsonContent.Create(payload);
-        var stage = request.Segment.Revision > 1 ? "revision" : "initial";
+        var requestKind = request.Segment.Revision > 1 ? "revision" : "initial";
         RecordRequestSnapshot(ModelRequestSnapshot.Capture(
             "llm",
-            stage,
+            requestKind,
             await message.Content.ReadAsStringAsync(cancellationToken),
             request.Segment.SessionId,
             request.Segment.Id,
