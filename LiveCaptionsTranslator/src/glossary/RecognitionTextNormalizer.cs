@@ -66,8 +66,8 @@ public sealed class RecognitionTextNormalizer
 		string canonicalized = options.NormalizePreferredNames
 			? ApplyCanonicalization(corrected, entries, language, appliedRuleIds)
 			: corrected;
-		string localized = options.ArabicNumbers ? GameNumberNormalizer.Normalize(canonicalized, language) : canonicalized;
-		return new RecognitionNormalizationTrace(original, corrected, canonicalized, localized, appliedRuleIds, skippedRuleIds);
+		string numberNormalized = options.ArabicNumbers ? GameNumberNormalizer.Normalize(canonicalized, language) : canonicalized;
+		return new RecognitionNormalizationTrace(original, corrected, canonicalized, numberNormalized, appliedRuleIds, skippedRuleIds);
 	}
 
 	private static string ApplyCorrections(
