@@ -27,7 +27,7 @@ public sealed class CommercialRecognitionEntryProvider : IRecognitionEntryProvid
             : profile;
         var document = _resolve(selectedProfile, language);
         return Task.FromResult(document is null
-            ? (IReadOnlyList<GlossaryEntry>)Array.Empty<GlossaryEntry>()
+            ? Array.Empty<GlossaryEntry>()
             : Convert(document));
     }
 
