@@ -19,8 +19,8 @@ public sealed record HotkeyGesture(int VirtualKey, bool IsMouse, ModifierKeys Mo
 
     // GetAsyncKeyState reports X buttons, but WPF's MouseButton enum has no names for
     // VK_XBUTTON1/VK_XBUTTON2. Keep the raw Win32 codes at the serialization boundary.
-    private const int VkLButtonX1 = 0x05;
-    private const int VkLButtonX2 = 0x06;
+    private const int VkXButton1 = 0x05;
+    private const int VkXButton2 = 0x06;
 
     public string DisplayText => ToString();
 
@@ -34,7 +34,7 @@ public sealed record HotkeyGesture(int VirtualKey, bool IsMouse, ModifierKeys Mo
             Keyboard.IsKeyDown(Key.LeftShift), Keyboard.IsKeyDown(Key.RightShift));
 
     public static HotkeyGesture FromMouse(MouseButton button, ModifierKeys modifiers) =>
-        new(button == MouseButton.XButton2 ? VkLButtonX2 : VkLButtonX1, true, modifiers,
+        new(button == MouseButton.XButton2 ? VkXButton2 : VkXButton1, true, modifiers,
             Keyboard.IsKeyDown(Key.LeftCtrl), Keyboard.IsKeyDown(Key.RightCtrl),
             Keyboard.IsKeyDown(Key.LeftAlt), Keyboard.IsKeyDown(Key.RightAlt),
             Keyboard.IsKeyDown(Key.LeftShift), Keyboard.IsKeyDown(Key.RightShift));
@@ -101,7 +101,7 @@ public sealed record HotkeyGesture(int VirtualKey, bool IsMouse, ModifierKeys Mo
         AddModifier(values, ModifierKeys.Shift, LeftShift ? "左Shift" : RightShift ? "右Shift" : "Shift");
         if (Modifiers.HasFlag(ModifierKeys.Windows)) values.Add("Win");
         values.Add(IsMouse
-            ? VirtualKey == VkLButtonX2 ? "鼠标侧键2" : "鼠标侧键1"
+            ? VirtualKey == VkXButton2 ? "鼠标侧键2" : "鼠标侧键1"
             : KeyInterop.KeyFromVirtualKey(VirtualKey).ToString());
         return string.Join("+", values);
     }
@@ -137,8 +137,8 @@ public sealed record HotkeyGesture(int VirtualKey, bool IsMouse, ModifierKeys Mo
                 case "leftshift" or "左shift": modifiers |= ModifierKeys.Shift; leftShift = true; break;
                 case "右shift" or "rightshift": modifiers |= ModifierKeys.Shift; rightShift = true; break;
                 case "windows" or "win": modifiers |= ModifierKeys.Windows; break;
-                case "鼠标侧键1" or "xbutton1" or "x1": virtualKey = VkLButtonX1; isMouse = true; break;
-                case "鼠标侧键2" or "xbutton2" or "x2": virtualKey = VkLButtonX2; isMouse = true; break;
+                case "鼠标侧键1" or "xbutton1" or "x1": virtualKey = VkXButton1; isMouse = true; break;
+                case "鼠标侧键2" or "xbutton2" or "x2": virtualKey = VkXButton2; isMouse = true; break;
                 default:
                     // A single unknown token fails the whole parse. Key names match
                     // case-insensitively.
