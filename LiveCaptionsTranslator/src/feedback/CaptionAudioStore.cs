@@ -114,9 +114,8 @@ public sealed partial class CaptionAudioStore
         if (!audio.IsValid) return null;
         Directory.CreateDirectory(directory);
         var stored = TtsAudioFormatParser.PrepareForStorage(audio.Audio, audio.ContentType);
-        var extension = stored.Extension;
         var path = Path.Combine(directory,
-            $"{Safe(sessionId)}_{Safe(segmentId)}_tts{extension}");
+            $"{Safe(sessionId)}_{Safe(segmentId)}_tts{stored.Extension}");
         var payload = stored.Audio;
         if (PersonalVoiceClient.IsPersonal(audio.VoiceId))
         {
