@@ -121,8 +121,7 @@ public sealed class GameInputInjectionService : IGameInputInjectionService
 
     private static void Send(Input input)
     {
-        var inputs = new[] { input };
-        if (SendInput(1, inputs, Marshal.SizeOf<Input>()) != 1)
+        if (SendInput(1, new[] { input }, Marshal.SizeOf<Input>()) != 1)
             throw new Win32Exception(Marshal.GetLastWin32Error(), "无法向游戏发送按键，请以相同权限运行游戏和本程序。");
     }
 
