@@ -1043,7 +1043,6 @@ public sealed class GameVoiceCaptionService : IAsyncDisposable
             && direction == TranslationDirection.SelfToRoomLanguage
             ? Stopwatch.StartNew()
             : null;
-        Stopwatch? promptReady = null;
         long? promptReadyMs = null;
         long? dispatchMs = null;
         int dispatchCount = 0;
@@ -1071,19 +1070,18 @@ public sealed class GameVoiceCaptionService : IAsyncDisposable
                     lockedTranslationEntries).ConfigureAwait(false);
             if (timingClock is not null)
             {
-                promptReady = timingClock;
-                promptReadyMs = promptReady.ElapsedMilliseconds;
+                promptReadyMs = timingClock.ElapsedMilliseconds;
                 request = request with
                 {
                     ObserveProviderPhase = phase =>
                     {
                         if (phase == TranslationProviderPhase.HttpDispatch)
                         {
-                            dispatchMs ??= promptReady.ElapsedMilliseconds;
+                            dispatchMs ??= timingClock.ElapsedMilliseconds;
                             dispatchCount++;
                         }
                         else if (phase == TranslationProviderPhase.FirstContentDelta)
-                            firstDeltaMs ??= promptReady.ElapsedMilliseconds;
+                            firstDeltaMs ??= timingClock.ElapsedMilliseconds;
                     }
                 };
             }
