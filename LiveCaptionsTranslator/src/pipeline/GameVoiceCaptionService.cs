@@ -24,7 +24,7 @@ public sealed class GameVoiceCaptionService : IAsyncDisposable
     public event Action<TranslationTelemetry>? TranslationTelemetryChanged;
     public event Action<string, string>? ScreenChatTranslationStarting;
 
-    /// <summary>复写播报结果回写到同一条历史记录（ADR-0011 §4.3）。</summary>
+    /// <summary>复写播报结果回写到同一条历史记录。</summary>
     public Task<ChatRecord?> UpdateTtsLatencyAsync(
         string sessionId,
         string segmentId,
