@@ -139,7 +139,7 @@ public sealed class TtsTests
         Assert.Equal(error, failure?.Message);
     }
 
-    private static TtsV0946Request Request(string text) =>
+    private static TtsStreamingRequest Request(string text) =>
         new(text, "en", TtsModelRuntimeProfile.DevelopmentDefault);
 
     private static AlibabaAudioTtsWebSocketAdapter Adapter(LoopbackServer server) => new(

@@ -1185,7 +1185,7 @@ public sealed class PersonalVoiceClient
             credential.Endpoint, credential.ApiKey, lease.Grant.ModelId,
             lease.Grant.ResourceId, request.Language, request.Text, profile);
         TtsAudioResult? ready = null;
-        var webSocketRequest = new TtsV0946Request(
+        var webSocketRequest = new TtsStreamingRequest(
             request.Text, request.Language, profile, "", player,
             () => { guard(); request.StreamingInputCompleted?.Invoke(); },
             request.ConnectionTimeoutSeconds, request.FirstAudioTimeoutSeconds,

@@ -93,7 +93,7 @@ public static class TtsModelCapabilities
 /// The default timeouts are 5 s to connect, 3 s to first audio, 5 s between packets and 45 s in
 /// total.
 /// </summary>
-public sealed record TtsV0946Request(
+public sealed record TtsStreamingRequest(
     string Text,
     string Language,
     TtsModelRuntimeProfile Profile,

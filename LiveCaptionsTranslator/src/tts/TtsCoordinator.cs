@@ -309,7 +309,7 @@ public sealed class TtsCoordinator
             return await http.SynthesizeAsync(new TtsSynthesisRequest(text, language, modelId, voiceId,
                 TotalTimeoutSeconds: settings.CloudTtsTimeoutSeconds, UsageContext: context), token);
         var profile = settings.ResolveTtsProfile(modelId).ForVoicePlayback() with { VoiceId = voiceId };
-        var result = await webSocket.SynthesizeAsync(new TtsV0946Request(text, language, profile,
+        var result = await webSocket.SynthesizeAsync(new TtsStreamingRequest(text, language, profile,
             TotalTimeoutSeconds: settings.CloudTtsTimeoutSeconds, UsageContext: context), token);
         return result.Audio ?? throw new InvalidOperationException(result.Error ?? "语音生成失败，请重试。");
     }
@@ -355,7 +355,7 @@ public sealed class TtsCoordinator
             }
             else
             {
-                var result = await webSocket.SynthesizeAsync(new TtsV0946Request(line.Text, line.Language, line.Profile,
+                var result = await webSocket.SynthesizeAsync(new TtsStreamingRequest(line.Text, line.Language, line.Profile,
                     line.Update.SegmentId, live, request.StreamingInputCompleted, TotalTimeoutSeconds: request.TotalTimeoutSeconds,
                     WireRequestSent: request.WireRequestSent, UsageContext: request.UsageContext), token);
                 audio = result is { State: TtsTaskState.Completed, Audio: { } done } ? done
