@@ -251,7 +251,7 @@ public static class TranslationTermConstraintExecutor
                 // A target that contains its source (or equals it ignoring case) rewrites the same
                 // match without adding an occurrence, so such a rewrite is not taken.
                 if (TryReplaceFirstSource(text, placeholder.Term.SourceText, placeholder.Term.TargetText, out string replaced)
-                    && CountOccurrences(replaced, group.Key) > CountOccurrences(text, group.Key))
+                    && CountOccurrences(replaced, group.Key) > count)
                 {
                     text = replaced;
                     actions.Add("safe_source_replacement");
