@@ -18,16 +18,17 @@ public static partial class SpeechTextExtractor
             return "";
 
         // 1. JSON 解析
+        var unfenced = text
+            .Replace("```json", "", StringComparison.OrdinalIgnoreCase)
+            .Replace("```", "");
         var jsonValue = TryExtractJson(text, targetLanguage);
         if (string.IsNullOrWhiteSpace(jsonValue))
-            jsonValue = TryExtractJson(text.Replace("```json", "", StringComparison.OrdinalIgnoreCase).Replace("```", "").Trim(), targetLanguage);
+            jsonValue = TryExtractJson(unfenced.Trim(), targetLanguage);
         if (!string.IsNullOrWhiteSpace(jsonValue))
             return Clean(jsonValue);
 
         // 2. 标签式正则提取
-        var lines = text
-            .Replace("```json", "", StringComparison.OrdinalIgnoreCase)
-            .Replace("```", "")
+        var lines = unfenced
             .Split(['\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
 
         if (targetLanguage.StartsWith("ja", StringComparison.OrdinalIgnoreCase))
