@@ -270,6 +270,22 @@ public sealed class CommercialClientTests : IAsyncDisposable
         Assert.Equal(clip, Encoding.UTF8.GetString(client.LoadVoicePreview(language, "tts", "good")!.Audio));
     }
 
+    [Fact]
+    public async Task ADeletedPersonalVoiceLeavesItsSlotFreeForANewOne()
+    {
+        store.Save("gamevoice-account-session", new Dictionary<string, string> { ["accessToken"] = "device-1", ["accountId"] = "7" });
+        string root = Path.Combine(TestHost.Root, "personal-" + Guid.NewGuid().ToString("N"));
+        var voices = new PersonalVoiceClient(client, () => null, Path.Combine(root, "samples"), Path.Combine(root, "drafts"),
+            () => Task.CompletedTask);
+        Answer("GET /api/v1/account/personal-voices", new { maximumVoices = 1, dailySubmissions = 3, migrationModel = "",
+            items = new[] { new { id = Guid.NewGuid().ToString(), name = "旧音色", state = "ready", sampleLanguage = "zh", sampleSha256 = "",
+                activeModel = "m", error = "", revision = 1, deleted = true } } });
+        string created = Guid.NewGuid().ToString();
+        Answer("POST /api/v1/account/personal-voices", new { voiceId = created });
+
+        Assert.Equal(created, await voices.CreateAsync(TtsTests.Wave(5, 3000), "我的音色", "zh", consent: true));
+    }
+
     private Task PrepareAsync() =>
         client.PrepareRuntimeAsync("valorant", "en", "casual", "auto", "zh", "en", "zh");
 

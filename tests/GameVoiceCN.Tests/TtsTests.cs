@@ -200,7 +200,7 @@ public sealed class TtsTests
     }
 
     /// <summary>A canonical mono 16-bit PCM wave holding a 440 Hz tone, wrapped as stored TTS audio is.</summary>
-    private static byte[] Wave(int seconds, int amplitude, int rate = 24000)
+    internal static byte[] Wave(int seconds, int amplitude, int rate = 24000)
     {
         var pcm = new byte[seconds * rate * 2];
         for (var i = 0; i < pcm.Length / 2; i++)

@@ -114,7 +114,7 @@ public sealed class PersonalVoiceClient
                 throw new OperationCanceledException("账号已切换，请重新打开创建窗口。");
             if (!loaded.ServiceAvailable)
                 throw new InvalidOperationException("个人音色创建暂不可用，请稍后再试。");
-            if (loaded.Items.Length >= loaded.MaximumVoices)
+            if (loaded.Items.Count(v => !v.Deleted) >= loaded.MaximumVoices)
                 throw new InvalidOperationException("当前账号已有个人音色，请先删除后再创建。");
             var drafts = DraftStore();
             var existing = drafts.Load();
